@@ -389,7 +389,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         slot.localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg);
     }
 
-    private static RawImage Raw(RectTransform rt, Texture tex)
+    private static RawImage Raw(RectTransform rt, Texture tex = null)
     {
         RawImage r = rt.gameObject.AddComponent<RawImage>();
         r.texture = tex;
@@ -432,8 +432,8 @@ internal sealed partial class TradeWindow : MonoBehaviour
             int idx = i;
             var k = MakeKey(msgs[i], new Vector2(first + i * step, MsgRow), new Vector2(128f, ToastCps), PaintKhaki, InkDark, PaperTop, 10);
             _msgKeys.Add(k);
-            // Active from Arming onward, and not during try-on.
-            AddKeyHit(k, () => M.Current != null && (int)M.Current.Phase >= (int)TradeManager.Phase.Arming && !TradeManager.LocalTryOn,
+            // Active from Trading onward, and not during try-on.
+            AddKeyHit(k, () => M.Current != null && (int)M.Current.Phase >= (int)TradeManager.Phase.Trading && !TradeManager.LocalTryOn,
                 _ => M.SendChat(idx));
         }
 
@@ -442,7 +442,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         _receiptsKey = MakeKey("RECEIPTS", new Vector2(1036f, MsgRow), new Vector2(110f, ToastCps), PaintKhaki, InkDark, 16f, 10);
         AddKeyHit(_receiptsKey, () => M.Current != null && M.Current.Phase == TradeManager.Phase.Trading && !_glitchActive, _ => SwitchView(View.Archive));
         _blockKey = MakeKey("BLOCK", new Vector2(1144f, MsgRow), new Vector2(70f, ToastCps), PaintKhaki, new Color(0.50f, 0.10f, 0.06f), 16f, 10);
-        AddKeyHit(_blockKey, () => M.CanCancel() && M.Current.Phase != TradeManager.Phase.Disarmed, _ => PressBlock());
+        AddKeyHit(_blockKey, () => M.CanCancel() && M.Current.Phase != TradeManager.Phase.Intro, _ => PressBlock());
         // The receipt printer's slot.
         UiKit.Image(UiKit.Rect(_monitor, "PrinterSlot", TL, Mid, new Vector2(640f, -1049f), new Vector2(380f, 14f)), new Color(0.02f, 0.02f, 0.015f), CrtKit.RoundedFill(6)).type = Image.Type.Sliced;
     }

@@ -46,7 +46,7 @@ namespace SkinTrade
                 _scan.color = sc;
             }
             if (_tryOnBtn != null)
-                _tryOnBtn.gameObject.SetActive(_view == View.Main && Trading);
+                _tryOnBtn.gameObject.SetActive(_view == View.Trade && Trading);
             if (_view != View.Mirror) return;
             TradeManager.Session s = M.Current;
             // Leaves the mirror once the session is gone or no longer trading.
@@ -174,14 +174,14 @@ namespace SkinTrade
             _hits.Add(new Hit
             {
                 Rect = rect,
-                Enabled = () => _view == View.Main && M.CanEdit() && M.AddedCount(mine) > 0,
+                Enabled = () => _view == View.Trade && M.CanEdit() && M.AddedCount(mine) > 0,
                 OnClick = _ => M.ClearAdded(mine),
                 Tooltip = () => new[] { "CLEAR ALL",
                     mine ? "TAKES OUT EVERYTHING YOU PUT IN ON YOUR SIDE" : "TAKES OUT EVERYTHING YOU PICKED FROM " + PartnerUpper,
                     "ONLY YOU SEE THIS" },
                 Visual = hot =>
                 {
-                    bool any = _view == View.Main && Trading && M.AddedCount(mine) > 0;
+                    bool any = _view == View.Trade && Trading && M.AddedCount(mine) > 0;
                     // Visual runs every frame and shows or hides the link. Enabled adds the
                     // CanEdit check, so a link can be visible but faint and unclickable.
                     if (rect.gameObject.activeSelf != any) rect.gameObject.SetActive(any);

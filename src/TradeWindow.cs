@@ -203,7 +203,7 @@ namespace SkinTrade
 
         public static bool IsOpen => _instance != null && _instance._open;
 
-        private bool AltView => _view != View.Merch;
+        private bool AltView => _view != View.Trade;
 
         private RectTransform ViewRoot
             => _view == View.Archive ? _archive : _view == View.Mirror ? _mirror : _content;
@@ -380,7 +380,7 @@ namespace SkinTrade
             bool tryShown = _open && M.Current != null && M.Current.Phase == TradeManager.Phase.Trading && M.PartnerTryingOn;
             // The notice appears only on the merchandise view, and only when the partner's try-on
             // state flips.
-            if (tryShown != _partnerTryShown && _open && M.Current != null && _view == View.Merch)
+            if (tryShown != _partnerTryShown && _open && M.Current != null && _view == View.Trade)
                 Toast(tryShown ? PartnerUpper + " IS TRYING ON" : PartnerUpper + " IS BACK FROM TRY ON");
             _partnerTryShown = tryShown;
             UpdateGamepad();

@@ -1,0 +1,161 @@
+// The host example: what BepInEx, the engine and the game do for the plug-in, for several players in
+// one process, driven by typed commands (see README).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using StandIn.Photon;
+
+namespace SkinTrade.Example
+{
+    public sealed partial class Host : IDisposable
+    {
+        public const int Fps = 60;
+        public readonly string RunFolder;
+        private readonly TextWriter _out;
+        private readonly bool _paced;
+        private readonly RoomServer _room = new RoomServer("skintrade-run");
+        private readonly List<World> _worlds = new List<World>();
+        private readonly object _printLock = new object();
+
+        /// <param name="paced">Keep pace with the wall clock (the example); tests run the same frames unpaced.</param>
+        public Host(TextWriter output, bool paced, string runFolder = null)
+        {
+            _out = output;
+            _paced = paced;
+            RunFolder = Path.GetFullPath(runFolder ?? Path.Combine("run", DateTime.Now.ToString("yyyyMMdd-HHmmss")));
+            Directory.CreateDirectory(RunFolder);
+        }
+
+        public IReadOnlyList<World> Worlds => _worlds;
+
+        public World World(string name) =>
+            _worlds.FirstOrDefault(w => w.Alive && string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase))
+            ?? throw new CommandException("no player " + name);
+
+        public void Print(string line)
+        {
+            lock (_printLock) _out.WriteLine(line);
+        }
+
+        /// <summary>Runs one command line; '#' starts a comment.</summary>
+        public void Execute(string line)
+        {
+            int hash = line.IndexOf('#');
+            if (hash >= 0) line = line.Substring(0, hash);
+            var a = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0) return;
+            switch (a[0].ToLowerInvariant())
+            {
+                case "join": Join(a); break;
+                case "leave": Need(a, 2); World(a[1]).Stop(); break;
+                case "wait": Need(a, 2); RunFrames((int)Math.Round(Number(a[1]) * Fps)); break;
+                case "show": Need(a, 2); Show(World(a[1])); break;
+                case "save": Need(a, 2); Save(World(a[1])); break;
+                default:
+                    if (!ExecuteMore(a)) throw new CommandException("unknown command " + a[0]);
+                    break;
+            }
+        }
+
+        partial void More(string[] a, ref bool handled);
+
+        private bool ExecuteMore(string[] a)
+        {
+            bool handled = false;
+            More(a, ref handled);
+            return handled;
+        }
+
+        private static void Need(string[] a, int n)
+        {
+            if (a.Length < n) throw new CommandException(a[0] + ": missing arguments");
+        }
+
+        internal static float Number(string s)
+        {
+            if (!float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v)) throw new CommandException("not a number: " + s);
+            return v;
+        }
+
+        private static int[] Ints(string s) =>
+            s.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => (int)Number(x)).ToArray();
+
+        private void Join(string[] a)
+        {
+            Need(a, 2);
+            string name = a[1];
+            if (_worlds.Any(w => w.Alive && string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase)))
+                throw new CommandException(name + " is already in the room");
+            int[] skins = { }, worn = { }, coins = { };
+            bool modded = true;
+            foreach (var opt in a.Skip(2))
+            {
+                var kv = opt.Split('=', 2);
+                string v = kv.Length > 1 ? kv[1] : "";
+                switch (kv[0].ToLowerInvariant())
+                {
+                    case "skins": skins = Ints(v); break;
+                    case "worn": worn = Ints(v); break;
+                    case "coins": coins = Ints(v); break;
+                    case "mod": modded = !v.Equals("no", StringComparison.OrdinalIgnoreCase); break;
+                    default: throw new CommandException("join: unknown option " + opt);
+                }
+            }
+            var world = SkinTrade.Example.World.Start(name, Path.Combine(RunFolder, name), modded, _room, Print,
+                w => MetaManager.CreateForWorld(skins, worn, coins));
+            _worlds.Add(world);
+        }
+
+        /// <summary>Runs every world for n frames in lockstep, in join order within a frame.</summary>
+        public void RunFrames(int n)
+        {
+            const float dt = 1f / Fps;
+            var clock = Stopwatch.StartNew();
+            for (int i = 0; i < n; i++)
+            {
+                foreach (var w in _worlds.Where(w => w.Alive).ToList()) w.Frame(dt);
+                _room.Advance(1000.0 / Fps);
+                if (_paced)
+                {
+                    var due = TimeSpan.FromSeconds((i + 1) / (double)Fps) - clock.Elapsed;
+                    if (due > TimeSpan.Zero) System.Threading.Thread.Sleep(due);
+                }
+            }
+        }
+
+        private void Show(World w)
+        {
+            foreach (var line in w.Run(() => PlayerView.VisibleTexts())) Print(w.Name + " sees: " + line);
+        }
+
+        private void Save(World w)
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine(w.Run(() => MetaManager.instance != null ? MetaManager.instance.Describe() : "(no save)"));
+            string dir = Path.Combine(w.BepInExRoot, "SkinTrade");
+            if (Directory.Exists(dir))
+                foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                {
+                    string rel = Path.GetRelativePath(w.BepInExRoot, f);
+                    if (f.EndsWith(".txt") && !rel.Contains("backups"))
+                        sb.AppendLine(rel + ": " + string.Join(" / ", File.ReadAllLines(f)));
+                    else sb.AppendLine(rel + " (" + new FileInfo(f).Length + " bytes)");
+                }
+            foreach (var line in sb.ToString().TrimEnd().Split('\n')) Print(w.Name + " save: " + line.TrimEnd('\r'));
+        }
+
+        public void Dispose()
+        {
+            foreach (var w in _worlds) w.Dispose();
+        }
+    }
+
+    public sealed class CommandException : Exception
+    {
+        public CommandException(string message) : base(message) { }
+    }
+}

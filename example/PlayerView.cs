@@ -1,0 +1,120 @@
+// What a player sees, as the engine would show it: where a UI element lands on the screen (through
+// canvases, UI cameras, their render textures and the images that show them), and the visible texts.
+// Runs on the world's thread.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using StandIn.Unity;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace SkinTrade.Example
+{
+    internal static class PlayerView
+    {
+        /// <summary>Every visible text, top to bottom, then left to right; tags stripped, lines joined with " / ".</summary>
+        public static List<string> VisibleTexts()
+        {
+            var found = new List<(Vector2 at, string text)>();
+            foreach (var t in EngineWorld.Current.Objects.OfType<TMP_Text>())
+            {
+                if (t == null || !t.enabled || !t.gameObject.activeInHierarchy || !Visible(t)) continue;
+                string text = Plain(t);
+                if (string.IsNullOrWhiteSpace(text)) continue;
+                var at = ScreenPoint(t, t.transform.position);
+                if (at == null || !OnScreen(at.Value)) continue;
+                found.Add((at.Value, text));
+            }
+            return found.OrderByDescending(f => Mathf.Round(f.at.y / 4f)).ThenBy(f => f.at.x).Select(f => f.text).ToList();
+        }
+
+        private static string Plain(TMP_Text t)
+        {
+            string s = t.richText ? Regex.Replace(t.text ?? "", "<[^>]*>", "") : t.text ?? "";
+            if (t.maxVisibleCharacters < s.Length) s = s.Substring(0, Math.Max(0, t.maxVisibleCharacters));
+            return string.Join(" / ", s.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
+        }
+
+        private static bool OnScreen(Vector2 p) =>
+            p.x >= 0 && p.y >= 0 && p.x <= UnityEngine.Screen.width && p.y <= UnityEngine.Screen.height;
+
+        /// <summary>Drawn with some alpha: its own colour, every canvas group above it, the mask rects above it.</summary>
+        public static bool Visible(Graphic g)
+        {
+            if (g.color.a <= 0.02f) return false;
+            for (var p = g.transform; p != null; p = p.parent)
+            {
+                var group = p.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled && group.alpha <= 0.02f) return false;
+            }
+            // RectMask2D clips what lies outside its rect.
+            for (var p = g.transform.parent; p != null; p = p.parent)
+                if (p.GetComponent<RectMask2D>() != null && p is RectTransform mask)
+                {
+                    var local = mask.InverseTransformPoint(g.transform.position);
+                    if (!mask.rect.Contains(new Vector2(local.x, local.y))) return false;
+                }
+            return true;
+        }
+
+        /// <summary>
+        /// The screen point (pixels, y up) where a world point of this object is shown, or null when it
+        /// is not shown: overlay canvases are in pixels, camera canvases go through their camera, and a
+        /// camera that renders into a texture is shown where a visible image draws that texture.
+        /// </summary>
+        public static Vector2? ScreenPoint(Component c, Vector3 world, int depth = 0)
+        {
+            if (depth > 4) return null;
+            var canvas = c.GetComponentInParent<Canvas>();
+            canvas = canvas != null ? canvas.rootCanvas : null;
+            Camera cam;
+            if (canvas != null && canvas.renderMode == RenderMode.ScreenSpaceOverlay) return new Vector2(world.x, world.y);
+            if (canvas != null && canvas.renderMode == RenderMode.ScreenSpaceCamera && canvas.worldCamera != null) cam = canvas.worldCamera;
+            else cam = Camera.main;
+            if (cam == null) return null;
+            var sp = cam.WorldToScreenPoint(world);
+            if (sp.z <= 0f) return null;
+            if (cam.targetTexture == null) return new Vector2(sp.x, sp.y);
+            var tex = cam.targetTexture;
+            var shown = EngineWorld.Current.Objects.OfType<RawImage>()
+                .FirstOrDefault(r => r != null && r.texture == tex && r.enabled && r.gameObject.activeInHierarchy && Visible(r));
+            if (shown == null) return null;
+            var uv = new Vector2(sp.x / tex.width, sp.y / tex.height);
+            var local = UvToLocal(shown, uv);
+            if (local == null) return null;
+            return ScreenPoint(shown, shown.rectTransform.TransformPoint(local.Value), depth + 1);
+        }
+
+        /// <summary>Where on an image's rect the given texture coordinate is drawn, following its mesh (curved glass included).</summary>
+        private static Vector3? UvToLocal(RawImage img, Vector2 uv)
+        {
+            var vh = img.RebuildMesh();
+            var pos = vh.positions;
+            var uvs = vh.uv0;
+            var idx = vh.indices;
+            for (int i = 0; i + 2 < idx.Count; i += 3)
+            {
+                Vector2 a = Uv(uvs[idx[i]]), b = Uv(uvs[idx[i + 1]]), d = Uv(uvs[idx[i + 2]]);
+                if (!Barycentric(uv, a, b, d, out float wa, out float wb, out float wd)) continue;
+                return pos[idx[i]] * wa + pos[idx[i + 1]] * wb + pos[idx[i + 2]] * wd;
+            }
+            return null;
+        }
+
+        private static Vector2 Uv(Vector4 v) => new Vector2(v.x, v.y);
+
+        private static bool Barycentric(Vector2 p, Vector2 a, Vector2 b, Vector2 c, out float wa, out float wb, out float wc)
+        {
+            float det = (b.y - c.y) * (a.x - c.x) + (c.x - b.x) * (a.y - c.y);
+            wa = wb = wc = 0f;
+            if (Mathf.Abs(det) < 1e-9f) return false;
+            wa = ((b.y - c.y) * (p.x - c.x) + (c.x - b.x) * (p.y - c.y)) / det;
+            wb = ((c.y - a.y) * (p.x - c.x) + (a.x - c.x) * (p.y - c.y)) / det;
+            wc = 1f - wa - wb;
+            const float eps = -1e-4f;
+            return wa >= eps && wb >= eps && wc >= eps;
+        }
+    }
+}

@@ -1,0 +1,82 @@
+// Stand-in for UnityEngine's audio: AudioClip keeps its samples; AudioSource.PlayOneShot records the clip in the world's
+// "clips heard" list (StandIn.Unity.EngineWorld.ClipsHeard) instead of mixing it; AudioListener; Audio.AudioMixerGroup (a name).
+using System;
+using StandIn.Unity;
+using UnityEngine.Audio;
+
+namespace UnityEngine
+{
+    public sealed class AudioClip : Object
+    {
+        float[] _data = new float[0];
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+
+        AudioClip() { }
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+        {
+            if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: length, channels and frequency must be positive");
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+        }
+
+        /// <summary>Writes interleaved samples starting at the given sample frame.</summary>
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            if (data == null || offsetSamples < 0) return false;
+            int start = offsetSamples * channels;
+            int n = Math.Min(data.Length, _data.Length - start);
+            if (n <= 0) return false;
+            Array.Copy(data, 0, _data, start, n);
+            return true;
+        }
+
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            if (data == null || offsetSamples < 0) return false;
+            int start = offsetSamples * channels;
+            int n = Math.Min(data.Length, _data.Length - start);
+            if (n <= 0) return false;
+            Array.Copy(_data, start, data, 0, n);
+            return true;
+        }
+
+        internal override void InitClone(EngineWorld w) { base.InitClone(w); _data = (float[])_data.Clone(); }
+    }
+
+    public sealed class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public float spatialBlend { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool loop { get; set; }
+        public bool ignoreListenerPause { get; set; }
+        public bool mute { get; set; }
+
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        /// <summary>Records the clip as heard (when the source is active and enabled, like the engine plays it).</summary>
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip == null || !isActiveAndEnabled) return;
+            _world.ClipsHeard.Add(clip);
+        }
+        public void Play() { if (clip != null && isActiveAndEnabled) _world.ClipsHeard.Add(clip); }
+        public void Stop() { }
+    }
+
+    public sealed class AudioListener : Behaviour { }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object
+    {
+        public AudioMixerGroup() { }
+        public AudioMixerGroup(string name) { this.name = name; }
+    }
+}

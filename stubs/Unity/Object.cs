@@ -1,0 +1,310 @@
+// Stand-in for UnityEngine.Object: the per-world object registry, lifetime (Destroy at end of frame, DestroyImmediate),
+// "destroyed equals null" comparisons, Instantiate (deep copy of a hierarchy), FindObjectsByType, Resources, ScriptableObject, Debug.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using StandIn.Unity;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
+        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+    }
+
+    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
+
+    public class Object
+    {
+        internal EngineWorld _world;
+        internal int _id;
+        internal bool _destroyed;
+        internal bool _destroyPending;
+        string _name = "";
+
+        public Object()
+        {
+            _world = EngineWorld.W;
+            _world.Register(this);
+        }
+
+        public string name
+        {
+            get => GetName();
+            set => SetName(value);
+        }
+        internal virtual string GetName() => _name;
+        internal virtual void SetName(string value) => _name = value ?? "";
+
+        public HideFlags hideFlags { get; set; }
+
+        public int GetInstanceID() => _id;
+
+        internal bool IsAlive => !_destroyed;
+
+        static bool IsNull(Object o) => ReferenceEquals(o, null) || o._destroyed;
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = IsNull(a), bn = IsNull(b);
+            if (an || bn) return an && bn;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !IsNull(o);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
+        public override int GetHashCode() => _id;
+        public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
+
+        // ---- destruction ----
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t)
+        {
+            if (IsNull(obj)) return;
+            if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted; destroy the GameObject instead."); return; }
+            obj._destroyPending = true;
+            obj._world.QueueDestroy(obj, t);
+        }
+
+        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        {
+            if (IsNull(obj)) return;
+            if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted; destroy the GameObject instead."); return; }
+            DestroyNow(obj);
+        }
+
+        internal static void DestroyNow(Object obj)
+        {
+            if (obj._destroyed) return;
+            switch (obj)
+            {
+                case GameObject go: go.DestroyHierarchy(); break;
+                case Component c: c.DestroyComponent(); break;
+                default: obj.OnEngineDestroy(); obj.MarkDestroyed(); break;
+            }
+        }
+
+        internal virtual void OnEngineDestroy() { }
+
+        internal void MarkDestroyed()
+        {
+            _destroyed = true;
+            _world.Unregister(this);
+        }
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            if (IsNull(target)) return;
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go == null) return;
+            if (go.transform.parent != null) { Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects."); return; }
+            go._dontDestroy = true;
+        }
+
+        // ---- finding ----
+        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
+            => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
+        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
+            => Find(EngineWorld.W, type, findObjectsInactive == FindObjectsInactive.Include, sortMode).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
+            => Find(EngineWorld.W, typeof(T), false, sortMode).Cast<T>().ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+            => Find(EngineWorld.W, typeof(T), findObjectsInactive == FindObjectsInactive.Include, sortMode).Cast<T>().ToArray();
+        public static T FindFirstObjectByType<T>() where T : Object
+            => Find(EngineWorld.W, typeof(T), false, FindObjectsSortMode.InstanceID).Cast<T>().FirstOrDefault();
+        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
+
+        // Scene objects (and runtime ScriptableObjects) of the type; inactive ones only when asked; never assets or prefabs.
+        static IEnumerable<Object> Find(EngineWorld w, Type type, bool includeInactive, FindObjectsSortMode sort)
+        {
+            var list = new List<Object>();
+            foreach (var o in w._objects.ToArray())
+            {
+                if (o._destroyed || !type.IsInstanceOfType(o)) continue;
+                switch (o)
+                {
+                    case GameObject g:
+                        if (g._assetHierarchy || !(includeInactive || g.activeInHierarchy)) continue;
+                        break;
+                    case Component c:
+                        var cg = c._go;
+                        if (cg == null || cg._assetHierarchy || !(includeInactive || cg.activeInHierarchy)) continue;
+                        break;
+                    case ScriptableObject _: break;
+                    default: continue;
+                }
+                list.Add(o);
+            }
+            if (sort == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a._id.CompareTo(b._id));
+            return list;
+        }
+
+        // ---- instantiation ----
+        public static Object Instantiate(Object original) => CloneAny(original, null, false, null, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneAny(original, null, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneAny(original, parent, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+            => (T)CloneAny(original, parent, worldPositionStays, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+            => (T)CloneAny(original, null, false, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+            => (T)CloneAny(original, parent, false, position, rotation);
+
+        static Object CloneAny(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
+        {
+            if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
+            if (srcGo == null)
+            {
+                var copy = (Object)original.MemberwiseClone();
+                copy.InitClone(EngineWorld.W);
+                copy.SetName(original.name + "(Clone)");
+                copy.AfterClone(null);
+                if (copy is ScriptableObject so) so.Wake();
+                return copy;
+            }
+            var map = new Dictionary<Object, Object>();
+            var root = srcGo.CloneHierarchy(map);
+            root.SetName(srcGo.name + "(Clone)");
+            var t = root.transform;
+            if (pos.HasValue)
+            {
+                if (parent != null) t.SetParentRaw(parent);
+                t.position = pos.Value;
+                t.rotation = rot.Value;
+            }
+            else if (parent != null)
+            {
+                if (worldStays)
+                {
+                    // The copy keeps the original's world placement.
+                    t.SetParentRaw(parent);
+                    t.position = srcGo.transform.position;
+                    t.rotation = srcGo.transform.rotation;
+                }
+                else t.SetParentRaw(parent);
+            }
+            foreach (var kv in map) kv.Value.AfterClone(map);
+            root.Activate();
+            return original is GameObject ? root : map[original];
+        }
+
+        // Resets engine bookkeeping on a MemberwiseClone'd object and registers it.
+        internal virtual void InitClone(EngineWorld w)
+        {
+            _world = w;
+            _destroyed = false;
+            _destroyPending = false;
+            w.Register(this);
+        }
+
+        // Fixes up references after the whole hierarchy is cloned; map holds original -> copy.
+        internal virtual void AfterClone(Dictionary<Object, Object> map) { }
+
+        // Serialized fields of a cloned component: references into the cloned hierarchy point at the copies,
+        // arrays/lists of objects and UnityEvents are copied.
+        internal static void RemapFields(object target, Type stopAt, Dictionary<Object, Object> map)
+        {
+            for (var t = target.GetType(); t != null && t != stopAt && t != typeof(object); t = t.BaseType)
+            {
+                foreach (var f in FieldCache.Get(t))
+                {
+                    var v = f.GetValue(target);
+                    if (v == null) continue;
+                    var nv = RemapValue(v, map);
+                    if (!ReferenceEquals(nv, v)) f.SetValue(target, nv);
+                }
+            }
+        }
+
+        static object RemapValue(object v, Dictionary<Object, Object> map)
+        {
+            switch (v)
+            {
+                case Object o:
+                    return map != null && map.TryGetValue(o, out var m) ? m : o;
+                case Events.UnityEventBase ev:
+                    return ev.CloneEvent(map);
+                case Array arr when typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()):
+                    {
+                        var copy = (Array)arr.Clone();
+                        for (int i = 0; i < copy.Length; i++) if (copy.GetValue(i) is Object e) copy.SetValue(RemapValue(e, map), i);
+                        return copy;
+                    }
+                case IList list when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>)
+                                     && typeof(Object).IsAssignableFrom(v.GetType().GetGenericArguments()[0]):
+                    {
+                        var copy = (IList)Activator.CreateInstance(v.GetType());
+                        foreach (var e in list) copy.Add(e is Object eo ? RemapValue(eo, map) : e);
+                        return copy;
+                    }
+                default:
+                    return v;
+            }
+        }
+
+        static class FieldCache
+        {
+            static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, FieldInfo[]> _cache = new();
+            public static FieldInfo[] Get(Type t) => _cache.GetOrAdd(t, x => x
+                .GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                .Where(f => !f.FieldType.IsValueType).ToArray());
+        }
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            so.Wake();
+            return so;
+        }
+
+        internal void Wake()
+        {
+            SendScriptableMessage("Awake");
+            SendScriptableMessage("OnEnable");
+        }
+
+        // Serialized lists and arrays of a copy are its own.
+        internal override void AfterClone(Dictionary<Object, Object> map) => RemapFields(this, typeof(ScriptableObject), map);
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+
+        internal override void OnEngineDestroy()
+        {
+            SendScriptableMessage("OnDisable");
+            SendScriptableMessage("OnDestroy");
+        }
+
+        void SendScriptableMessage(string name)
+        {
+            var m = Messages.Find(GetType(), name, typeof(ScriptableObject));
+            if (m == null) return;
+            try { m.Invoke(this, null); } catch (Exception ex) { EngineWorld.LogException(ex); }
+        }
+    }
+
+    public static class Resources
+    {
+        /// <summary>Every live object of the type, including inactive ones, assets and prefabs.</summary>
+        public static Object[] FindObjectsOfTypeAll(Type type)
+            => EngineWorld.W._objects.Where(o => !o._destroyed && type.IsInstanceOfType(o)).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+            => EngineWorld.W._objects.Where(o => !o._destroyed && o is T).Cast<T>().ToArray();
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.Error.WriteLine(message);
+        public static void LogWarning(object message) => Console.Error.WriteLine(message);
+        public static void LogError(object message) => Console.Error.WriteLine(message);
+        public static void LogException(Exception exception) => EngineWorld.LogException(exception);
+    }
+}

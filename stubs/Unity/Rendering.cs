@@ -1,0 +1,389 @@
+// Stand-in for UnityEngine's rendering assets and scene parts: Texture/Texture2D (pixels kept), RenderTexture, Sprite, Shader,
+// Material (colours/floats/textures/keywords kept), Mesh, MeshFilter, Renderer/MeshRenderer/SkinnedMeshRenderer (world bounds),
+// Light, Rigidbody, Graphics. Not rebuilt: the renderer. Graphics.Blit/DrawMesh draw nothing; Texture2D.ReadPixels reads back
+// transparent pixels, since nothing was rendered.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using StandIn.Unity;
+
+namespace UnityEngine
+{
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+
+    public class Texture : Object
+    {
+        internal int _width, _height;
+        public virtual int width { get => _width; set => _width = value; }
+        public virtual int height { get => _height; set => _height = value; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+        public int anisoLevel { get; set; } = 1;
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        Color32[] _pixels;
+        public TextureFormat format { get; }
+        public int mipmapCount { get; }
+        /// <summary>How many times Apply was called (uploads to the GPU, in the real engine).</summary>
+        internal int AppliedCount;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive");
+            _width = width; _height = height;
+            format = textureFormat;
+            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(width, height), 2)) : 1;
+            // Starts transparent black.
+            _pixels = new Color32[width * height];
+        }
+
+        public override int width { get => _width; set => throw new InvalidOperationException("Texture2D size is fixed; use Reinitialize"); }
+        public override int height { get => _height; set => throw new InvalidOperationException("Texture2D size is fixed; use Reinitialize"); }
+
+        internal override void InitClone(EngineWorld w) { base.InitClone(w); _pixels = (Color32[])_pixels.Clone(); }
+
+        public bool Reinitialize(int width, int height)
+        {
+            _width = width; _height = height;
+            _pixels = new Color32[width * height];
+            return true;
+        }
+
+        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
+        public void SetPixels32(Color32[] colors)
+        {
+            if (colors == null || colors.Length != _pixels.Length) throw new ArgumentException($"SetPixels32 needs {_pixels.Length} pixels");
+            Array.Copy(colors, _pixels, _pixels.Length);
+        }
+        public Color[] GetPixels()
+        {
+            var r = new Color[_pixels.Length];
+            for (int i = 0; i < r.Length; i++) r[i] = _pixels[i];
+            return r;
+        }
+        public void SetPixels(Color[] colors)
+        {
+            if (colors == null || colors.Length != _pixels.Length) throw new ArgumentException($"SetPixels needs {_pixels.Length} pixels");
+            for (int i = 0; i < colors.Length; i++) _pixels[i] = colors[i];
+        }
+        public Color GetPixel(int x, int y)
+        {
+            x = Mathf.Clamp(x, 0, _width - 1); y = Mathf.Clamp(y, 0, _height - 1);
+            return _pixels[y * _width + x];
+        }
+        public void SetPixel(int x, int y, Color c)
+        {
+            if (x < 0 || y < 0 || x >= _width || y >= _height) return;
+            _pixels[y * _width + x] = c;
+        }
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) => AppliedCount++;
+
+        /// <summary>Copies the given rect of the active render target; nothing renders here, so the copied pixels are transparent.</summary>
+        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            int w = (int)source.width, h = (int)source.height;
+            var src = RenderTexture.active;
+            int sw = src != null ? src.width : Screen.width, sh = src != null ? src.height : Screen.height;
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y;
+                    if (sx < 0 || sy < 0 || sx >= sw || sy >= sh) continue;
+                    int dx = destX + x, dy = destY + y;
+                    if (dx < 0 || dy < 0 || dx >= _width || dy >= _height) continue;
+                    _pixels[dy * _width + dx] = new Color32(0, 0, 0, 0);
+                }
+        }
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        bool _created;
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        internal bool _temporary;
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            _width = width; _height = height;
+            this.depth = depth;
+            this.format = format;
+        }
+
+        public bool Create() { _created = true; return true; }
+        public void Release() => _created = false;
+        public bool IsCreated() => _created;
+
+        public static RenderTexture active { get => EngineWorld.W.ActiveRenderTexture; set => EngineWorld.W.ActiveRenderTexture = value; }
+
+        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
+        {
+            var rt = new RenderTexture(width, height, depthBuffer) { name = "TempBuffer", _temporary = true };
+            rt.Create();
+            return rt;
+        }
+        public static void ReleaseTemporary(RenderTexture temp)
+        {
+            if (temp == null) return;
+            temp.Release();
+            if (active == temp) active = null;
+            if (temp._temporary) DestroyImmediate(temp);
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        /// <summary>Pivot in pixels from the rect's bottom-left, as Unity reports it.</summary>
+        public Vector2 pivot { get; private set; }
+        public Vector4 border { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public SpriteMeshType meshType { get; private set; }
+        public Bounds bounds => new Bounds(
+            new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f),
+            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
+
+        Sprite() { }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
+            => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+            => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude)
+            => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
+            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+        /// <param name="pivot">Normalised (0..1) within the rect.</param>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+        {
+            if (texture == null) throw new ArgumentNullException(nameof(texture));
+            if (rect.x < 0 || rect.y < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
+                throw new ArgumentException("Could not create sprite: the rect lies outside the texture");
+            return new Sprite
+            {
+                texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                pixelsPerUnit = pixelsPerUnit > 0f ? pixelsPerUnit : 100f, meshType = meshType, border = border
+            };
+        }
+    }
+
+    public sealed class Shader : Object
+    {
+        static readonly ConcurrentDictionary<string, int> _ids = new ConcurrentDictionary<string, int>();
+        static int _nextId;
+        Shader() { }
+
+        /// <summary>A stable id per property name (process-wide, like the engine's).</summary>
+        public static int PropertyToID(string name) => _ids.GetOrAdd(name ?? "", _ => System.Threading.Interlocked.Increment(ref _nextId));
+
+        public static Shader Find(string name)
+        {
+            foreach (var o in EngineWorld.W._objects)
+                if (o is Shader s && !s._destroyed && s.name == name) return s;
+            return new Shader { name = name };
+        }
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
+        readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
+        readonly Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();
+        readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
+        readonly HashSet<string> _keywords = new HashSet<string>();
+        static readonly int ColorId = Shader.PropertyToID("_Color"), MainTexId = Shader.PropertyToID("_MainTex");
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = -1;
+
+        internal Material(string name) { this.name = name; }
+        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Material source)
+        {
+            if (source == null) throw new ArgumentNullException(nameof(source));
+            name = source.name;
+            shader = source.shader;
+            renderQueue = source.renderQueue;
+            foreach (var kv in source._colors) _colors[kv.Key] = kv.Value;
+            foreach (var kv in source._floats) _floats[kv.Key] = kv.Value;
+            foreach (var kv in source._vectors) _vectors[kv.Key] = kv.Value;
+            foreach (var kv in source._textures) _textures[kv.Key] = kv.Value;
+            _keywords.UnionWith(source._keywords);
+        }
+
+        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
+        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
+
+        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
+        public void SetColor(int id, Color c) => _colors[id] = c;
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : Color.white;
+        public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
+        public void SetFloat(int id, float v) => _floats[id] = v;
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
+        public void SetInt(string name, int v) => SetFloat(name, v);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public void SetVector(string name, Vector4 v) => SetVector(Shader.PropertyToID(name), v);
+        public void SetVector(int id, Vector4 v) => _vectors[id] = v;
+        public Vector4 GetVector(int id) => _vectors.TryGetValue(id, out var v) ? v : Vector4.zero;
+        public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
+        public void SetTexture(int id, Texture t) => _textures[id] = t;
+        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+        public Texture GetTexture(int id) => _textures.TryGetValue(id, out var t) ? t : null;
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public bool HasProperty(int id) => _colors.ContainsKey(id) || _floats.ContainsKey(id) || _vectors.ContainsKey(id) || _textures.ContainsKey(id);
+
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+        public string[] shaderKeywords
+        {
+            get { var a = new string[_keywords.Count]; _keywords.CopyTo(a); return a; }
+            set { _keywords.Clear(); if (value != null) _keywords.UnionWith(value); }
+        }
+
+        internal override void InitClone(EngineWorld w)
+        {
+            base.InitClone(w);
+            // A cloned material gets its own property tables.
+            var src = this;
+            var fields = typeof(Material).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            foreach (var f in fields)
+            {
+                var v = f.GetValue(src);
+                if (v is Dictionary<int, Color> dc) f.SetValue(this, new Dictionary<int, Color>(dc));
+                else if (v is Dictionary<int, float> df) f.SetValue(this, new Dictionary<int, float>(df));
+                else if (v is Dictionary<int, Vector4> dv) f.SetValue(this, new Dictionary<int, Vector4>(dv));
+                else if (v is Dictionary<int, Texture> dt) f.SetValue(this, new Dictionary<int, Texture>(dt));
+                else if (v is HashSet<string> hs) f.SetValue(this, new HashSet<string>(hs));
+            }
+        }
+    }
+
+    public sealed class Mesh : Object
+    {
+        Vector3[] _vertices = new Vector3[0];
+        public Bounds bounds { get; set; }
+        public int subMeshCount { get; set; } = 1;
+        public int[] triangles { get; set; } = new int[0];
+        public Vector3[] vertices
+        {
+            get => (Vector3[])_vertices.Clone();
+            set { _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; RecalculateBounds(); }
+        }
+        public int vertexCount => _vertices.Length;
+        public void RecalculateBounds()
+        {
+            if (_vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(_vertices[0], Vector3.zero);
+            foreach (var v in _vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public class Renderer : Component
+    {
+        Material[] _materials = new Material[0];
+        public bool enabled { get; set; } = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value != null ? (Material[])value.Clone() : new Material[0]; }
+        public Material sharedMaterial
+        {
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; }
+        }
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+
+        internal virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
+
+        /// <summary>World-space box around the mesh's bounds as placed by the transform.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var mesh = BoundsMesh;
+                var t = transform;
+                if (mesh == null) return new Bounds(t.position, Vector3.zero);
+                var lb = mesh.bounds;
+                var m = t.localToWorldMatrix;
+                Bounds? b = null;
+                for (int i = 0; i < 8; i++)
+                {
+                    var c = lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+                    var p = m.MultiplyPoint3x4(c);
+                    if (b == null) b = new Bounds(p, Vector3.zero);
+                    else { var x = b.Value; x.Encapsulate(p); b = x; }
+                }
+                return b.Value;
+            }
+        }
+    }
+
+    public sealed class MeshRenderer : Renderer { }
+
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        internal override Mesh BoundsMesh => sharedMesh;
+    }
+
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
+        public int cullingMask { get; set; } = -1;
+    }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32,
+        FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+    }
+
+    public sealed class Rigidbody : Component
+    {
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public RigidbodyConstraints constraints { get; set; }
+        public Vector3 velocity { get; set; }
+    }
+
+    /// <summary>Draw calls: nothing is drawn, the renderer is not rebuilt.</summary>
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+    }
+}

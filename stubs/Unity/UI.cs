@@ -1,0 +1,158 @@
+// Stand-in for uGUI (UnityEngine.UI, UnityEngine.EventSystems.UIBehaviour): Graphic/MaskableGraphic/Image/RawImage keep their
+// colour, sprite, texture and uvRect and build their mesh into a VertexHelper on request (Graphic.RebuildMesh, for the host;
+// nothing draws it); Selectable/Button with its onClick event; LayoutGroup and RectMask2D as markers (no layout or clipping is run).
+using System.Collections.Generic;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.EventSystems
+{
+    [NeedsRectTransform]
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    /// <summary>Mesh under construction: vertices (position, colour, uv0) and triangle indices.</summary>
+    public class VertexHelper : System.IDisposable
+    {
+        readonly List<Vector3> _positions = new List<Vector3>();
+        readonly List<Color32> _colors = new List<Color32>();
+        readonly List<Vector4> _uv0 = new List<Vector4>();
+        readonly List<int> _indices = new List<int>();
+
+        public int currentVertCount => _positions.Count;
+        public int currentIndexCount => _indices.Count;
+        public IReadOnlyList<Vector3> positions => _positions;
+        public IReadOnlyList<Color32> colors => _colors;
+        public IReadOnlyList<Vector4> uv0 => _uv0;
+        public IReadOnlyList<int> indices => _indices;
+
+        public void Clear() { _positions.Clear(); _colors.Clear(); _uv0.Clear(); _indices.Clear(); }
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
+        {
+            _positions.Add(position); _colors.Add(color); _uv0.Add(uv0);
+        }
+        public void AddTriangle(int idx0, int idx1, int idx2)
+        {
+            int n = _positions.Count;
+            if (idx0 < 0 || idx1 < 0 || idx2 < 0 || idx0 >= n || idx1 >= n || idx2 >= n)
+                throw new System.ArgumentOutOfRangeException($"AddTriangle({idx0}, {idx1}, {idx2}) with {n} vertices");
+            _indices.Add(idx0); _indices.Add(idx1); _indices.Add(idx2);
+        }
+        public void Dispose() => Clear();
+    }
+
+    public abstract class Graphic : UIBehaviour
+    {
+        Color _color = Color.white;
+        Material _material;
+        internal bool _verticesDirty = true;
+
+        public virtual Color color { get => _color; set { if (_color != value) { _color = value; SetVerticesDirty(); } } }
+        public bool raycastTarget { get; set; } = true;
+        public virtual Material material { get => _material != null ? _material : defaultMaterial; set => _material = value; }
+        public virtual Material defaultMaterial => Canvas.GetDefaultCanvasMaterial();
+        public virtual Texture mainTexture => null;
+        public RectTransform rectTransform => transform as RectTransform;
+        public Canvas canvas => GetComponentInParent<Canvas>(true);
+
+        /// <summary>True from a change until the mesh is rebuilt (RebuildMesh).</summary>
+        public bool verticesDirty => _verticesDirty;
+        public virtual void SetVerticesDirty() => _verticesDirty = true;
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetAllDirty() => SetVerticesDirty();
+
+        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
+
+        /// <summary>Default mesh: one quad over the rect in the graphic's colour.</summary>
+        protected virtual void OnPopulateMesh(VertexHelper vh) => Quad(vh, GetPixelAdjustedRect(), color, new Rect(0f, 0f, 1f, 1f));
+
+        internal static void Quad(VertexHelper vh, Rect r, Color32 c, Rect uv)
+        {
+            vh.Clear();
+            vh.AddVert(new Vector3(r.xMin, r.yMin), c, new Vector2(uv.xMin, uv.yMin));
+            vh.AddVert(new Vector3(r.xMin, r.yMax), c, new Vector2(uv.xMin, uv.yMax));
+            vh.AddVert(new Vector3(r.xMax, r.yMax), c, new Vector2(uv.xMax, uv.yMax));
+            vh.AddVert(new Vector3(r.xMax, r.yMin), c, new Vector2(uv.xMax, uv.yMin));
+            vh.AddTriangle(0, 1, 2);
+            vh.AddTriangle(2, 3, 0);
+        }
+
+        /// <summary>Stand-in only (for the host): runs the mesh population as a canvas rebuild would, and returns the mesh.</summary>
+        public VertexHelper RebuildMesh()
+        {
+            var vh = new VertexHelper();
+            OnPopulateMesh(vh);
+            _verticesDirty = false;
+            return vh;
+        }
+    }
+
+    public abstract class MaskableGraphic : Graphic
+    {
+        public bool maskable { get; set; } = true;
+    }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+
+        Sprite _sprite;
+        public Sprite sprite { get => _sprite; set { if (!ReferenceEquals(_sprite, value)) { _sprite = value; SetVerticesDirty(); } } }
+        public Sprite overrideSprite { get; set; }
+        public Type type { get; set; } = Type.Simple;
+        public bool preserveAspect { get; set; }
+        public bool fillCenter { get; set; } = true;
+        public float fillAmount { get; set; } = 1f;
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public override Texture mainTexture => (overrideSprite ?? sprite)?.texture;
+
+        protected override void OnPopulateMesh(VertexHelper vh)
+        {
+            var s = overrideSprite ?? sprite;
+            var uv = new Rect(0f, 0f, 1f, 1f);
+            if (s != null && s.texture != null)
+            {
+                var tr = s.textureRect;
+                uv = new Rect(tr.x / s.texture.width, tr.y / s.texture.height, tr.width / s.texture.width, tr.height / s.texture.height);
+            }
+            Quad(vh, GetPixelAdjustedRect(), color, uv);
+        }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        Texture _texture;
+        Rect _uvRect = new Rect(0f, 0f, 1f, 1f);
+        public Texture texture { get => _texture; set { if (!ReferenceEquals(_texture, value)) { _texture = value; SetVerticesDirty(); } } }
+        public Rect uvRect { get => _uvRect; set { if (_uvRect != value) { _uvRect = value; SetVerticesDirty(); } } }
+        public override Texture mainTexture => _texture;
+
+        protected override void OnPopulateMesh(VertexHelper vh) => Quad(vh, GetPixelAdjustedRect(), color, _uvRect);
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent { public ButtonClickedEvent() { } }
+        ButtonClickedEvent _onClick = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get => _onClick; set => _onClick = value; }
+    }
+
+    public abstract class LayoutGroup : UIBehaviour { }
+    /// <summary>Marker only: no layout is computed.</summary>
+    public class VerticalLayoutGroup : LayoutGroup { }
+
+    /// <summary>Marker only: nothing is drawn, so nothing is clipped.</summary>
+    public class RectMask2D : UIBehaviour { }
+}
