@@ -28,6 +28,31 @@ namespace SkinTrade.Example
             _paced = paced;
             RunFolder = Path.GetFullPath(runFolder ?? Path.Combine("run", DateTime.Now.ToString("yyyyMMdd-HHmmss")));
             Directory.CreateDirectory(RunFolder);
+            PlayerAvatar.ChatSent += OnChat;
+            _commands["join"] = Join;
+            _commands["leave"] = a => { Need(a, 2); World(a[1]).Stop(); };
+            _commands["wait"] = a => { Need(a, 2); RunFrames((int)Math.Round(Number(a[1]) * Fps)); };
+            _commands["show"] = a => { Need(a, 2); Show(World(a[1])); };
+            _commands["save"] = a => { Need(a, 2); Save(World(a[1])); };
+            RegisterPlayers();
+            RegisterMouse();
+            RegisterMenu();
+            RegisterDeal();
+            RegisterAround();
+        }
+
+        private readonly Dictionary<string, Action<string[]>> _commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase);
+
+        // Each part of the example adds its commands.
+        partial void RegisterPlayers();
+        partial void RegisterMouse();
+        partial void RegisterMenu();
+        partial void RegisterDeal();
+        partial void RegisterAround();
+
+        private void OnChat(PlayerAvatar avatar, string message)
+        {
+            if (avatar.isLocal) Print(avatar.playerName + " says: " + message);
         }
 
         public IReadOnlyList<World> Worlds => _worlds;
@@ -48,26 +73,8 @@ namespace SkinTrade.Example
             if (hash >= 0) line = line.Substring(0, hash);
             var a = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (a.Length == 0) return;
-            switch (a[0].ToLowerInvariant())
-            {
-                case "join": Join(a); break;
-                case "leave": Need(a, 2); World(a[1]).Stop(); break;
-                case "wait": Need(a, 2); RunFrames((int)Math.Round(Number(a[1]) * Fps)); break;
-                case "show": Need(a, 2); Show(World(a[1])); break;
-                case "save": Need(a, 2); Save(World(a[1])); break;
-                default:
-                    if (!ExecuteMore(a)) throw new CommandException("unknown command " + a[0]);
-                    break;
-            }
-        }
-
-        partial void More(string[] a, ref bool handled);
-
-        private bool ExecuteMore(string[] a)
-        {
-            bool handled = false;
-            More(a, ref handled);
-            return handled;
+            if (!_commands.TryGetValue(a[0], out var command)) throw new CommandException("unknown command " + a[0]);
+            command(a);
         }
 
         private static void Need(string[] a, int n)
@@ -105,9 +112,17 @@ namespace SkinTrade.Example
                     default: throw new CommandException("join: unknown option " + opt);
                 }
             }
-            var world = SkinTrade.Example.World.Start(name, Path.Combine(RunFolder, name), modded, _room, Print,
-                w => MetaManager.CreateForWorld(skins, worn, coins));
+            var others = _worlds.Where(w => w.Alive).ToList();
+            var world = SkinTrade.Example.World.Start(name, Path.Combine(RunFolder, name), modded, _room, Print, w =>
+            {
+                GameWorld.Create(skins, worn, coins);
+                PlayerAvatar.Create(w.Client.ActorNumber, name, true, Spot(others.Count));
+                foreach (var o in others) PlayerAvatar.Create(o.Client.ActorNumber, o.Name, false, Position(o));
+            });
+            foreach (var o in others) o.Run(() => PlayerAvatar.Create(world.Client.ActorNumber, name, false, Spot(others.Count)));
             _worlds.Add(world);
+            world.BeforeFrame = () => Aim(world);
+            Arrange();
         }
 
         /// <summary>Runs every world for n frames in lockstep, in join order within a frame.</summary>
@@ -150,6 +165,7 @@ namespace SkinTrade.Example
 
         public void Dispose()
         {
+            PlayerAvatar.ChatSent -= OnChat;
             foreach (var w in _worlds) w.Dispose();
         }
     }

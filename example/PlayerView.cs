@@ -12,7 +12,7 @@ using UnityEngine.UI;
 
 namespace SkinTrade.Example
 {
-    internal static class PlayerView
+    public static class PlayerView
     {
         /// <summary>Every visible text, top to bottom, then left to right; tags stripped, lines joined with " / ".</summary>
         public static List<string> VisibleTexts()
@@ -46,6 +46,7 @@ namespace SkinTrade.Example
             if (g.color.a <= 0.02f) return false;
             for (var p = g.transform; p != null; p = p.parent)
             {
+                if (Mathf.Abs(p.localScale.x) < 1e-4f || Mathf.Abs(p.localScale.y) < 1e-4f) return false;
                 var group = p.GetComponent<CanvasGroup>();
                 if (group != null && group.enabled && group.alpha <= 0.02f) return false;
             }
@@ -116,5 +117,27 @@ namespace SkinTrade.Example
             const float eps = -1e-4f;
             return wa >= eps && wb >= eps && wc >= eps;
         }
+
+        /// <summary>
+        /// Where a control is shown (screen pixels, y up): the centre of a visible text that reads
+        /// TARGET, else of the visible UI object whose path ends with TARGET (Parent/Child).
+        /// </summary>
+        public static Vector2 Locate(string target)
+        {
+            var texts = EngineWorld.Current.Objects.OfType<TMP_Text>()
+                .Where(t => t != null && t.enabled && t.gameObject.activeInHierarchy && Visible(t))
+                .Select(t => (c: (Component)t, at: Centre(t.rectTransform))).Where(x => x.at != null).ToList();
+            var hit = texts.FirstOrDefault(x => string.Equals(Plain((TMP_Text)x.c), target, StringComparison.OrdinalIgnoreCase));
+            if (hit.c == null)
+                hit = EngineWorld.Current.Objects.OfType<RectTransform>()
+                    .Where(r => r != null && r.gameObject.activeInHierarchy && Path(r).EndsWith("/" + target, StringComparison.OrdinalIgnoreCase))
+                    .Select(r => (c: (Component)r, at: Centre(r))).FirstOrDefault(x => x.at != null && OnScreen(x.at.Value));
+            if (hit.c == null) throw new CommandException("nothing shown as " + target);
+            return hit.at.Value;
+        }
+
+        private static Vector2? Centre(RectTransform rt) => ScreenPoint(rt, rt.TransformPoint(rt.rect.center));
+
+        private static string Path(Transform t) => t == null ? "" : Path(t.parent) + "/" + t.name;
     }
 }

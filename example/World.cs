@@ -24,6 +24,8 @@ namespace SkinTrade.Example
         /// <summary>The plug-in's assembly as this world loaded it (null without the plug-in).</summary>
         public Assembly Plugin { get; private set; }
         public bool Alive => !_stopped;
+        /// <summary>Runs on the world's thread before each frame (the host keeps the camera on its target).</summary>
+        public Action BeforeFrame;
 
         private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
         private readonly Thread _thread;
@@ -85,6 +87,7 @@ namespace SkinTrade.Example
         /// <summary>One frame: the room's messages first, then the engine's frame.</summary>
         public void Frame(float dt) => Run(() =>
         {
+            BeforeFrame?.Invoke();
             try { Client.DispatchIncoming(); }
             catch (Exception e) { Console.Error.WriteLine(Name + ": " + e); }
             Engine.Frame(dt);
