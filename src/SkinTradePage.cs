@@ -337,11 +337,11 @@ internal sealed class SkinTradePage : MonoBehaviour
 			: barBack != null && barBack.rect.width > 1f ? barBack.rect.width : 10f * _scale;
 		// anchor the scroll root to the centre and place it on the page
 		root.anchorMin = root.anchorMax = new Vector2(0.5f, 0.5f);
-		root.pivot = new Vector2(0.5f, 1f);
+		root.pivot = new Vector2(0f, 1f);
 		root.localScale = Vector3.one;
 		root.localRotation = Quaternion.identity;
 		root.sizeDelta = new Vector2(width, height);
-		// With the top-centre pivot, the root's top-centre sits at x = 50 - 360 = -310 page units,
+		// With the top-left pivot, the root's left edge sits at x = 50 - 360 = -310 page units,
 		// at the list's top line.
 		var center = PagePos(ListInset - (ListW * 0.5f), list.TopY);
 		root.localPosition = new Vector3(center.x, center.y, 0f);
