@@ -39,6 +39,7 @@ namespace SkinTrade.Example
             RegisterMenu();
             RegisterDeal();
             RegisterAround();
+            RegisterPad();
         }
 
         private readonly Dictionary<string, Action<string[]>> _commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase);
@@ -49,6 +50,7 @@ namespace SkinTrade.Example
         partial void RegisterMenu();
         partial void RegisterDeal();
         partial void RegisterAround();
+        partial void RegisterPad();
 
         private void OnChat(PlayerAvatar avatar, string message)
         {
@@ -145,6 +147,7 @@ namespace SkinTrade.Example
         private void Show(World w)
         {
             foreach (var line in w.Run(() => PlayerView.VisibleTexts())) Print(w.Name + " sees: " + line);
+            Hears(w);
         }
 
         private void Save(World w)

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's audio: AudioClip keeps its samples; AudioSource.PlayOneShot records the clip in the world's
-// "clips heard" list (StandIn.Unity.EngineWorld.ClipsHeard) instead of mixing it; AudioListener; Audio.AudioMixerGroup (a name).
+// "clips heard" list (StandIn.Unity.EngineWorld.ClipsHeard, with its output group in GroupsHeard) instead of mixing it; AudioListener; Audio.AudioMixerGroup (a name).
 using System;
 using StandIn.Unity;
 using UnityEngine.Audio;
@@ -64,8 +64,9 @@ namespace UnityEngine
         {
             if (clip == null || !isActiveAndEnabled) return;
             _world.ClipsHeard.Add(clip);
+            _world.GroupsHeard.Add(outputAudioMixerGroup);
         }
-        public void Play() { if (clip != null && isActiveAndEnabled) _world.ClipsHeard.Add(clip); }
+        public void Play() { if (clip != null && isActiveAndEnabled) { _world.ClipsHeard.Add(clip); _world.GroupsHeard.Add(outputAudioMixerGroup); } }
         public void Stop() { }
     }
 

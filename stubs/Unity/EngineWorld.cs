@@ -54,6 +54,8 @@ namespace StandIn.Unity
 
         /// <summary>Clips played through AudioSource.PlayOneShot, oldest first.</summary>
         public List<AudioClip> ClipsHeard { get; } = new List<AudioClip>();
+        /// <summary>The mixer group each of <see cref="ClipsHeard"/> was played on (null: the master output).</summary>
+        public List<UnityEngine.Audio.AudioMixerGroup> GroupsHeard { get; } = new List<UnityEngine.Audio.AudioMixerGroup>();
 
         /// <summary>All live objects (scene objects, assets, prefabs), in creation order.</summary>
         public IEnumerable<Object> Objects
