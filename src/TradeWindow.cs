@@ -419,7 +419,10 @@ namespace SkinTrade
                 _clicks.Clear();
                 return;
             }
+            // Escape (or the pad's B) does what the CANCEL key does: cancel, or BACK from another view.
+            Hit back = _escape ? _hits.Find(h => h.Key == _cancel) : null;
             _escape = false;
+            if (back != null && back.Enabled()) { back.OnClick(0); if (!_open) return; }
             // GUI y runs downward and screen y runs upward. At a height of 1080, GUI y 100 becomes
             // screen y 980.
             Vector2 screen = new Vector2(_mouse.x, Screen.height - _mouse.y); // GUI -> screen space
