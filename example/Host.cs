@@ -101,6 +101,7 @@ namespace SkinTrade.Example
                 throw new CommandException(name + " is already in the room");
             int[] skins = { }, worn = { }, coins = { };
             bool modded = true;
+            string version = null;
             foreach (var opt in a.Skip(2))
             {
                 var kv = opt.Split('=', 2);
@@ -111,9 +112,11 @@ namespace SkinTrade.Example
                     case "worn": worn = Ints(v); break;
                     case "coins": coins = Ints(v); break;
                     case "mod": modded = !v.Equals("no", StringComparison.OrdinalIgnoreCase); break;
+                    case "version": version = v; break;
                     default: throw new CommandException("join: unknown option " + opt);
                 }
             }
+            if (version != null && modded) throw new CommandException("join: version= is for a player without the plug-in (mod=no)");
             var others = _worlds.Where(w => w.Alive).ToList();
             var world = SkinTrade.Example.World.Start(name, Path.Combine(RunFolder, name), modded, _room, Print, w =>
             {
@@ -123,6 +126,7 @@ namespace SkinTrade.Example
             });
             foreach (var o in others) o.Run(() => PlayerAvatar.Create(world.Client.ActorNumber, name, false, Spot(others.Count)));
             _worlds.Add(world);
+            if (version != null) PublishVersion(world, version);
             world.BeforeFrame = () => Aim(world);
             Arrange();
         }

@@ -72,9 +72,13 @@ public class RunManager : MonoBehaviour
 /// <summary>The game's static helper tests.</summary>
 public static class SemiFunc
 {
+    /// <summary>Host: the level test throws this, standing for a game update that broke it (null: works).</summary>
+    [ThreadStatic] public static string RunIsLevelFault;
+
     /// <summary>A real level of the run: not the lobby, the shop or the main menu.</summary>
     public static bool RunIsLevel()
     {
+        if (RunIsLevelFault != null) throw new InvalidOperationException(RunIsLevelFault);
         var rm = RunManager.instance;
         if (rm == null || rm.levelCurrent == null) return false;
         var l = rm.levelCurrent;
