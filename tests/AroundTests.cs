@@ -22,7 +22,8 @@ namespace SkinTrade.Tests
         {
             int from = run.Lines.Count;
             run.Do("show " + who);
-            return run.Lines.Skip(from).Select(l => l.Substring((who + " sees: ").Length)).ToArray();
+            string seen = who + " sees: ";
+            return run.Lines.Skip(from).Where(l => l.StartsWith(seen)).Select(l => l.Substring(seen.Length)).ToArray();
         }
 
         private static int Count(Run run, string part) => run.Lines.Count(l => l.Contains(part));
