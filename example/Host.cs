@@ -100,6 +100,7 @@ namespace SkinTrade.Example
             if (_worlds.Any(w => w.Alive && string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase)))
                 throw new CommandException(name + " is already in the room");
             int[] skins = { }, worn = { }, coins = { };
+            int[][] presets = null;
             bool modded = true;
             string version = null;
             foreach (var opt in a.Skip(2))
@@ -111,6 +112,7 @@ namespace SkinTrade.Example
                     case "skins": skins = Ints(v); break;
                     case "worn": worn = Ints(v); break;
                     case "coins": coins = Ints(v); break;
+                    case "presets": presets = v.Split('/').Select(p => Ints(p.Replace('+', ','))).ToArray(); break;
                     case "mod": modded = !v.Equals("no", StringComparison.OrdinalIgnoreCase); break;
                     case "version": version = v; break;
                     default: throw new CommandException("join: unknown option " + opt);
@@ -120,7 +122,7 @@ namespace SkinTrade.Example
             var others = _worlds.Where(w => w.Alive).ToList();
             var world = SkinTrade.Example.World.Start(name, Path.Combine(RunFolder, name), modded, _room, Print, w =>
             {
-                GameWorld.Create(skins, worn, coins);
+                GameWorld.Create(skins, worn, coins, presets);
                 PlayerAvatar.Create(w.Client.ActorNumber, name, true, Spot(others.Count));
                 foreach (var o in others) PlayerAvatar.Create(o.Client.ActorNumber, o.Name, false, Position(o));
             });

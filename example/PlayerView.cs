@@ -41,9 +41,11 @@ namespace SkinTrade.Example
             p.x >= 0 && p.y >= 0 && p.x <= UnityEngine.Screen.width && p.y <= UnityEngine.Screen.height;
 
         /// <summary>Drawn with some alpha: its own colour, every canvas group above it, the mask rects above it.</summary>
-        public static bool Visible(Graphic g)
+        public static bool Visible(Graphic g) => g.color.a > 0.02f && Shown(g.transform);
+
+        /// <summary>Not hidden by a zero scale, a transparent canvas group or a mask rect above it.</summary>
+        private static bool Shown(Transform g)
         {
-            if (g.color.a <= 0.02f) return false;
             for (var p = g.transform; p != null; p = p.parent)
             {
                 if (Mathf.Abs(p.localScale.x) < 1e-4f || Mathf.Abs(p.localScale.y) < 1e-4f) return false;
@@ -121,19 +123,35 @@ namespace SkinTrade.Example
         /// <summary>
         /// Where a control is shown (screen pixels, y up): the centre of a visible text that reads
         /// TARGET, else of the visible UI object whose path ends with TARGET (Parent/Child).
+        /// TARGET[N] takes the N-th of those, top to bottom then left to right.
         /// </summary>
         public static Vector2 Locate(string target)
         {
+            int nth = 0, open = target.LastIndexOf('[');
+            if (open > 0 && target.EndsWith("]") && int.TryParse(target.Substring(open + 1, target.Length - open - 2), out nth) && nth > 0)
+                target = target.Substring(0, open);
+            else nth = 0;
             var texts = EngineWorld.Current.Objects.OfType<TMP_Text>()
                 .Where(t => t != null && t.enabled && t.gameObject.activeInHierarchy && Visible(t))
                 .Select(t => (c: (Component)t, at: Centre(t.rectTransform))).Where(x => x.at != null).ToList();
-            var hit = texts.FirstOrDefault(x => string.Equals(Plain((TMP_Text)x.c), target, StringComparison.OrdinalIgnoreCase));
-            if (hit.c == null)
-                hit = EngineWorld.Current.Objects.OfType<RectTransform>()
-                    .Where(r => r != null && r.gameObject.activeInHierarchy && Path(r).EndsWith("/" + target, StringComparison.OrdinalIgnoreCase))
-                    .Select(r => (c: (Component)r, at: Centre(r))).FirstOrDefault(x => x.at != null && OnScreen(x.at.Value));
-            if (hit.c == null) throw new CommandException("nothing shown as " + target);
-            return hit.at.Value;
+            var hits = texts.Where(x => string.Equals(Plain((TMP_Text)x.c), target, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (hits.Count == 0)
+                hits = EngineWorld.Current.Objects.OfType<RectTransform>()
+                    .Where(r => r != null && r.gameObject.activeInHierarchy && Shown(r) && Path(r).EndsWith("/" + target, StringComparison.OrdinalIgnoreCase))
+                    .Select(r => (c: (Component)r, at: Centre(r))).Where(x => x.at != null && OnScreen(x.at.Value)).ToList();
+            if (nth > 0) hits = InReadingOrder(hits).Skip(nth - 1).ToList();
+            if (hits.Count == 0) throw new CommandException("nothing shown as " + target + (nth > 0 ? "[" + nth + "]" : ""));
+            return hits[0].at.Value;
+        }
+
+        /// <summary>Top to bottom, then left to right; points less than 16 pixels apart in height share a row (the glass bends rows).</summary>
+        private static IEnumerable<(Component c, Vector2? at)> InReadingOrder(List<(Component c, Vector2? at)> hits)
+        {
+            var rows = new List<List<(Component c, Vector2? at)>>();
+            foreach (var h in hits.OrderByDescending(x => x.at.Value.y))
+                if (rows.Count > 0 && rows[rows.Count - 1][0].at.Value.y - h.at.Value.y < 16f) rows[rows.Count - 1].Add(h);
+                else rows.Add(new List<(Component c, Vector2? at)> { h });
+            return rows.SelectMany(r => r.OrderBy(x => x.at.Value.x));
         }
 
         private static Vector2? Centre(RectTransform rt) => ScreenPoint(rt, rt.TransformPoint(rt.rect.center));
