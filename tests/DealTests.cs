@@ -34,7 +34,7 @@ namespace SkinTrade.Tests
         {
             int from = run.Lines.Count;
             run.Do("show " + who);
-            return run.Lines.Skip(from).Select(l => l.Substring(who.Length + 7)).ToArray();
+            return run.Lines.Skip(from).Where(l => l.StartsWith(who + " sees: ")).Select(l => l.Substring(who.Length + 7)).ToArray();
         }
 
         /// <summary>The tooltip lines while the mouse rests on the control.</summary>
