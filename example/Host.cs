@@ -30,7 +30,7 @@ namespace SkinTrade.Example
             Directory.CreateDirectory(RunFolder);
             PlayerAvatar.ChatSent += OnChat;
             _commands["join"] = Join;
-            _commands["leave"] = a => { Need(a, 2); World(a[1]).Stop(); };
+            _commands["leave"] = a => { Need(a, 2); Leave(World(a[1])); };
             _commands["wait"] = a => { Need(a, 2); RunFrames((int)Math.Round(Number(a[1]) * Fps)); };
             _commands["show"] = a => { Need(a, 2); Show(World(a[1])); };
             _commands["save"] = a => { Need(a, 2); Save(World(a[1])); };
@@ -40,6 +40,7 @@ namespace SkinTrade.Example
             RegisterDeal();
             RegisterAround();
             RegisterPad();
+            RegisterArchive();
         }
 
         private readonly Dictionary<string, Action<string[]>> _commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase);
@@ -51,6 +52,7 @@ namespace SkinTrade.Example
         partial void RegisterDeal();
         partial void RegisterAround();
         partial void RegisterPad();
+        partial void RegisterArchive();
 
         private void OnChat(PlayerAvatar avatar, string message)
         {
@@ -129,6 +131,15 @@ namespace SkinTrade.Example
             if (version != null) PublishVersion(world, version);
             world.BeforeFrame = () => Aim(world);
             Arrange();
+        }
+
+        /// <summary>The player's world stops; as the network does, the others' worlds drop their avatar.</summary>
+        private void Leave(World w)
+        {
+            int actor = w.Client.ActorNumber;
+            w.Stop();
+            foreach (var o in _worlds.Where(o => o.Alive))
+                o.Run(() => { var av = PlayerAvatar.Find(actor); if (av != null) UnityEngine.Object.Destroy(av.gameObject); });
         }
 
         /// <summary>Runs every world for n frames in lockstep, in join order within a frame.</summary>

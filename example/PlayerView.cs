@@ -18,9 +18,11 @@ namespace SkinTrade.Example
         public static List<string> VisibleTexts()
         {
             var found = new List<(Vector2 at, string text)>();
+            var solids = EngineWorld.Current.Objects.OfType<Image>().Where(Solid)
+                .Select(i => (img: i, canvas: i.GetComponentInParent<Canvas>()?.rootCanvas, order: DrawOrder(i.transform))).ToList();
             foreach (var t in EngineWorld.Current.Objects.OfType<TMP_Text>())
             {
-                if (t == null || !t.enabled || !t.gameObject.activeInHierarchy || !Visible(t)) continue;
+                if (t == null || !t.enabled || !t.gameObject.activeInHierarchy || !Visible(t) || Covered(t, solids)) continue;
                 string text = Plain(t);
                 if (string.IsNullOrWhiteSpace(text)) continue;
                 var at = ScreenPoint(t, t.transform.position);
@@ -58,6 +60,50 @@ namespace SkinTrade.Example
                     if (!mask.rect.Contains(new Vector2(local.x, local.y))) return false;
                 }
             return true;
+        }
+
+        /// <summary>A plain opaque panel (no sprite, at least 90% alpha): what it covers is not seen.</summary>
+        private static bool Solid(Image img)
+        {
+            if (img == null || !img.enabled || img.sprite != null || !img.gameObject.activeInHierarchy || !Visible(img)) return false;
+            float alpha = img.color.a;
+            for (var p = img.transform; p != null; p = p.parent)
+            {
+                var group = p.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled) alpha *= group.alpha;
+            }
+            return alpha >= 0.9f;
+        }
+
+        /// <summary>A solid panel of the same canvas, drawn later (UI draws in hierarchy order), lies over the whole text.</summary>
+        private static bool Covered(TMP_Text t, List<(Image img, Canvas canvas, List<int> order)> solids)
+        {
+            var canvas = t.GetComponentInParent<Canvas>()?.rootCanvas;
+            var corners = new Vector3[4];
+            t.rectTransform.GetWorldCorners(corners);
+            var order = DrawOrder(t.transform);
+            foreach (var s in solids)
+            {
+                if (s.canvas != canvas || !Later(s.order, order)) continue;
+                if (corners.All(c => { var l = s.img.rectTransform.InverseTransformPoint(c); return s.img.rectTransform.rect.Contains(new Vector2(l.x, l.y)); }))
+                    return true;
+            }
+            return false;
+        }
+
+        private static List<int> DrawOrder(Transform t)
+        {
+            var path = new List<int>();
+            for (; t != null; t = t.parent) path.Insert(0, t.GetSiblingIndex());
+            return path;
+        }
+
+        /// <summary>Drawn after: later in a depth-first walk, and not an ancestor.</summary>
+        private static bool Later(List<int> a, List<int> b)
+        {
+            for (int i = 0; i < Math.Min(a.Count, b.Count); i++)
+                if (a[i] != b[i]) return a[i] > b[i];
+            return false;
         }
 
         /// <summary>
