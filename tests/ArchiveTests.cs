@@ -23,14 +23,6 @@ namespace SkinTrade.Tests
         private static string[] Put(string hers, string his) =>
             new[] { "click alice " + hers, "wait 0.3", "click bob " + his, "wait 0.3", "click alice DEAL", "click bob DEAL" };
 
-        /// <summary>What the player sees now (the texts of one `show`).</summary>
-        private static List<string> Sees(Run run, string who)
-        {
-            int n = run.Lines.Count;
-            run.Do("show " + who);
-            return run.Lines.Skip(n).Where(l => l.StartsWith(who + " sees: ")).Select(l => l.Substring(who.Length + 7)).ToList();
-        }
-
         private static string PluginFile(Run run, string who, string name) =>
             Path.Combine(run.Host.RunFolder, who, "BepInEx", "SkinTrade", name);
 
@@ -46,9 +38,9 @@ namespace SkinTrade.Tests
             run.Do(Open);
 
             run.Do("click alice RECEIPTS", "wait 0.1");
-            Assert.DoesNotContain("RECEIPT ARCHIVE", Sees(run, "alice"));     // still behind the TV noise
+            Assert.DoesNotContain("RECEIPT ARCHIVE", run.Sees("alice"));     // still behind the TV noise
             run.Do("wait 0.5");
-            var newest = Sees(run, "alice");
+            var newest = run.Sees("alice");
             Assert.Contains("RECEIPT ARCHIVE", newest);
             Assert.Contains("1 / 2", newest);
             Assert.Contains("PARTY HAT (UNCOMMON)", newest);
@@ -56,13 +48,13 @@ namespace SkinTrade.Tests
             Assert.DoesNotContain("SKINS (3)", newest);                         // the trade view is covered
 
             run.Do("click alice Archive/Next", "wait 0.3");
-            var older = Sees(run, "alice");
+            var older = run.Sees("alice");
             Assert.Contains("2 / 2", older);
             Assert.Contains("COWBOY HAT (COMMON)", older);
             Assert.Contains("SHADES (RARE)", older);
 
             run.Do("click alice BACK", "wait 0.6");
-            var trade = Sees(run, "alice");
+            var trade = run.Sees("alice");
             Assert.DoesNotContain("RECEIPT ARCHIVE", trade);
             Assert.Contains("SKINS (3)", trade);
             Assert.Contains("CANCEL", trade);
@@ -78,7 +70,7 @@ namespace SkinTrade.Tests
             run.Do("click alice CH", "wait 0.3", "click alice TT", "wait 0.3", "click alice RB", "wait 0.3", "click alice F", "wait 0.3");
             run.Do("click alice TRY ON", "wait 2");
 
-            var mirror = Sees(run, "alice");
+            var mirror = run.Sees("alice");
             Assert.Contains("+ TANK TOP   BODY", mirror);
             Assert.Contains("+ FLIPPERS   LEGS", mirror);
             Assert.Contains("+ RUBBER BOOTS  (COVERED)   LEGS", mirror);           // same slot as the Flippers
@@ -89,11 +81,11 @@ namespace SkinTrade.Tests
             var dressed = run.Host.World("alice").Run(() => UnityEngine.Object.FindObjectsByType<PlayerCosmetics>(FindObjectsSortMode.None)
                 .Single(c => c.transform.root.name == "SkinTradeTryOn").cosmeticsShown.OrderBy(i => i).ToArray());
             Assert.Equal(new[] { 3, 14, 26 }, dressed);
-            Assert.Contains("ALICE IS TRYING ON", Sees(run, "bob"));
+            Assert.Contains("ALICE IS TRYING ON", run.Sees("bob"));
 
             run.Do("click alice BACK", "wait 1");
-            Assert.Contains("ALICE IS BACK FROM TRY ON", Sees(run, "bob"));
-            Assert.DoesNotContain("YOU WOULD WEAR", Sees(run, "alice"));
+            Assert.Contains("ALICE IS BACK FROM TRY ON", run.Sees("bob"));
+            Assert.DoesNotContain("YOU WOULD WEAR", run.Sees("alice"));
         }
 
         [Fact]
@@ -108,12 +100,12 @@ namespace SkinTrade.Tests
             Age(PluginFile(run, "bob", "pending.txt"));
 
             run.Do("join bob", "wait 3");
-            Assert.Contains("UNFINISHED DEAL WITH ALICE - MEET THEM AGAIN TO SETTLE IT", Sees(run, "bob"));
+            Assert.Contains("UNFINISHED DEAL WITH ALICE - MEET THEM AGAIN TO SETTLE IT", run.Sees("bob"));
             Assert.Contains("skins: 4 Round Glasses, 9 Plaid Shirt", Save(run, "bob"));   // the Shades are in escrow
             Assert.Single(File.ReadAllLines(PluginFile(run, "bob", "pending.txt")));
 
             run.Do("join alice", "wait 3");
-            Assert.Contains("UNFINISHED DEAL WITH ALICE UNDONE - ITEMS RETURNED", Sees(run, "bob"));
+            Assert.Contains("UNFINISHED DEAL WITH ALICE UNDONE - ITEMS RETURNED", run.Sees("bob"));
             Assert.Contains("skins: 4 Round Glasses, 5 Shades, 9 Plaid Shirt", Save(run, "bob"));
             Assert.Empty(File.ReadAllLines(PluginFile(run, "bob", "pending.txt")));
         }
@@ -131,11 +123,11 @@ namespace SkinTrade.Tests
             run.Do(Open);                                                      // Bob is back and trades with Alice
             AgeInMemory(run, "bob");
             run.Do("wait 3");
-            Assert.DoesNotContain("UNFINISHED DEAL WITH ALICE COMPLETED", Sees(run, "bob"));
+            Assert.DoesNotContain("UNFINISHED DEAL WITH ALICE COMPLETED", run.Sees("bob"));
             Assert.Single(File.ReadAllLines(PluginFile(run, "bob", "pending.txt")));
 
             run.Do("click alice CANCEL", "wait 3");
-            Assert.Contains("UNFINISHED DEAL WITH ALICE COMPLETED", Sees(run, "bob"));
+            Assert.Contains("UNFINISHED DEAL WITH ALICE COMPLETED", run.Sees("bob"));
             Assert.Contains("skins: 1 Cowboy Hat, 4 Round Glasses, 9 Plaid Shirt", Save(run, "bob"));
             Assert.Empty(File.ReadAllLines(PluginFile(run, "bob", "pending.txt")));
         }

@@ -18,14 +18,6 @@ namespace SkinTrade.Tests
             "look alice bob right", "look bob alice right", "hold alice Grab", "hold bob Grab", "wait 1.5",
         };
 
-        private static string[] Seen(Run run, string who)
-        {
-            int from = run.Lines.Count;
-            run.Do("show " + who);
-            string seen = who + " sees: ";
-            return run.Lines.Skip(from).Where(l => l.StartsWith(seen)).Select(l => l.Substring(seen.Length)).ToArray();
-        }
-
         private static int Count(Run run, string part) => run.Lines.Count(l => l.Contains(part));
 
         /// <summary>The names of the avatars the viewer's world shows a sign right above (null for a sign above nobody).</summary>
@@ -44,21 +36,21 @@ namespace SkinTrade.Tests
             using var run = new Run();
             run.Do(Handshake);
             run.Do("join carol skins=6,7", "look carol alice body", "wait 0.3");
-            Assert.DoesNotContain(Seen(run, "carol"), t => t.StartsWith("TRADING"));   // only proposed yet
+            Assert.DoesNotContain(run.Sees("carol"), t => t.StartsWith("TRADING"));   // only proposed yet
 
             run.Do("release alice Grab", "release bob Grab", "key bob E", "wait 4");
-            Assert.Equal(2, Seen(run, "carol").Count(t => t == "TRADING ..."));
+            Assert.Equal(2, run.Sees("carol").Count(t => t == "TRADING ..."));
             Assert.Equal(new[] { "alice", "bob" }, SignsOver(run, "carol"));
             run.Do("move alice 0 0.8", "move bob 1.2 0.8", "wait 0.1");
             Assert.Equal(new[] { "alice", "bob" }, SignsOver(run, "carol"));
 
             run.Do("click alice x2", "click bob x3", "wait 0.3", "click alice DEAL", "click bob DEAL", "wait 4");
             Assert.Equal(2, Count(run, "ended: success"));
-            var seen = Seen(run, "carol");
+            var seen = run.Sees("carol");
             Assert.Equal(2, seen.Count(t => t == "DEAL!"));
             Assert.DoesNotContain(seen, t => t.StartsWith("TRADING"));
             run.Do("wait 4.5");
-            Assert.Empty(Seen(run, "carol"));
+            Assert.Empty(run.Sees("carol"));
         }
 
         [Fact]
@@ -89,9 +81,9 @@ namespace SkinTrade.Tests
         {
             using var run = new Run();
             run.Do("join alice skins=1,2,3", "join carol mod=no version=9.9.9", "wait 6");
-            Assert.Contains(UpdateNotice, Seen(run, "alice"));
+            Assert.Contains(UpdateNotice, run.Sees("alice"));
             run.Do("wait 20");
-            Assert.DoesNotContain(UpdateNotice, Seen(run, "alice"));
+            Assert.DoesNotContain(UpdateNotice, run.Sees("alice"));
             Assert.Equal(1, Count(run, "alice: [Info] Someone in this lobby has a newer SkinTrade version"));
         }
 
@@ -106,7 +98,7 @@ namespace SkinTrade.Tests
             Assert.Equal(0, Count(run, "newer SkinTrade version"));
             run.Do("level off", "wait 5");
             Assert.Equal(1, Count(run, "newer SkinTrade version"));
-            Assert.Contains(Seen(run, "alice"), t => t.StartsWith("SKINTRADE UPDATE"));
+            Assert.Contains(run.Sees("alice"), t => t.StartsWith("SKINTRADE UPDATE"));
         }
 
         [Fact]
@@ -115,11 +107,11 @@ namespace SkinTrade.Tests
             using var run = new Run();
             run.Do("join alice skins=1,2,3", "join bob skins=4,5", "wait 0.5", "break alice level", "wait 3");
             Assert.Contains(run.Lines, l => l.StartsWith("alice: [Error] SkinTrade paused: SemiFunc.RunIsLevel failed"));
-            Assert.Contains(PauseNotice, Seen(run, "alice"));
+            Assert.Contains(PauseNotice, run.Sees("alice"));
             run.Do(Handshake.Skip(2).ToArray());
             run.Do("key bob E", "key alice E", "wait 1");
             Assert.Equal(0, Count(run, "Handshake with"));
-            Assert.DoesNotContain(Seen(run, "alice"), t => t.Contains("SHAKE HANDS") || t.Contains("TRADE"));
+            Assert.DoesNotContain(run.Sees("alice"), t => t.Contains("SHAKE HANDS") || t.Contains("TRADE"));
         }
 
         [Fact]
@@ -130,9 +122,9 @@ namespace SkinTrade.Tests
             run.Do("release alice Grab", "release bob Grab", "key bob E", "wait 4", "break bob level", "wait 4");
             Assert.Equal(2, Count(run, "ended: cancelled"));
             Assert.Equal(1, Count(run, "bob: [Error] SkinTrade paused"));
-            Assert.DoesNotContain("DEAL", Seen(run, "bob"));   // the terminal is shut
+            Assert.DoesNotContain("DEAL", run.Sees("bob"));   // the terminal is shut
             run.Do("wait 10");
-            Assert.DoesNotContain(PauseNotice, Seen(run, "bob"));
+            Assert.DoesNotContain(PauseNotice, run.Sees("bob"));
             run.Do("hold alice Grab", "hold bob Grab", "wait 1.5", "key bob E", "wait 1");
             Assert.Equal(2, Count(run, "Handshake with"));
         }

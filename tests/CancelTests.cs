@@ -14,13 +14,6 @@ namespace SkinTrade.Tests
             "look alice bob right", "look bob alice right", "hold alice Grab", "hold bob Grab", "wait 1", "key bob E",
         };
 
-        private static string[] Seen(Run run, string who)
-        {
-            int from = run.Lines.Count;
-            run.Do("show " + who);
-            return run.Lines.Skip(from).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
-        }
-
         private static string[] Saves(Run run)
         {
             int from = run.Lines.Count;
@@ -50,15 +43,15 @@ namespace SkinTrade.Tests
             var before = Saves(run);
 
             run.Do("click alice CANCEL", "wait 1");
-            Assert.Contains("NO DEAL", Seen(run, "alice"));
-            Assert.Contains("DEAL CANCELLED.", Seen(run, "alice"));
-            Assert.Contains("ALICE CANCELLED.", Seen(run, "bob"));
+            Assert.Contains("NO DEAL", run.Sees("alice"));
+            Assert.Contains("DEAL CANCELLED.", run.Sees("alice"));
+            Assert.Contains("ALICE CANCELLED.", run.Sees("bob"));
 
             // Hands released, the cooldown after a session waited out: a second deal, ended by Bob's Escape.
             run.Do("release alice Grab", "release bob Grab", "wait 4.1", "hold alice Grab", "hold bob Grab", "wait 0.6", "key bob E");
             run.Do("wait 4", "key bob Escape", "wait 1");
-            Assert.Contains("NO DEAL", Seen(run, "alice"));
-            Assert.Contains("BOB CANCELLED.", Seen(run, "alice"));
+            Assert.Contains("NO DEAL", run.Sees("alice"));
+            Assert.Contains("BOB CANCELLED.", run.Sees("alice"));
             Assert.Equal(before, Saves(run));
         }
 
@@ -79,8 +72,8 @@ namespace SkinTrade.Tests
             {
                 if (c.setup != "") run.Do(c.setup);
                 run.Do("hold alice Grab", "hold bob Grab", "wait 1", "key bob E", "wait 0.2", c.cause, "wait 1");
-                if (c.alice != null) Assert.Contains(c.alice, Seen(run, "alice"));
-                Assert.Contains(c.bob, Seen(run, "bob"));
+                if (c.alice != null) Assert.Contains(c.alice, run.Sees("alice"));
+                Assert.Contains(c.bob, run.Sees("bob"));
                 if (c.undo != "") run.Do(c.undo, "release alice Grab", "release bob Grab", "wait 3");
             }
         }
@@ -91,19 +84,19 @@ namespace SkinTrade.Tests
             using var run = new Run();
             run.Do(Opening);
             run.Do("wait 4", "click alice BLOCK", "wait 0.3");
-            Assert.Contains("BLOCK BOB?", Seen(run, "alice"));
+            Assert.Contains("BLOCK BOB?", run.Sees("alice"));
             run.Do("click alice YES", "wait 1");
-            Assert.Contains("NO DEAL", Seen(run, "bob"));
+            Assert.Contains("NO DEAL", run.Sees("bob"));
             Assert.Contains("alice save: SkinTrade/blocked.txt: uid:uid-bob|bob", Saves(run));
 
             // Bob reaches for Alice's right hand again: no handshake, and he is told why.
             run.Do("release alice Grab", "release bob Grab", "wait 4.1", "hold bob Grab", "hold alice Grab", "wait 1.5");
-            Assert.Contains("ALICE HAS BLOCKED YOU - NO TRADING", Seen(run, "bob"));
-            Assert.Contains("BOB IS BLOCKED - PRESS [E] TO UNBLOCK", Seen(run, "alice"));
+            Assert.Contains("ALICE HAS BLOCKED YOU - NO TRADING", run.Sees("bob"));
+            Assert.Contains("BOB IS BLOCKED - PRESS [E] TO UNBLOCK", run.Sees("alice"));
             Assert.Single(run.Lines, l => l.StartsWith("alice: [Info] Handshake with bob"));
 
             run.Do("key alice E", "wait 0.5");
-            Assert.Contains("BOB UNBLOCKED", Seen(run, "alice"));
+            Assert.Contains("BOB UNBLOCKED", run.Sees("alice"));
             Assert.Contains("alice save: SkinTrade/blocked.txt:", Saves(run));
         }
 
@@ -155,7 +148,7 @@ namespace SkinTrade.Tests
             // Unblocked at once, Alice no longer lists him, but the refusal holds for its 20 s.
             Plug(run, "alice", "Storage", "Unblock", "uid:uid-bob");
             run.Do("wait 18.5");
-            Assert.Contains("ALICE HAS BLOCKED YOU - NO TRADING", Seen(run, "bob"));
+            Assert.Contains("ALICE HAS BLOCKED YOU - NO TRADING", run.Sees("bob"));
             Assert.Single(run.Lines, l => l.StartsWith("bob: [Info] Handshake with alice"));
             run.Do("wait 2");
             Assert.Equal(2, run.Lines.Count(l => l.StartsWith("bob: [Info] Handshake with alice")));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ExitGames.Client.Photon;
@@ -29,19 +30,11 @@ namespace SkinTrade.Tests
             foreach (var c in commands) run.Do(c, "wait 0.1");
         }
 
-        /// <summary>What the player sees now.</summary>
-        private static string[] Sees(Run run, string who)
-        {
-            int from = run.Lines.Count;
-            run.Do("show " + who);
-            return run.Lines.Skip(from).Where(l => l.StartsWith(who + " sees: ")).Select(l => l.Substring(who.Length + 7)).ToArray();
-        }
-
         /// <summary>The tooltip lines while the mouse rests on the control.</summary>
-        private static string[] Tip(Run run, string who, string target)
+        private static List<string> Tip(Run run, string who, string target)
         {
             run.Do("point " + who + " " + target, "wait 0.1");
-            return Sees(run, who);
+            return run.Sees(who);
         }
 
         private static string Save(Run run, string who, string part)
@@ -62,20 +55,20 @@ namespace SkinTrade.Tests
             // One of hers offered, one of his asked for, two coins added and one taken back.
             Clicks(run, "click alice Skin1", "click alice Skin4", "click alice Coin0", "click alice Coin0", "click alice Coin0 right");
             Assert.Contains("YOU HAVE 2  -  1 IN DEAL", Tip(run, "alice", "Coin0"));
-            Assert.Subset(Sees(run, "alice").ToHashSet(), new[] { "YOU GIVE: 1 SKIN + 1 COIN", "YOU GET: 1 SKIN" }.ToHashSet());
-            Assert.Subset(Sees(run, "bob").ToHashSet(), new[] { "YOU GIVE: 1 SKIN", "YOU GET: 1 SKIN + 1 COIN" }.ToHashSet());
+            Assert.Subset(run.Sees("alice").ToHashSet(), new[] { "YOU GIVE: 1 SKIN + 1 COIN", "YOU GET: 1 SKIN" }.ToHashSet());
+            Assert.Subset(run.Sees("bob").ToHashSet(), new[] { "YOU GIVE: 1 SKIN", "YOU GET: 1 SKIN + 1 COIN" }.ToHashSet());
 
             // His worn skin and the skin both own are refused.
             Clicks(run, "click alice Skin9", "click alice Skin5", "click alice Skin5[2]");
             Assert.Contains("THEY HAVE TO TAKE IT OFF FIRST  /  RIGHT CLICK = WISHLIST", Tip(run, "alice", "Skin9"));
             Assert.Contains("THEY ALREADY HAVE THIS", Tip(run, "alice", "Skin5"));
-            Assert.Contains("YOU GIVE: 1 SKIN + 1 COIN", Sees(run, "alice"));
+            Assert.Contains("YOU GIVE: 1 SKIN + 1 COIN", run.Sees("alice"));
 
             // What bob put in stays in when alice clicks it; CLEAR ALL takes out only what she put on her side.
             Clicks(run, "click bob Skin25", "click alice Skin25");
             Assert.Contains("ADDED BY BOB - ONLY THEY CAN REMOVE IT", Tip(run, "alice", "Skin25"));
             Clicks(run, "click alice ClearMine");
-            Assert.Subset(Sees(run, "alice").ToHashSet(), new[] { "YOU GIVE: NOTHING", "YOU GET: 2 SKINS" }.ToHashSet());
+            Assert.Subset(run.Sees("alice").ToHashSet(), new[] { "YOU GIVE: NOTHING", "YOU GET: 2 SKINS" }.ToHashSet());
 
             // Her shelf holds five rows and shows four: the wheel brings the last row up.
             Assert.Throws<InvalidOperationException>(() => run.Do("point alice Skin16"));
@@ -84,7 +77,7 @@ namespace SkinTrade.Tests
 
             // The knobs: the wheel turns the type knob, a drag the rarity knob; the shelves follow.
             run.Do("scroll alice KnobTYPE FILTER 1", "wait 0.2", "drag alice KnobRARITY FILTER 200", "wait 0.2");
-            Assert.Subset(Sees(run, "alice").ToHashSet(), new[] { "TYPE FILTER / HEAD", "RARITY FILTER / ULTRA RARE",
+            Assert.Subset(run.Sees("alice").ToHashSet(), new[] { "TYPE FILTER / HEAD", "RARITY FILTER / ULTRA RARE",
                 "SKINS (0)  [HEAD / ULTRA RARE]", "SKINS (1)  [HEAD / ULTRA RARE]" }.ToHashSet());
         }
 
@@ -96,8 +89,8 @@ namespace SkinTrade.Tests
             {
                 run.Do("click alice Key" + message, "wait 0.9");
                 // The key's own label, and the bubble.
-                Assert.Equal(2, Sees(run, "alice").Count(t => t == message));
-                Assert.Equal(2, Sees(run, "bob").Count(t => t == message));
+                Assert.Equal(2, run.Sees("alice").Count(t => t == message));
+                Assert.Equal(2, run.Sees("bob").Count(t => t == message));
             }
         }
 
@@ -108,27 +101,27 @@ namespace SkinTrade.Tests
             Clicks(run, "click alice Skin1", "click alice Skin4", "click alice Coin2", "click bob Coin1");
             // Skin 1 is in her preset 1: DEAL asks first.
             Clicks(run, "click alice DEAL");
-            Assert.Contains("THIS DEAL GIVES AWAY SKINS FROM YOUR PRESETS. / DEAL ANYWAY?", Sees(run, "alice"));
+            Assert.Contains("THIS DEAL GIVES AWAY SKINS FROM YOUR PRESETS. / DEAL ANYWAY?", run.Sees("alice"));
             Clicks(run, "click alice YES");
             Assert.Contains("YOU PRESSED DEAL - PRESS IT AGAIN TO TAKE IT BACK", Tip(run, "alice", "Skin1"));
             // A second press before bob's takes the ready back: bob's press alone starts nothing.
             Clicks(run, "click alice DEAL", "click bob DEAL");
             Assert.Contains("IN THE DEAL - CLICK TO REMOVE", Tip(run, "alice", "Skin1"));
             run.Do("wait 1");
-            Assert.DoesNotContain("CLOSING THE DEAL...", Sees(run, "alice"));
+            Assert.DoesNotContain("CLOSING THE DEAL...", run.Sees("alice"));
 
             Clicks(run, "click alice DEAL", "click alice YES");
             run.Do("wait 1");
-            Assert.Contains("CLOSING THE DEAL...", Sees(run, "bob"));
+            Assert.Contains("CLOSING THE DEAL...", run.Sees("bob"));
             run.Do("wait 7.7");
             foreach (var who in new[] { "alice", "bob" })
             {
                 Assert.Contains(run.Lines, l => l.StartsWith(who + ": [Info] Deal session ") && l.EndsWith("ended: success DEAL!"));
-                Assert.Subset(Sees(run, who).ToHashSet(), new[] { "SKINTRADE  RECEIPT", "ALICE GAVE:", "COWBOY HAT (COMMON)", "1x RARE COIN",
+                Assert.Subset(run.Sees(who).ToHashSet(), new[] { "SKINTRADE  RECEIPT", "ALICE GAVE:", "COWBOY HAT (COMMON)", "1x RARE COIN",
                     "BOB GAVE:", "ROUND GLASSES (COMMON)", "1x UNCOMMON COIN", "*** APPROVED ***" }.ToHashSet());
             }
             run.Do("wait 2.5");
-            Assert.Contains("DEAL DONE - CHECK YOUR COSMETICS.", Sees(run, "alice"));
+            Assert.Contains("DEAL DONE - CHECK YOUR COSMETICS.", run.Sees("alice"));
 
             Assert.Equal("skins: 2 Party Hat, 3 Crown, 4 Round Glasses", Save(run, "alice", "skins"));
             Assert.Equal("coins: COMMON 2, UNCOMMON 1, RARE 0, ULTRA RARE 0", Save(run, "alice", "coins"));
@@ -210,11 +203,11 @@ namespace SkinTrade.Tests
             Send(run, "bob", "alice", 4, id, 1, true);
             Clicks(run, "click alice DEAL");
             run.Do("wait 1");
-            Assert.DoesNotContain("CLOSING THE DEAL...", Sees(run, "alice"));
+            Assert.DoesNotContain("CLOSING THE DEAL...", run.Sees("alice"));
 
             // Both ready on revision 2, the countdown runs; a commit for revision 1 reaches bob.
             Clicks(run, "click bob DEAL");
-            Assert.Contains("CLOSING THE DEAL...", Sees(run, "bob"));
+            Assert.Contains("CLOSING THE DEAL...", run.Sees("bob"));
             Send(run, "alice", "bob", 5, id, 1);
             run.Do("wait 5");
             Assert.Contains(run.Lines, l => l.StartsWith("bob: [Info] Deal session") && l.EndsWith("ended: cancelled Deal cancelled: deal changed"));
@@ -234,7 +227,7 @@ namespace SkinTrade.Tests
             Assert.Contains(run.Lines, l => l.StartsWith("alice: [Info] Deal session") && l.EndsWith("ended: cancelled Deal cancelled: you no longer own Cowboy Hat"));
             Assert.Contains(run.Lines, l => l.StartsWith("bob: [Info] Deal session") && l.EndsWith("ended: cancelled alice cancelled: you no longer own Cowboy Hat"));
             run.Do("wait 0.5");
-            Assert.Contains("NO DEAL", Sees(run, "bob"));
+            Assert.Contains("NO DEAL", run.Sees("bob"));
             Assert.StartsWith("saved 0 time(s)", Save(run, "bob", "saved"));
         }
 

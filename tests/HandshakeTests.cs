@@ -16,14 +16,6 @@ namespace SkinTrade.Tests
         private const string Alice = "join alice skins=1,2,3 coins=2,0,1,0";
         private const string Bob = "join bob skins=0,4,5,9 worn=9 coins=0,3,0,1";
 
-        /// <summary>What the player sees now, one text a line.</summary>
-        private static List<string> Sees(Run run, string who)
-        {
-            int n = run.Lines.Count;
-            run.Do("show " + who);
-            return run.Lines.Skip(n).Where(l => l.StartsWith(who + " sees: ")).Select(l => l.Substring(who.Length + 7)).ToList();
-        }
-
         private static Run Facing(params string[] more)
         {
             var run = new Run();
@@ -82,32 +74,32 @@ namespace SkinTrade.Tests
         {
             using var run = new Run();
             run.Do(Alice, Bob, "join carl mod=no", "move carl -1.5 0", "look alice bob right", "wait 0.3");
-            Assert.Contains("HOLD [LEFT CLICK] TO SHAKE HANDS", Sees(run, "alice"));
+            Assert.Contains("HOLD [LEFT CLICK] TO SHAKE HANDS", run.Sees("alice"));
             run.Do("look alice bob left", "hold alice Grab", "wait 0.3");
-            Assert.Contains("WRONG HAND - GRAB THE ONE WITHOUT THE FLASHLIGHT", Sees(run, "alice"));
+            Assert.Contains("WRONG HAND - GRAB THE ONE WITHOUT THE FLASHLIGHT", run.Sees("alice"));
             run.Do("look alice bob body", "wait 0.3");
-            Assert.Contains("AIM AT THEIR RIGHT HAND - THE ONE WITHOUT THE FLASHLIGHT", Sees(run, "alice"));
+            Assert.Contains("AIM AT THEIR RIGHT HAND - THE ONE WITHOUT THE FLASHLIGHT", run.Sees("alice"));
 
             // Alone holding his right hand: the invite on his screen, after ~0.8 s the hint on hers.
             run.Do("look alice bob right", "wait 0.6");
-            Assert.DoesNotContain(Sees(run, "alice"), l => l.Contains("HAS TO GRAB"));
+            Assert.DoesNotContain(run.Sees("alice"), l => l.Contains("HAS TO GRAB"));
             run.Do("wait 1.4");
-            Assert.Contains("BOB HAS TO GRAB YOUR RIGHT HAND TOO", Sees(run, "alice"));
-            Assert.Contains("ALICE WANTS TO TRADE / GRAB THEIR RIGHT HAND", Sees(run, "bob"));
+            Assert.Contains("BOB HAS TO GRAB YOUR RIGHT HAND TOO", run.Sees("alice"));
+            Assert.Contains("ALICE WANTS TO TRADE / GRAB THEIR RIGHT HAND", run.Sees("bob"));
 
             run.Do("move bob 2.6 0", "look bob alice right", "hold bob Grab", "wait 1.5");
-            Assert.Contains("TOO FAR AWAY - STEP CLOSER TO SHAKE HANDS", Sees(run, "alice"));
-            Assert.Contains("TOO FAR AWAY - STEP CLOSER TO SHAKE HANDS", Sees(run, "bob"));
+            Assert.Contains("TOO FAR AWAY - STEP CLOSER TO SHAKE HANDS", run.Sees("alice"));
+            Assert.Contains("TOO FAR AWAY - STEP CLOSER TO SHAKE HANDS", run.Sees("bob"));
 
             // In a level outside the truck: a safety line on both screens (bob sees alice's zone flag).
             run.Do("level on", "truck alice out", "wait 2");
             var lines = (string[])typeof(TradeManager).GetField("SafetyLines", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             bool Safety(string l) => lines.Any(s => Regex.IsMatch(l, "^" + Regex.Escape(s).Replace(@"\{0}", ".+") + "$"));
-            Assert.Contains(Sees(run, "alice"), Safety);
-            Assert.Contains(Sees(run, "bob"), Safety);
+            Assert.Contains(run.Sees("alice"), Safety);
+            Assert.Contains(run.Sees("bob"), Safety);
 
             run.Do("release alice Grab", "release bob Grab", "level off", "look alice carl right", "hold alice Grab", "wait 1.5");
-            Assert.Contains("CARL HAS NO SKINTRADE", Sees(run, "alice"));
+            Assert.Contains("CARL HAS NO SKINTRADE", run.Sees("alice"));
             Assert.DoesNotContain(run.Lines, l => l.Contains("Handshake with"));
         }
 
@@ -115,8 +107,8 @@ namespace SkinTrade.Tests
         public void Handshake_WannaTradeWaitingForTheOtherPressEForTheOther()
         {
             using var run = Facing("hold alice Grab", "wait 0.1", "hold bob Grab", "wait 2");
-            Assert.Equal(new[] { "WANNA TRADE?", "WAITING FOR BOB..." }, Sees(run, "alice"));
-            Assert.Equal(new[] { "WANNA TRADE?", "PRESS [E] TO TRADE" }, Sees(run, "bob"));
+            Assert.Equal(new[] { "WANNA TRADE?", "WAITING FOR BOB..." }, run.Sees("alice"));
+            Assert.Equal(new[] { "WANNA TRADE?", "PRESS [E] TO TRADE" }, run.Sees("bob"));
             Assert.Equal(("initiator", "acceptor"), (Role(run, "alice"), Role(run, "bob")));
         }
 
@@ -124,11 +116,11 @@ namespace SkinTrade.Tests
         public void Accept_LetsGoThenBothTerminalsOpenAndTrading()
         {
             using var run = Facing("hold alice Grab", "wait 0.1", "hold bob Grab", "wait 1", "key bob E", "wait 2");
-            Assert.Equal(new[] { "LET'S GO" }, Sees(run, "alice"));
-            Assert.Equal(new[] { "LET'S GO" }, Sees(run, "bob"));
+            Assert.Equal(new[] { "LET'S GO" }, run.Sees("alice"));
+            Assert.Equal(new[] { "LET'S GO" }, run.Sees("bob"));
             run.Do("wait 2");
-            var a = Sees(run, "alice");
-            var b = Sees(run, "bob");
+            var a = run.Sees("alice");
+            var b = run.Sees("bob");
             Assert.Subset(a.ToHashSet(), new[] { "SKINTRADE TERMINAL T-1", "BOB", "ALICE (YOU)", "DEAL", "CANCEL", "CLICK SKINS OR COINS TO OFFER" }.ToHashSet());
             Assert.Subset(b.ToHashSet(), new[] { "SKINTRADE TERMINAL T-1", "ALICE", "BOB (YOU)", "DEAL", "CANCEL", "CLICK SKINS OR COINS TO OFFER" }.ToHashSet());
             Assert.Equal(("Trading", "Trading"), (Phase(run, "alice"), Phase(run, "bob")));
@@ -154,7 +146,7 @@ namespace SkinTrade.Tests
             using var run = Facing("hold alice Grab", "hold bob Grab", "wait 0.15", "release alice Grab", "wait 1", "key bob E", "wait 3");
             Assert.Equal(("none", "none"), (Phase(run, "alice"), Phase(run, "bob")));
             Assert.DoesNotContain(run.Lines, l => l.Contains("accepted"));
-            Assert.DoesNotContain(Sees(run, "bob"), l => l.Contains("LET'S GO") || l.Contains("NO DEAL"));
+            Assert.DoesNotContain(run.Sees("bob"), l => l.Contains("LET'S GO") || l.Contains("NO DEAL"));
         }
 
         private sealed class Listener : IOnEventCallback

@@ -8,13 +8,6 @@ namespace SkinTrade.Tests
     /// <summary>Job 16: the plug-in's page in the game's pause menu.</summary>
     public class MenuTests
     {
-        private static List<string> Show(Run run, string name)
-        {
-            int from = run.Lines.Count;
-            run.Do("show " + name);
-            string prefix = name + " sees: ";
-            return run.Lines.Skip(from).Where(l => l.StartsWith(prefix)).Select(l => l.Substring(prefix.Length)).ToList();
-        }
 
         private static string Receipt(int id, string left, string right, string[] leftGave, string[] rightGave) =>
             new TradeManager.DealRecord
@@ -51,25 +44,25 @@ namespace SkinTrade.Tests
             float step = column["SELF DESTRUCT"] - column["MAIN MENU"];
             Assert.Equal(column["MAIN MENU"] - step, column["SKINTRADE MENU"], 0.01f);
             Assert.Equal(column["SKINTRADE MENU"] - step, column["QUIT GAME"], 0.01f);
-            var seen = Show(run, "alice");
+            var seen = run.Sees("alice");
             Assert.Equal(new[] { "MAIN MENU", "SKINTRADE MENU", "QUIT GAME" }, seen.SkipWhile(s => s != "MAIN MENU").Take(3));
 
             // The page: header, RECEIPTS / PLAYERS / BACK, the newest receipt; flips with > and <.
             run.Do("click alice SKINTRADE MENU", "press bob SKINTRADE MENU", "wait 0.2");
-            seen = Show(run, "alice");
+            seen = run.Sees("alice");
             Assert.Subset(seen.ToHashSet(), new[] { "SKINTRADE", "RECEIPTS", "PLAYERS", "BACK", "RECEIPT ARCHIVE", "Monocle", "1 / 2", ">" }.ToHashSet());
             Assert.DoesNotContain("<", seen);
-            Assert.Contains("NO RECEIPTS YET - MAKE YOUR FIRST DEAL!", Show(run, "bob"));
+            Assert.Contains("NO RECEIPTS YET - MAKE YOUR FIRST DEAL!", run.Sees("bob"));
             run.Do("click alice >", "wait 0.3");
-            seen = Show(run, "alice");
+            seen = run.Sees("alice");
             Assert.Contains("Red Hat", seen);
             Assert.Contains("2 / 2", seen);
             run.Do("press alice <", "wait 0.3");
-            Assert.Contains("1 / 2", Show(run, "alice"));
+            Assert.Contains("1 / 2", run.Sees("alice"));
 
             // PLAYERS: the room with BLOCK and (YOU), the blocked list; BLOCK asks, YES blocks, UNBLOCK unblocks.
             run.Do("press alice PLAYERS", "wait 0.2");
-            seen = Show(run, "alice");
+            seen = run.Sees("alice");
             Assert.Subset(seen.ToHashSet(), new[] { "CURRENT SESSION PLAYERS  (2)", "ALICE (YOU)", "BOB", "BLOCK", "BLOCKED PLAYERS", "NOBODY IS BLOCKED" }.ToHashSet());
             var (header, row) = run.Host.World("alice").Run(() =>
             {
@@ -84,24 +77,24 @@ namespace SkinTrade.Tests
             });
             Assert.InRange(row, header - 10f, header + 100f);   // the rows sit under their header
             run.Do("click alice BLOCK", "wait 0.2");
-            seen = Show(run, "alice");
+            seen = run.Sees("alice");
             Assert.Contains("BLOCK PLAYER?", seen);
             Assert.Contains("BOB won't be able to trade with you anymore.", seen);
             run.Do("press alice YES", "wait 0.2");
-            seen = Show(run, "alice");
+            seen = run.Sees("alice");
             Assert.Subset(seen.ToHashSet(), new[] { "BOB (BLOCKED)", "BLOCKED PLAYERS  (1)", "BOB", "UNBLOCK" }.ToHashSet());
             Assert.DoesNotContain("NOBODY IS BLOCKED", seen);
             Assert.Contains("|bob", File.ReadAllText(Path.Combine(dir, "blocked.txt")));
             run.Do("click alice ST_Row0/KeyUNBLOCK", "wait 0.2");
-            Assert.Contains("NOBODY IS BLOCKED", Show(run, "alice"));
+            Assert.Contains("NOBODY IS BLOCKED", run.Sees("alice"));
             Assert.Equal("", File.ReadAllText(Path.Combine(dir, "blocked.txt")).Trim());
 
             // BACK, and the game's Back input, return to the pause menu with the plug-in's button hovered.
             run.Do("press alice BACK", "wait 0.2");
-            Assert.Contains("PAUSED", Show(run, "alice"));
+            Assert.Contains("PAUSED", run.Sees("alice"));
             Assert.True(PluginButtonHovered(run));
             run.Do("press alice SKINTRADE MENU", "wait 0.2", "key alice Escape", "wait 0.2");
-            Assert.Contains("PAUSED", Show(run, "alice"));
+            Assert.Contains("PAUSED", run.Sees("alice"));
             Assert.True(PluginButtonHovered(run));
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using SkinTrade.Example;
 
 namespace SkinTrade.Tests
@@ -20,6 +21,15 @@ namespace SkinTrade.Tests
         public void Do(params string[] commands)
         {
             foreach (var c in commands) Host.Execute(c);
+        }
+
+        /// <summary>The texts the player sees now (one `show`).</summary>
+        public List<string> Sees(string who)
+        {
+            int from = Lines.Count;
+            Do("show " + who);
+            string seen = who + " sees: ";
+            return Lines.Skip(from).Where(l => l.StartsWith(seen)).Select(l => l.Substring(seen.Length)).ToList();
         }
 
         public List<string> Lines => new List<string>(_out.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
