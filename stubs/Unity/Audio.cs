@@ -12,7 +12,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
         AudioClip() { }
 
@@ -33,32 +32,17 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0) return false;
-            int start = offsetSamples * channels;
-            int n = Math.Min(data.Length, _data.Length - start);
-            if (n <= 0) return false;
-            Array.Copy(_data, start, data, 0, n);
-            return true;
-        }
-
         internal override void InitClone(EngineWorld w) { base.InitClone(w); _data = (float[])_data.Clone(); }
     }
 
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool loop { get; set; }
         public bool ignoreListenerPause { get; set; }
-        public bool mute { get; set; }
 
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         /// <summary>Records the clip as heard (when the source is active and enabled, like the engine plays it).</summary>
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -66,8 +50,6 @@ namespace UnityEngine
             _world.ClipsHeard.Add(clip);
             _world.GroupsHeard.Add(outputAudioMixerGroup);
         }
-        public void Play() { if (clip != null && isActiveAndEnabled) { _world.ClipsHeard.Add(clip); _world.GroupsHeard.Add(outputAudioMixerGroup); } }
-        public void Stop() { }
     }
 
     public sealed class AudioListener : Behaviour { }
@@ -77,7 +59,6 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
     {
-        public AudioMixerGroup() { }
         public AudioMixerGroup(string name) { this.name = name; }
     }
 }

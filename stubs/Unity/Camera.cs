@@ -7,7 +7,7 @@ using StandIn.Unity;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
     public sealed class Camera : Behaviour
@@ -61,13 +61,6 @@ namespace UnityEngine
             return new Vector3((nx + 1f) * 0.5f * w, (ny + 1f) * 0.5f * h, local.z);
         }
 
-        /// <summary>Screen pixels plus z = distance in front of the camera, to a world point.</summary>
-        public Vector3 ScreenToWorldPoint(Vector3 s)
-        {
-            Ray(new Vector2(s.x, s.y), out var origin, out var dir, atDistance: s.z);
-            return origin;
-        }
-
         // The ray through a screen point; origin on the plane at the given distance (near plane by default).
         internal void Ray(Vector2 s, out Vector3 origin, out Vector3 dir, float atDistance = float.NaN)
         {
@@ -99,7 +92,6 @@ namespace UnityEngine
         public float referencePixelsPerUnit { get; set; } = 100f;
         public float scaleFactor { get => _scaleFactor; set => _scaleFactor = value > 0.0001f ? value : 0.0001f; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
 
         public bool isRootCanvas
         {
@@ -184,7 +176,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public static class RectTransformUtility
@@ -217,11 +208,7 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
             => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
-
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
-            => cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
     }
 }

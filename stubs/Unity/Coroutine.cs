@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's coroutines: Coroutine, YieldInstruction, WaitForEndOfFrame, WaitForSeconds, and the per-world
+// Stand-in for UnityEngine's coroutines: Coroutine, YieldInstruction, WaitForEndOfFrame, and the per-world
 // scheduler (yield null = next frame after Update; WaitForEndOfFrame = after OnGUI of the same frame; a yielded IEnumerator or
 // Coroutine is waited for; coroutines stop when their behaviour is destroyed or its GameObject is deactivated).
 using System;
@@ -10,11 +10,6 @@ namespace UnityEngine
 {
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
-    }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -22,9 +17,8 @@ namespace UnityEngine
         internal IEnumerator Routine;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal bool Done;
-        internal int ResumeFrame;        // yield null / WaitForSeconds: first frame it may resume in
+        internal int ResumeFrame;        // yield null: first frame it may resume in
         internal bool AtEndOfFrame;      // WaitForEndOfFrame
-        internal float ResumeTime = float.NegativeInfinity;
         internal Coroutine WaitingFor;
         internal Coroutine() { }
     }
@@ -47,7 +41,6 @@ namespace UnityEngine
         {
             co.WaitingFor = null;
             co.AtEndOfFrame = false;
-            co.ResumeTime = float.NegativeInfinity;
             while (!co.Done)
             {
                 if (co.Owner._destroyed) { Finish(w, co); return; }
@@ -75,10 +68,6 @@ namespace UnityEngine
                         co.AtEndOfFrame = true;
                         co.ResumeFrame = w.InFrame && w.Phase < EngineWorld.FramePhase.EndOfFrame ? w.FrameCount : w.FrameCount + 1;
                         return;
-                    case WaitForSeconds s:
-                        co.ResumeTime = w.Time + s.Seconds;
-                        co.ResumeFrame = w.FrameCount + 1;
-                        return;
                     default:
                         co.ResumeFrame = w.FrameCount + 1;
                         return;
@@ -105,7 +94,6 @@ namespace UnityEngine
                 if (co.Owner._destroyed || co.Owner._go == null || !co.Owner._go.activeInHierarchy) { Kill(co); continue; }
                 if (co.WaitingFor != null) continue;
                 if (co.AtEndOfFrame != endOfFrame || co.ResumeFrame > w.FrameCount) continue;
-                if (w.Time < co.ResumeTime) continue;
                 Step(w, co);
             }
         }
@@ -117,11 +105,6 @@ namespace UnityEngine
             _running.Remove(co);
         }
 
-        public void Stop(Coroutine co) { if (!co.Done) Kill(co); }
-        public void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in _running.ToArray()) if (ReferenceEquals(co.Owner, owner) && ReferenceEquals(co.Routine, routine)) Kill(co);
-        }
         public void StopAll(MonoBehaviour owner)
         {
             foreach (var co in _running.ToArray()) if (ReferenceEquals(co.Owner, owner)) Kill(co);

@@ -12,9 +12,8 @@ namespace StandIn.Unity
     /// One engine state bound to a thread. Host API:
     /// <list type="bullet">
     /// <item><c>new EngineWorld(persistentDataPath, screenWidth = 1920, screenHeight = 1080)</c> makes a fresh state and binds it to the calling thread (<see cref="Current"/>).</item>
-    /// <item><c>MakeCurrent()</c> binds it to the calling thread (if it was made on another one).</item>
     /// <item><c>Frame(deltaSeconds)</c> runs one frame: time advances; Start (before a behaviour's first Update), Update, coroutines
-    /// (yield null / WaitForSeconds), LateUpdate, OnGUI once per queued event (Event.current set), WaitForEndOfFrame coroutines,
+    /// (yield null), LateUpdate, OnGUI once per queued event (Event.current set), WaitForEndOfFrame coroutines,
     /// then objects destroyed during the frame are removed (OnDisable/OnDestroy).</item>
     /// <item><c>QueueEvent(Event)</c> queues an input event for the next frame's OnGUI. Event.mousePosition is in GUI space as Unity
     /// gives it: origin top-left, y down, i.e. y = Screen.height - (screen y, bottom-up). <c>ScreenToGui</c> converts.</item>
@@ -23,7 +22,7 @@ namespace StandIn.Unity
     /// <item><c>MakePrefab(GameObject)</c>: turns a hierarchy into a prefab asset (no scene, no messages, only Resources.FindObjectsOfTypeAll sees it).</item>
     /// <item><c>Shutdown()</c> destroys every object (OnDisable/OnDestroy) and unbinds the thread.</item>
     /// </list>
-    /// Camera.main is the first enabled camera whose GameObject has tag "MainCamera". Random is seeded with 0 per world (Random.InitState reseeds).
+    /// Camera.main is the first enabled camera whose GameObject has tag "MainCamera". Random is seeded with 0 per world.
     /// </summary>
     public sealed class EngineWorld
     {
@@ -44,8 +43,6 @@ namespace StandIn.Unity
             RandomState = new UnityEngine.Random.State(0);
             _current = this;
         }
-
-        public void MakeCurrent() => _current = this;
 
         public int ScreenWidth { get; set; }
         public int ScreenHeight { get; set; }

@@ -14,7 +14,6 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount() => _persistent.Count;
         public string GetPersistentMethodName(int index) => _persistent[index].method;
-        public Object GetPersistentTarget(int index) => _persistent[index].target;
 
         /// <summary>Stand-in only: registers a persistent call (as the editor would serialize it) to a parameterless method of the target.</summary>
         public void AddPersistentCall(Object target, string methodName) => _persistent.Add((target, methodName));
@@ -53,7 +52,6 @@ namespace UnityEngine.Events
         List<UnityAction> _listeners = new List<UnityAction>();
         public UnityEvent() { }
         public void AddListener(UnityAction call) { if (call != null) _listeners.Add(call); }
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public override void RemoveAllListeners() => _listeners.Clear();
         internal override void ClearRuntime() => _listeners = new List<UnityAction>();
 

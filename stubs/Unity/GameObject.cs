@@ -23,21 +23,15 @@ namespace UnityEngine
         internal bool _dontDestroy;
         internal bool _assetRoot;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             SetName(name);
             _transform = new Transform { _go = this };
             _components.Add(_transform);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
         GameObject(bool bare) { }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
@@ -163,24 +157,14 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public Component[] GetComponents(Type type) => _components.Where(c => !c._destroyed && type.IsInstanceOfType(c)).ToArray();
         public T[] GetComponents<T>() => _components.Where(c => !c._destroyed).OfType<T>().ToArray();
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive) => InChildren(type, includeInactive).FirstOrDefault();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => InChildren(typeof(T), includeInactive).OfType<T>().FirstOrDefault();
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive) => InChildren(type, includeInactive).ToArray();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => InChildren(typeof(T), includeInactive).OfType<T>().ToArray();
 
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive) => InParents(type, includeInactive).FirstOrDefault();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => InParents(typeof(T), includeInactive).OfType<T>().FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => InParents(typeof(T), includeInactive).OfType<T>().ToArray();
 
         // Depth first, this object first; inactive objects are skipped unless asked for.
         IEnumerable<Component> InChildren(Type type, bool includeInactive)
@@ -267,25 +251,14 @@ namespace UnityEngine
         public Transform transform => _go?._transform;
         internal override string GetName() => _go != null ? _go.name : base.GetName();
         internal override void SetName(string value) { if (_go != null) _go.name = value; else base.SetName(value); }
-        public string tag { get => _go.tag; set => _go.tag = value; }
-        public bool CompareTag(string t) => _go.CompareTag(t);
 
         public Component GetComponent(Type type) => _go.GetComponent(type);
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
-        public Component[] GetComponents(Type type) => _go.GetComponents(type);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public Component GetComponentInChildren(Type type) => _go.GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => _go.GetComponentInChildren(type, includeInactive);
-        public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _go.GetComponentsInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => _go.GetComponentInParent(type, false);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _go.GetComponentsInParent<T>(includeInactive);
 
         // Hooks for engine components (not MonoBehaviours).
         internal virtual void OnAdded() { }
@@ -346,9 +319,6 @@ namespace UnityEngine
             }
             return _world.Coroutines.Start(_world, this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) _world.Coroutines.Stop(routine); }
-        public void StopCoroutine(IEnumerator routine) { if (routine != null) _world.Coroutines.Stop(this, routine); }
-        public void StopAllCoroutines() => _world.Coroutines.StopAll(this);
 
         internal override void InitClone(EngineWorld w)
         {
@@ -450,12 +420,7 @@ namespace UnityEngine.SceneManagement
         readonly int _handle;
         readonly string _name;
         internal Scene(int handle, string name) { _handle = handle; _name = name; }
-        public int handle => _handle;
-        public string name => _name;
-        public bool isLoaded => _handle != 0;
         public bool IsValid() => _handle != 0;
-        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
-        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
         public bool Equals(Scene o) => _handle == o._handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => _handle;

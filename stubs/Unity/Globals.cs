@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's global services, all per world (see StandIn.Unity.EngineWorld): Time, Screen, Application paths,
-// Cursor, Random (seedable), Event/EventType/KeyCode (IMGUI input as OnGUI sees it), Hash128.
+// Cursor, Random (seeded per world), Event/EventType/KeyCode (IMGUI input as OnGUI sees it), Hash128.
 using System;
 using StandIn.Unity;
 
@@ -7,13 +7,9 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time => EngineWorld.W.Time;
-        public static float deltaTime => EngineWorld.W.DeltaTime;
         public static float unscaledTime => EngineWorld.W.UnscaledTime;
         public static float unscaledDeltaTime => EngineWorld.W.UnscaledDeltaTime;
-        public static float realtimeSinceStartup => EngineWorld.W.RealtimeSinceStartup;
         public static int frameCount => EngineWorld.W.FrameCount;
-        public static float timeScale { get => EngineWorld.W.TimeScale; set => EngineWorld.W.TimeScale = Mathf.Max(0f, value); }
     }
 
     public static class Screen
@@ -26,10 +22,9 @@ namespace UnityEngine
     {
         public static string persistentDataPath => EngineWorld.W.PersistentDataPath;
         public static string streamingAssetsPath => EngineWorld.W.StreamingAssetsPath;
-        public static bool isPlaying => true;
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0 }
 
     public static class Cursor
     {
@@ -70,9 +65,6 @@ namespace UnityEngine
             }
         }
 
-        public static void InitState(int seed) => EngineWorld.W.RandomState = new State(seed);
-        public static State state { get => EngineWorld.W.RandomState; set => EngineWorld.W.RandomState = value; }
-
         static uint Next() => EngineWorld.W.RandomState.Next();
 
         /// <summary>Uniform in [0, 1] inclusive.</summary>
@@ -89,8 +81,7 @@ namespace UnityEngine
 
     public enum EventType
     {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
-        Repaint = 7, Layout = 8, Used = 12, Ignore = 11
+        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Used = 12
     }
 
     /// <summary>An input event as OnGUI sees it. mousePosition is in GUI space: x right, y down from the top of the screen.</summary>
@@ -101,45 +92,21 @@ namespace UnityEngine
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public char character { get; set; }
-        public bool shift { get; set; }
-        public bool control { get; set; }
-        public bool alt { get; set; }
 
         public Event() { }
-        public Event(Event other)
-        {
-            type = other.type; keyCode = other.keyCode; mousePosition = other.mousePosition; delta = other.delta;
-            button = other.button; character = other.character; shift = other.shift; control = other.control; alt = other.alt;
-        }
-
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
 
         /// <summary>Marks the event used: later OnGUI calls for it see EventType.Used.</summary>
         public void Use() => type = EventType.Used;
 
         public static Event current { get => EngineWorld.W.CurrentEvent; set => EngineWorld.W.CurrentEvent = value; }
-
-        public static Event KeyboardEvent(string key)
-        {
-            var e = new Event { type = EventType.KeyDown };
-            if (Enum.TryParse(key, true, out KeyCode k)) e.keyCode = k;
-            return e;
-        }
     }
 
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Tab = 9, Escape = 27,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        LeftShift = 304, RightShift = 303, LeftControl = 306, RightControl = 305,
-        Mouse0 = 323, Mouse1, Mouse2
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
     }
 
     /// <summary>A 128-bit hash (two 64-bit halves).</summary>
@@ -147,7 +114,6 @@ namespace UnityEngine
     {
         public ulong u64_0, u64_1;
         public Hash128(ulong a, ulong b) { u64_0 = a; u64_1 = b; }
-        public bool isValid => u64_0 != 0 || u64_1 != 0;
 
         // Two FNV-1a style passes with different offsets over the UTF-16 code units.
         public static Hash128 Compute(string data)
@@ -168,8 +134,6 @@ namespace UnityEngine
         public bool Equals(Hash128 o) => u64_0 == o.u64_0 && u64_1 == o.u64_1;
         public override bool Equals(object o) => o is Hash128 h && Equals(h);
         public override int GetHashCode() => u64_0.GetHashCode() ^ u64_1.GetHashCode();
-        public static bool operator ==(Hash128 a, Hash128 b) => a.Equals(b);
-        public static bool operator !=(Hash128 a, Hash128 b) => !a.Equals(b);
         public override string ToString() => u64_0.ToString("x16") + u64_1.ToString("x16");
     }
 }

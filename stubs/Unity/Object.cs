@@ -12,8 +12,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        None = 0, HideAndDontSave = 61
     }
 
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
@@ -42,10 +41,6 @@ namespace UnityEngine
         internal virtual void SetName(string value) => _name = value ?? "";
 
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => _id;
-
-        internal bool IsAlive => !_destroyed;
 
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o._destroyed;
 
@@ -114,11 +109,6 @@ namespace UnityEngine
             => Find(EngineWorld.W, type, findObjectsInactive == FindObjectsInactive.Include, sortMode).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => Find(EngineWorld.W, typeof(T), false, sortMode).Cast<T>().ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-            => Find(EngineWorld.W, typeof(T), findObjectsInactive == FindObjectsInactive.Include, sortMode).Cast<T>().ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object
-            => Find(EngineWorld.W, typeof(T), false, FindObjectsSortMode.InstanceID).Cast<T>().FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
 
         // Scene objects (and runtime ScriptableObjects) of the type; inactive ones only when asked; never assets or prefabs.
         static IEnumerable<Object> Find(EngineWorld w, Type type, bool includeInactive, FindObjectsSortMode sort)
@@ -146,15 +136,9 @@ namespace UnityEngine
         }
 
         // ---- instantiation ----
-        public static Object Instantiate(Object original) => CloneAny(original, null, false, null, null);
-        public static T Instantiate<T>(T original) where T : Object => (T)CloneAny(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneAny(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
             => (T)CloneAny(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => (T)CloneAny(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)CloneAny(original, parent, false, position, rotation);
 
         static Object CloneAny(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
@@ -302,9 +286,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogWarning(object message) => Console.Error.WriteLine(message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
-        public static void LogException(Exception exception) => EngineWorld.LogException(exception);
     }
 }

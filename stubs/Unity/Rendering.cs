@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's rendering assets and scene parts: Texture/Texture2D (pixels kept), RenderTexture, Sprite, Shader,
-// Material (colours/floats/textures/keywords kept), Mesh, MeshFilter, Renderer/MeshRenderer/SkinnedMeshRenderer (world bounds),
+// Material (colours/floats/textures/keywords kept), Mesh, MeshFilter, Renderer/SkinnedMeshRenderer (world bounds),
 // Light, Rigidbody, Graphics. Not rebuilt: the renderer. Graphics.Blit/DrawMesh draw nothing; Texture2D.ReadPixels reads back
 // transparent pixels, since nothing was rendered.
 using System;
@@ -10,9 +10,9 @@ using StandIn.Unity;
 namespace UnityEngine
 {
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public class Texture : Object
@@ -33,7 +33,6 @@ namespace UnityEngine
         /// <summary>How many times Apply was called (uploads to the GPU, in the real engine).</summary>
         internal int AppliedCount;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -50,39 +49,11 @@ namespace UnityEngine
 
         internal override void InitClone(EngineWorld w) { base.InitClone(w); _pixels = (Color32[])_pixels.Clone(); }
 
-        public bool Reinitialize(int width, int height)
-        {
-            _width = width; _height = height;
-            _pixels = new Color32[width * height];
-            return true;
-        }
-
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length != _pixels.Length) throw new ArgumentException($"SetPixels32 needs {_pixels.Length} pixels");
             Array.Copy(colors, _pixels, _pixels.Length);
-        }
-        public Color[] GetPixels()
-        {
-            var r = new Color[_pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = _pixels[i];
-            return r;
-        }
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != _pixels.Length) throw new ArgumentException($"SetPixels needs {_pixels.Length} pixels");
-            for (int i = 0; i < colors.Length; i++) _pixels[i] = colors[i];
-        }
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, _width - 1); y = Mathf.Clamp(y, 0, _height - 1);
-            return _pixels[y * _width + x];
-        }
-        public void SetPixel(int x, int y, Color c)
-        {
-            if (x < 0 || y < 0 || x >= _width || y >= _height) return;
-            _pixels[y * _width + x] = c;
         }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) => AppliedCount++;
@@ -124,11 +95,9 @@ namespace UnityEngine
 
         public bool Create() { _created = true; return true; }
         public void Release() => _created = false;
-        public bool IsCreated() => _created;
 
         public static RenderTexture active { get => EngineWorld.W.ActiveRenderTexture; set => EngineWorld.W.ActiveRenderTexture = value; }
 
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
         {
             var rt = new RenderTexture(width, height, depthBuffer) { name = "TempBuffer", _temporary = true };
@@ -154,20 +123,11 @@ namespace UnityEngine
         public Vector4 border { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public SpriteMeshType meshType { get; private set; }
-        public Bounds bounds => new Bounds(
-            new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f),
-            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         Sprite() { }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         /// <param name="pivot">Normalised (0..1) within the rect.</param>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
@@ -190,13 +150,6 @@ namespace UnityEngine
 
         /// <summary>A stable id per property name (process-wide, like the engine's).</summary>
         public static int PropertyToID(string name) => _ids.GetOrAdd(name ?? "", _ => System.Threading.Interlocked.Increment(ref _nextId));
-
-        public static Shader Find(string name)
-        {
-            foreach (var o in EngineWorld.W._objects)
-                if (o is Shader s && !s._destroyed && s.name == name) return s;
-            return new Shader { name = name };
-        }
     }
 
     public class Material : Object
@@ -206,13 +159,11 @@ namespace UnityEngine
         readonly Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();
         readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
         readonly HashSet<string> _keywords = new HashSet<string>();
-        static readonly int ColorId = Shader.PropertyToID("_Color"), MainTexId = Shader.PropertyToID("_MainTex");
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
 
         internal Material(string name) { this.name = name; }
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
             if (source == null) throw new ArgumentNullException(nameof(source));
@@ -226,37 +177,11 @@ namespace UnityEngine
             _keywords.UnionWith(source._keywords);
         }
 
-        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
-        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
-
-        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
         public void SetColor(int id, Color c) => _colors[id] = c;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : Color.white;
         public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
         public void SetFloat(int id, float v) => _floats[id] = v;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetInt(string name, int v) => SetFloat(name, v);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 v) => SetVector(Shader.PropertyToID(name), v);
-        public void SetVector(int id, Vector4 v) => _vectors[id] = v;
-        public Vector4 GetVector(int id) => _vectors.TryGetValue(id, out var v) ? v : Vector4.zero;
-        public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
-        public void SetTexture(int id, Texture t) => _textures[id] = t;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => _textures.TryGetValue(id, out var t) ? t : null;
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => _colors.ContainsKey(id) || _floats.ContainsKey(id) || _vectors.ContainsKey(id) || _textures.ContainsKey(id);
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public string[] shaderKeywords
-        {
-            get { var a = new string[_keywords.Count]; _keywords.CopyTo(a); return a; }
-            set { _keywords.Clear(); if (value != null) _keywords.UnionWith(value); }
-        }
 
         internal override void InitClone(EngineWorld w)
         {
@@ -278,44 +203,20 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        Vector3[] _vertices = new Vector3[0];
         public Bounds bounds { get; set; }
         public int subMeshCount { get; set; } = 1;
-        public int[] triangles { get; set; } = new int[0];
-        public Vector3[] vertices
-        {
-            get => (Vector3[])_vertices.Clone();
-            set { _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; RecalculateBounds(); }
-        }
-        public int vertexCount => _vertices.Length;
-        public void RecalculateBounds()
-        {
-            if (_vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(_vertices[0], Vector3.zero);
-            foreach (var v in _vertices) b.Encapsulate(v);
-            bounds = b;
-        }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
         Material[] _materials = new Material[0];
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value != null ? (Material[])value.Clone() : new Material[0]; }
-        public Material sharedMaterial
-        {
-            get => _materials.Length > 0 ? _materials[0] : null;
-            set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; }
-        }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 
         internal virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
 
@@ -342,23 +243,20 @@ namespace UnityEngine
         }
     }
 
-    public sealed class MeshRenderer : Renderer { }
-
     public sealed class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
         internal override Mesh BoundsMesh => sharedMesh;
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0 }
 
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
         public int cullingMask { get; set; } = -1;
     }
@@ -366,24 +264,19 @@ namespace UnityEngine
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32,
-        FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        None = 0, FreezeAll = 126
     }
 
     public sealed class Rigidbody : Component
     {
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public Vector3 velocity { get; set; }
     }
 
     /// <summary>Draw calls: nothing is drawn, the renderer is not rebuilt.</summary>
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
     }
 }

@@ -14,27 +14,24 @@ namespace TMPro
     [Flags]
     public enum FontStyles
     {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64,
-        Superscript = 128, Subscript = 256, Highlight = 512
+        Normal = 0, Bold = 1
     }
 
     // Horizontal flags (low byte) combined with vertical flags.
     public enum TextAlignmentOptions
     {
-        TopLeft = HA.Left | VA.Top, Top = HA.Center | VA.Top, TopRight = HA.Right | VA.Top, TopJustified = HA.Justified | VA.Top,
-        Left = HA.Left | VA.Middle, Center = HA.Center | VA.Middle, Right = HA.Right | VA.Middle, Justified = HA.Justified | VA.Middle,
-        BottomLeft = HA.Left | VA.Bottom, Bottom = HA.Center | VA.Bottom, BottomRight = HA.Right | VA.Bottom,
-        BaselineLeft = HA.Left | VA.Baseline, Baseline = HA.Center | VA.Baseline, BaselineRight = HA.Right | VA.Baseline,
-        MidlineLeft = HA.Left | VA.Midline, Midline = HA.Center | VA.Midline, MidlineRight = HA.Right | VA.Midline,
-        CaplineLeft = HA.Left | VA.Capline, Capline = HA.Center | VA.Capline, CaplineRight = HA.Right | VA.Capline,
-        CenterGeoAligned = HA.Geometry | HA.Center | VA.Middle,
-        Converted = 0xFFFF
+        TopLeft = HA.Left | VA.Top, TopRight = HA.Right | VA.Top,
+        Center = HA.Center | VA.Middle,
+        BottomRight = HA.Right | VA.Bottom,
+        MidlineLeft = HA.Left | VA.Midline, MidlineRight = HA.Right | VA.Midline,
+        CaplineLeft = HA.Left | VA.Capline,
+        CenterGeoAligned = HA.Geometry | HA.Center | VA.Middle
     }
-    internal static class HA { public const int Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32; }
+    internal static class HA { public const int Left = 1, Center = 2, Right = 4, Geometry = 32; }
     internal static class VA { public const int Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Midline = 4096, Capline = 8192; }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Page = 5 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2 }
 
     public struct VertexGradient
     {
@@ -49,23 +46,17 @@ namespace TMPro
     public abstract class TMP_Asset : ScriptableObject
     {
         public Material material;
-        public int hashCode => TMP_TextUtilities.GetSimpleHashCode(name);
     }
     public class TMP_FontAsset : TMP_Asset { }
     public class TMP_SpriteAsset : TMP_Asset { }
 
     public static class ShaderUtilities
     {
-        public static int ID_FaceColor = Shader.PropertyToID("_FaceColor");
-        public static int ID_OutlineColor = Shader.PropertyToID("_OutlineColor");
-        public static int ID_OutlineWidth = Shader.PropertyToID("_OutlineWidth");
         public static int ID_UnderlayColor = Shader.PropertyToID("_UnderlayColor");
-        public static int ID_UnderlayOffsetX = Shader.PropertyToID("_UnderlayOffsetX");
         public static int ID_UnderlayOffsetY = Shader.PropertyToID("_UnderlayOffsetY");
         public static int ID_UnderlayDilate = Shader.PropertyToID("_UnderlayDilate");
         public static int ID_UnderlaySoftness = Shader.PropertyToID("_UnderlaySoftness");
         public static string Keyword_Underlay = "UNDERLAY_ON";
-        public static string Keyword_Outline = "OUTLINE_ON";
     }
 
     /// <summary>Sprite assets available to &lt;sprite&gt; tags, per world, by name hash.</summary>
@@ -80,8 +71,6 @@ namespace TMPro
             var d = EngineWorld.W.SpriteAssets;
             if (spriteAsset != null && !d.ContainsKey(hashCode)) d[hashCode] = spriteAsset;
         }
-        public static bool TryGetSpriteAsset(int hashCode, out TMP_SpriteAsset spriteAsset)
-            => EngineWorld.W.SpriteAssets.TryGetValue(hashCode, out spriteAsset);
     }
 
     public static class TMP_TextUtilities
@@ -107,31 +96,19 @@ namespace TMPro
         public virtual string text { get => _text; set { value ??= ""; if (_text != value) { _text = value; SetVerticesDirty(); } } }
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public bool enableAutoSizing { get; set; }
-        public float fontSizeMin { get; set; } = 18f;
-        public float fontSizeMax { get; set; } = 72f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public bool enableWordWrapping
-        {
-            get => textWrappingMode == TextWrappingModes.Normal || textWrappingMode == TextWrappingModes.PreserveWhitespace;
-            set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
-        }
         public bool richText { get; set; } = true;
         public bool extraPadding { get; set; }
         public float characterSpacing { get; set; }
-        public float wordSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public Vector4 margin { get; set; }
         public int maxVisibleCharacters { get; set; } = 99999;
-        public int maxVisibleLines { get; set; } = 99999;
         public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
         public float outlineWidth { get; set; }
         public VertexGradient colorGradient { get; set; } = new VertexGradient(Color.white);
         public bool enableVertexGradient { get; set; }
-        public bool isRightToLeftText { get; set; }
 
         public float alpha
         {
@@ -167,9 +144,6 @@ namespace TMPro
         }
 
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => _verticesDirty = false;
-
-        /// <summary>The text without rich-text tags (when rich text is on); a sprite tag stays as one placeholder glyph.</summary>
-        public string GetParsedText() => Parse(_text);
 
         string Parse(string s)
         {
@@ -238,10 +212,7 @@ namespace TMPro
 
         /// <summary>Width and height the given text would need, unwrapped.</summary>
         public Vector2 GetPreferredValues(string text) => Measure(Parse(text), float.PositiveInfinity, out _);
-        public Vector2 GetPreferredValues() => GetPreferredValues(_text);
-        public Vector2 GetPreferredValues(string text, float width, float height) => Measure(Parse(text), Wraps ? width : float.PositiveInfinity, out _);
         public float preferredWidth => GetPreferredValues(_text).x;
-        public float preferredHeight => Measure(Parse(_text), Wraps && rectTransform != null ? rectTransform.rect.width : float.PositiveInfinity, out _).y;
 
         /// <summary>Box around the laid-out text in the text's local space, placed in its rect by the alignment.</summary>
         public Bounds textBounds

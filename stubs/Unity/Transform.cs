@@ -39,28 +39,14 @@ namespace UnityEngine
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform parent)
         {
             if (parent == null) return false;
             for (var t = this; t != null; t = t._parent) if (ReferenceEquals(t, parent)) return true;
             return false;
         }
-        public Transform Find(string path)
-        {
-            var t = this;
-            foreach (var part in path.Split('/'))
-            {
-                Transform next = null;
-                foreach (var c in t._children) if (!c._destroyed && c.name == part) { next = c; break; }
-                if (next == null) return null;
-                t = next;
-            }
-            return t;
-        }
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (_destroyed || ReferenceEquals(p, _parent)) return;
@@ -104,7 +90,6 @@ namespace UnityEngine
         internal virtual void SetLocalRotation(Quaternion q) => _lr = q.normalized;
         internal virtual Vector3 GetLocalScale() => _ls;
         internal virtual void SetLocalScale(Vector3 v) => _ls = v;
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // ---- world placement ----
         public Matrix4x4 localToWorldMatrix
@@ -127,7 +112,6 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale
         {
             get
@@ -136,7 +120,6 @@ namespace UnityEngine
                 return _parent == null ? s : Vector3.Scale(_parent.lossyScale, s);
             }
         }
-        public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
@@ -144,15 +127,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1E-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void LookAt(Transform target) { if (target != null) LookAt(target.position); }
     }
 
     public sealed class RectTransform : Transform
@@ -192,11 +166,6 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get { Sync(); return _anchoredPosition; } set { Sync(); _anchoredPosition = value; } }
         public Vector2 sizeDelta { get { Sync(); return _sizeDelta; } set { Sync(); _sizeDelta = value; } }
         public Vector2 pivot { get { Sync(); return _pivot; } set { Sync(); _pivot = value; } }
-        public Vector3 anchoredPosition3D
-        {
-            get { Sync(); return new Vector3(_anchoredPosition.x, _anchoredPosition.y, _lp.z); }
-            set { Sync(); _anchoredPosition = new Vector2(value.x, value.y); _lp.z = value.z; }
-        }
 
         public Vector2 offsetMin
         {
@@ -272,16 +241,6 @@ namespace UnityEngine
             GetLocalCorners(corners);
             var m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) corners[i] = m.MultiplyPoint3x4(corners[i]);
-        }
-
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var pr = ParentRect;
-            int i = (int)axis;
-            var sd = sizeDelta;
-            sd[i] = size - (i == 0 ? pr.width : pr.height) * (_anchorMax[i] - _anchorMin[i]);
-            _sizeDelta = sd;
         }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine.EventSystems
     [NeedsRectTransform]
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 }
 
@@ -24,10 +23,7 @@ namespace UnityEngine.UI
         readonly List<Vector4> _uv0 = new List<Vector4>();
         readonly List<int> _indices = new List<int>();
 
-        public int currentVertCount => _positions.Count;
-        public int currentIndexCount => _indices.Count;
         public IReadOnlyList<Vector3> positions => _positions;
-        public IReadOnlyList<Color32> colors => _colors;
         public IReadOnlyList<Vector4> uv0 => _uv0;
         public IReadOnlyList<int> indices => _indices;
 
@@ -58,13 +54,8 @@ namespace UnityEngine.UI
         public virtual Material defaultMaterial => Canvas.GetDefaultCanvasMaterial();
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
 
-        /// <summary>True from a change until the mesh is rebuilt (RebuildMesh).</summary>
-        public bool verticesDirty => _verticesDirty;
         public virtual void SetVerticesDirty() => _verticesDirty = true;
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetAllDirty() => SetVerticesDirty();
 
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
 
@@ -94,20 +85,17 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+        public enum Type { Simple = 0, Sliced = 1 }
 
         Sprite _sprite;
         public Sprite sprite { get => _sprite; set { if (!ReferenceEquals(_sprite, value)) { _sprite = value; SetVerticesDirty(); } } }
         public Sprite overrideSprite { get; set; }
         public Type type { get; set; } = Type.Simple;
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public float fillAmount { get; set; } = 1f;
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public override Texture mainTexture => (overrideSprite ?? sprite)?.texture;
 
@@ -137,9 +125,6 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        public bool interactable { get; set; } = true;
-        public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
     }
 
     public class Button : Selectable
@@ -150,8 +135,6 @@ namespace UnityEngine.UI
     }
 
     public abstract class LayoutGroup : UIBehaviour { }
-    /// <summary>Marker only: no layout is computed.</summary>
-    public class VerticalLayoutGroup : LayoutGroup { }
 
     /// <summary>Marker only: nothing is drawn, so nothing is clipped.</summary>
     public class RectMask2D : UIBehaviour { }
