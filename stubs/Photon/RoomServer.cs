@@ -30,13 +30,6 @@ namespace StandIn.Photon
 
         public string Name { get; }
 
-        /// <summary>The server clock in milliseconds; the host sets or advances it.</summary>
-        public double TimeMs
-        {
-            get { lock (Gate) return _timeMs; }
-            set { lock (Gate) _timeMs = value; }
-        }
-
         public void Advance(double milliseconds)
         {
             lock (Gate) _timeMs += milliseconds;
@@ -46,18 +39,6 @@ namespace StandIn.Photon
         public int ServerTimestamp
         {
             get { lock (Gate) return unchecked((int)(long)Math.Floor(_timeMs)); }
-        }
-
-        /// <summary>The clients present, by actor number.</summary>
-        public RoomClient[] Clients
-        {
-            get { lock (Gate) return _members.Values.ToArray(); }
-        }
-
-        /// <summary>The lowest actor number present, 0 when the room is empty.</summary>
-        public int MasterActor
-        {
-            get { lock (Gate) return _members.Count > 0 ? _members.Keys.First() : 0; }
         }
 
         /// <summary>A new player joins; actor numbers count up from 1 in join order and are never reused.</summary>
@@ -166,9 +147,6 @@ namespace StandIn.Photon
 
         /// <summary>Server-side properties of this player (guarded by the server's lock).</summary>
         internal Hashtable ServerProps { get; } = new Hashtable();
-
-        /// <summary>The client bound to the current thread, if any.</summary>
-        public static RoomClient Current { get { return PhotonNetwork.Client; } }
 
         /// <summary>Makes this the current thread's PhotonNetwork client (the world's thread).</summary>
         public void Bind() { PhotonNetwork.Client = this; }
