@@ -114,8 +114,7 @@ public class PlayerAvatar : MonoBehaviour
             instance = avatar;
             go.AddComponent<PhysGrabber>();
             go.AddComponent<MapToolController>();
-            var controller = new GameObject("PlayerController").AddComponent<PlayerController>();
-            controller.playerAvatarScript = avatar;
+            new GameObject("PlayerController").AddComponent<PlayerController>();
             var meta = MetaManager.instance;
             if (meta != null) cosmetics.SetupCosmetics(false, true, new List<int>(meta.cosmeticEquipped));
         }
@@ -210,8 +209,6 @@ public class PlayerAvatarRightArm : MonoBehaviour
         grabberPoseOverrideTimer = Mathf.Max(grabberPoseOverrideTimer, time);
     }
 
-    public bool IsReaching => grabberPoseOverrideTimer > 0f;
-
     private void Update()
     {
         if (grabberPoseOverrideTimer > 0f) grabberPoseOverrideTimer = Mathf.Max(0f, grabberPoseOverrideTimer - Time.unscaledDeltaTime);
@@ -229,7 +226,6 @@ public class PlayerAvatarLeftArm : MonoBehaviour
 /// <summary>The flashlight in the left hand.</summary>
 public class FlashlightController : MonoBehaviour
 {
-    public bool lightOn = true;
 }
 
 /// <summary>The cosmetics an avatar shows: one child object per cosmetic.</summary>
@@ -290,7 +286,6 @@ public class PlayerController : MonoBehaviour
 {
     [ThreadStatic] public static PlayerController instance;
 
-    public PlayerAvatar playerAvatarScript;
     public float InputDisableTimer;
 
     private void Awake()

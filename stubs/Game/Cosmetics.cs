@@ -93,9 +93,6 @@ public static class CosmeticCatalogue
         new Entry("Cosmetic_Aura_Sparkle", "Sparkle Aura", X, CosmeticType.Aura),
     };
 
-    /// <summary>Number of cosmetics in the catalogue.</summary>
-    public static int Count => Entries.Length;
-
     /// <summary>New asset objects for the catalogue, in id order (one set per world).</summary>
     public static List<CosmeticAsset> Build()
     {

@@ -8,40 +8,13 @@ using UnityEngine;
 /// <summary>The game's actions. The numbers matter: Map is 8, the menu click is 34.</summary>
 public enum InputKey
 {
-    Movement = 0,
-    Jump = 1,
-    Crouch = 2,
-    Sprint = 3,
     Grab = 4,
-    Rotate = 5,
     Interact = 6,
-    Tumble = 7,
     Map = 8,
-    Inventory1 = 9,
-    Inventory2 = 10,
-    Inventory3 = 11,
-    Chat = 12,
     Menu = 13,
     Back = 14,
-    Push = 15,
-    Pull = 16,
     Confirm = 17,
-    ToggleMute = 18,
-    PushToTalk = 19,
-    Expression1 = 20,
-    Expression2 = 21,
-    Expression3 = 22,
-    Expression4 = 23,
-    Expression5 = 24,
-    Expression6 = 25,
-    SpectateNext = 26,
-    SpectatePrevious = 27,
     Flashlight = 28,
-    Zoom = 29,
-    ChatDelete = 30,
-    ScrollUp = 31,
-    ScrollDown = 32,
-    MouseLook = 33,
     MenuClick = 34,
 }
 
@@ -54,7 +27,7 @@ public enum InputDeviceType
 
 /// <summary>
 /// The game's actions per frame. A change made between frames (or during frame N) shows from frame
-/// N+1 on: KeyDown/KeyUp are true on that one frame, KeyHold from it while held. The engine's input
+/// N+1 on: KeyDown is true on that one frame, KeyHold from it while held. The engine's input
 /// events also reach it: mouse position, left button (MenuClick), wheel, and the keys Escape (Menu,
 /// Back), E (Interact) and Tab (Map).
 /// </summary>
@@ -107,11 +80,6 @@ public class InputManager : MonoBehaviour
         return !Disabled(key) && Transition(key, true);
     }
 
-    public bool KeyUp(InputKey key)
-    {
-        return !Disabled(key) && Transition(key, false);
-    }
-
     public bool KeyHold(InputKey key)
     {
         return !Disabled(key) && HeldAt(key, Time.frameCount);
@@ -145,7 +113,7 @@ public class InputManager : MonoBehaviour
         int frame = Time.frameCount + 1;
         var list = List(key);
         // A second change for the same frame replaces nothing: a press and a release in one
-        // frame give KeyDown and KeyUp on that frame, and no hold.
+        // frame give KeyDown on that frame, and no hold.
         if (HeldAt(key, int.MaxValue) == held) return;
         list.Add(new Change { Frame = frame, Held = held });
         Prune(list);
@@ -165,12 +133,6 @@ public class InputManager : MonoBehaviour
         if (_scrollFrame != frame) _scroll = 0f;
         _scrollFrame = frame;
         _scroll += amount;
-    }
-
-    /// <summary>Host: moves the mouse (screen pixels, origin bottom-left).</summary>
-    public void SetMouse(Vector2 screenPosition)
-    {
-        mousePosition = screenPosition;
     }
 
     /// <summary>Host: the device the player uses.</summary>

@@ -13,8 +13,6 @@ using UnityEngine.UI;
 /// <summary>The game's menu pages.</summary>
 public enum MenuPageIndex
 {
-    Main = 0,
-    Lobby = 1,
     Escape = 2,
     Settings = 3,
     PopUpTwoOptions = 4,
@@ -43,8 +41,6 @@ public class MenuManager : MonoBehaviour
     public RectTransform menuHolder;
     /// <summary>Open pages, the one in front last.</summary>
     public List<MenuPage> openPages = new List<MenuPage>();
-    /// <summary>Set by MAIN MENU / QUIT GAME: "MAIN MENU" or "QUIT GAME".</summary>
-    public string exitRequest;
 
     private void Awake()
     {
@@ -276,7 +272,6 @@ public class MenuPageEsc : MonoBehaviour
         var mm = MenuManager.instance;
         if (mm == null) return;
         mm.PageCloseAll();
-        mm.exitRequest = "MAIN MENU";
     }
 
     public void ButtonEventQuit()
@@ -284,7 +279,6 @@ public class MenuPageEsc : MonoBehaviour
         var mm = MenuManager.instance;
         if (mm == null) return;
         mm.PageCloseAll();
-        mm.exitRequest = "QUIT GAME";
     }
 }
 
@@ -550,5 +544,4 @@ public class PlayerAvatarMenu : MonoBehaviour
     public bool worldAvatar;
     /// <summary>The camera (and its light) that films the robot for the menu.</summary>
     public Transform cameraAndStuff;
-    public PlayerCosmetics playerCosmetics;
 }

@@ -105,7 +105,6 @@ public static class MenuBuilder
         light.type = LightType.Directional;
         var avatarMenu = avatarGo.AddComponent<PlayerAvatarMenu>();
         avatarMenu.cameraAndStuff = camStuff.transform;
-        avatarMenu.playerCosmetics = cosmetics;
         page.playerAvatarMenu = avatarMenu;
         return root;
     }

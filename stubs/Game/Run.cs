@@ -8,7 +8,6 @@ using UnityEngine;
 /// <summary>A level of the run (the lobby and the shop are levels too).</summary>
 public class Level : ScriptableObject
 {
-    public string NarrativeName;
 }
 
 /// <summary>The run: which level is loaded.</summary>
@@ -39,20 +38,19 @@ public class RunManager : MonoBehaviour
         UnityEngine.Object.DontDestroyOnLoad(go);
         var rm = go.AddComponent<RunManager>();
         instance = rm;
-        rm.levelMainMenu = MakeLevel("Level - Main Menu", "MAIN MENU");
-        rm.levelLobby = MakeLevel("Level - Lobby", "THE TRUCK");
-        rm.levelShop = MakeLevel("Level - Shop", "SERVICE STATION");
-        rm.levels.Add(MakeLevel("Level - Wizard", "SWIFTBROOM ACADEMY"));
-        rm.levels.Add(MakeLevel("Level - Manor", "HEADMAN MANOR"));
+        rm.levelMainMenu = MakeLevel("Level - Main Menu");
+        rm.levelLobby = MakeLevel("Level - Lobby");
+        rm.levelShop = MakeLevel("Level - Shop");
+        rm.levels.Add(MakeLevel("Level - Wizard"));
+        rm.levels.Add(MakeLevel("Level - Manor"));
         rm.levelCurrent = rm.levelLobby;
         return rm;
     }
 
-    private static Level MakeLevel(string name, string narrative)
+    private static Level MakeLevel(string name)
     {
         var l = ScriptableObject.CreateInstance<Level>();
         l.name = name;
-        l.NarrativeName = narrative;
         return l;
     }
 
@@ -60,12 +58,6 @@ public class RunManager : MonoBehaviour
     public void SetInLevel(bool inLevel)
     {
         levelCurrent = inLevel ? levels[0] : levelLobby;
-    }
-
-    /// <summary>Host: in the shop.</summary>
-    public void SetInShop()
-    {
-        levelCurrent = levelShop;
     }
 }
 
@@ -89,12 +81,6 @@ public static class SemiFunc
     {
         var rm = RunManager.instance;
         return rm != null && rm.levelCurrent != null && rm.levelCurrent == rm.levelShop;
-    }
-
-    public static bool RunIsLobby()
-    {
-        var rm = RunManager.instance;
-        return rm != null && rm.levelCurrent != null && rm.levelCurrent == rm.levelLobby;
     }
 
     /// <summary>The mouse is over the rect (grown by the paddings), and the rect's page, if given,
@@ -137,12 +123,8 @@ public class GameDirector : MonoBehaviour
 {
     public enum gameState
     {
-        Load = 0,
         Start = 1,
         Main = 2,
-        Outro = 3,
-        EndWait = 4,
-        Death = 5,
     }
 
     [ThreadStatic] public static GameDirector instance;
@@ -245,5 +227,4 @@ public class TruckScreenText : MonoBehaviour
 public class RoomVolumeCheck : MonoBehaviour
 {
     public bool inTruck = true;
-    public bool inExtractionPoint;
 }
