@@ -14,7 +14,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour Owner;
-        internal IEnumerator Routine;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal bool Done;
         internal int ResumeFrame;        // yield null: first frame it may resume in
@@ -29,7 +28,7 @@ namespace UnityEngine
 
         public Coroutine Start(EngineWorld w, MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { Owner = owner, Routine = routine };
+            var co = new Coroutine { Owner = owner };
             co.Stack.Push(routine);
             _running.Add(co);
             Step(w, co);

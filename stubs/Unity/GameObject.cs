@@ -61,7 +61,7 @@ namespace UnityEngine
                 if (_destroyed) return default;
                 var root = _transform.root._go;
                 if (root._assetRoot) return default;
-                return root._dontDestroy ? new Scene(-2, "DontDestroyOnLoad") : new Scene(1, "SampleScene");
+                return new Scene(root._dontDestroy ? -2 : 1);   // -2: DontDestroyOnLoad, 1: the loaded scene
             }
         }
 
@@ -418,8 +418,7 @@ namespace UnityEngine.SceneManagement
     public struct Scene : IEquatable<Scene>
     {
         readonly int _handle;
-        readonly string _name;
-        internal Scene(int handle, string name) { _handle = handle; _name = name; }
+        internal Scene(int handle) { _handle = handle; }
         public bool IsValid() => _handle != 0;
         public bool Equals(Scene o) => _handle == o._handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);

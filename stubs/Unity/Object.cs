@@ -23,7 +23,6 @@ namespace UnityEngine
         internal EngineWorld _world;
         internal int _id;
         internal bool _destroyed;
-        internal bool _destroyPending;
         string _name = "";
 
         public Object()
@@ -62,7 +61,6 @@ namespace UnityEngine
         {
             if (IsNull(obj)) return;
             if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted; destroy the GameObject instead."); return; }
-            obj._destroyPending = true;
             obj._world.QueueDestroy(obj, t);
         }
 
@@ -184,7 +182,6 @@ namespace UnityEngine
         {
             _world = w;
             _destroyed = false;
-            _destroyPending = false;
             w.Register(this);
         }
 
