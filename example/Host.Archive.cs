@@ -1,4 +1,4 @@
-// The host example's commands for cut-off deals: a player leaves right at the moment their escrow is
+// The host example's cut-off deals: `leave NAME escrow` lets a player leave right at the moment their escrow is
 // taken, before they see how the deal ends (the plug-in keeps such a deal in pending.txt).
 using System.IO;
 using System.Linq;
@@ -7,16 +7,6 @@ namespace SkinTrade.Example
 {
     public sealed partial class Host
     {
-        partial void RegisterArchive()
-        {
-            var plain = _commands["leave"];
-            _commands["leave"] = a =>
-            {
-                if (a.Length > 2 && a[2].Equals("escrow", System.StringComparison.OrdinalIgnoreCase)) LeaveAtEscrow(World(a[1]));
-                else plain(a);
-            };
-        }
-
         /// <summary>Runs the worlds frame by frame until a new line shows in the player's pending.txt
         /// (their escrow is taken), then the player leaves at once (at most 60 s).</summary>
         private void LeaveAtEscrow(World w)

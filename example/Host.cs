@@ -30,7 +30,12 @@ namespace SkinTrade.Example
             Directory.CreateDirectory(RunFolder);
             PlayerAvatar.ChatSent += OnChat;
             _commands["join"] = Join;
-            _commands["leave"] = a => { Need(a, 2); Leave(World(a[1])); };
+            _commands["leave"] = a =>
+            {
+                Need(a, 2);
+                if (a.Length > 2 && a[2].Equals("escrow", StringComparison.OrdinalIgnoreCase)) LeaveAtEscrow(World(a[1]));
+                else Leave(World(a[1]));
+            };
             _commands["wait"] = a => { Need(a, 2); RunFrames((int)Math.Round(Number(a[1]) * Fps)); };
             _commands["show"] = a => { Need(a, 2); Show(World(a[1])); };
             _commands["save"] = a => { Need(a, 2); Save(World(a[1])); };
@@ -40,7 +45,6 @@ namespace SkinTrade.Example
             RegisterDeal();
             RegisterAround();
             RegisterPad();
-            RegisterArchive();
         }
 
         private readonly Dictionary<string, Action<string[]>> _commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase);
@@ -52,7 +56,6 @@ namespace SkinTrade.Example
         partial void RegisterDeal();
         partial void RegisterAround();
         partial void RegisterPad();
-        partial void RegisterArchive();
 
         private void OnChat(PlayerAvatar avatar, string message)
         {

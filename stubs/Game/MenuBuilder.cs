@@ -58,13 +58,9 @@ public static class MenuBuilder
 
     private static GameObject BuildEscPage()
     {
-        var root = PrefabRoot("Menu Page Esc");
-        var page = root.AddComponent<MenuPage>();
-        page.menuPageIndex = MenuPageIndex.Escape;
-        page.menuHeaderName = "PAUSED";
+        var page = PrefabPage("Menu Page Esc", MenuPageIndex.Escape, "PAUSED");
+        var root = page.gameObject;
         var esc = root.AddComponent<MenuPageEsc>();
-        page.menuHeader = Text(Rect(root.transform, "Header", Mid, Mid, new Vector2(-640f, 330f), new Vector2(600f, 90f)),
-            "PAUSED", 64f, Yellow, TextAlignmentOptions.MidlineLeft);
 
         // The button column on its panel.
         var column = Rect(root.transform, "Menu Buttons", Mid, Mid, new Vector2(-640f, 0f), new Vector2(440f, 420f));
@@ -130,13 +126,9 @@ public static class MenuBuilder
 
     private static GameObject BuildSettingsPage()
     {
-        var root = PrefabRoot("Menu Page Settings");
-        var page = root.AddComponent<MenuPage>();
-        page.menuPageIndex = MenuPageIndex.Settings;
-        page.menuHeaderName = "SETTINGS";
+        var page = PrefabPage("Menu Page Settings", MenuPageIndex.Settings, "SETTINGS");
+        var root = page.gameObject;
         var settings = root.AddComponent<MenuPageSettings>();
-        page.menuHeader = Text(Rect(root.transform, "Header", Mid, Mid, new Vector2(-640f, 330f), new Vector2(600f, 90f)),
-            "SETTINGS", 64f, Yellow, TextAlignmentOptions.MidlineLeft);
         page.selectionBox = SelectionBox(root.transform);
 
         // The scroll list: a mask with the scroller inside, and the scroll bar on the right.
@@ -177,9 +169,8 @@ public static class MenuBuilder
 
     private static GameObject BuildPopUpPage()
     {
-        var root = PrefabRoot("Menu Page Pop Up");
-        var page = root.AddComponent<MenuPage>();
-        page.menuPageIndex = MenuPageIndex.PopUpTwoOptions;
+        var page = PrefabPage("Menu Page Pop Up", MenuPageIndex.PopUpTwoOptions, null);
+        var root = page.gameObject;
         var two = root.AddComponent<MenuPageTwoOptions>();
         Image(Stretch(root.transform, "Dim"), new Color(0f, 0f, 0f, 0.6f));
         var box = Rect(root.transform, "Box", Mid, Mid, Vector2.zero, new Vector2(760f, 300f));
@@ -198,9 +189,10 @@ public static class MenuBuilder
 
     // ---- parts ----------------------------------------------------------------------------------
 
-    /// <summary>A page prefab's root: fills the menu holder. It is an asset from the start, so its
-    /// components stay dormant until the page is instantiated.</summary>
-    private static GameObject PrefabRoot(string name)
+    /// <summary>A page prefab: its root fills the menu holder and carries the page, with the page's
+    /// header when it has one. It is an asset from the start, so its components stay dormant until
+    /// the page is instantiated.</summary>
+    private static MenuPage PrefabPage(string name, MenuPageIndex index, string header)
     {
         var go = new GameObject(name);
         var rt = go.AddComponent<RectTransform>();
@@ -210,7 +202,13 @@ public static class MenuBuilder
         rt.pivot = Mid;
         rt.offsetMin = Vector2.zero;
         rt.offsetMax = Vector2.zero;
-        return go;
+        var page = go.AddComponent<MenuPage>();
+        page.menuPageIndex = index;
+        if (header == null) return page;
+        page.menuHeaderName = header;
+        page.menuHeader = Text(Rect(go.transform, "Header", Mid, Mid, new Vector2(-640f, 330f), new Vector2(600f, 90f)),
+            header, 64f, Yellow, TextAlignmentOptions.MidlineLeft);
+        return page;
     }
 
     /// <summary>A menu button: left-aligned label, its click event a persistent call to the method.</summary>
