@@ -19,14 +19,13 @@ namespace SkinTrade.Example
         /// <summary>
         /// pad NAME CONTROL [VALUE]: a button (buttonSouth, buttonEast, ...) is tapped, or held with 1 and let go with 0;
         /// a stick (leftStick, rightStick) is set to X Y until set again; dpad DIRECTION [1|0] taps, holds or lets go.
-        /// The game then takes the pad as the device in use, as it does when a pad is touched.
+        /// The game takes the pad as the device in use when it sees a control of it used.
         /// </summary>
         private static void PadInput(World who, string control, string[] value)
         {
             who.Run(() =>
             {
                 var pad = Gamepad.Connect();
-                InputManager.instance?.SetDevice(InputDeviceType.Gamepad);
                 if (control.Equals("dpad", StringComparison.OrdinalIgnoreCase))
                 {
                     if (value.Length == 0) throw new CommandException("pad: dpad up|down|left|right");

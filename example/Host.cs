@@ -62,7 +62,6 @@ namespace SkinTrade.Example
             if (avatar.isLocal) Print(avatar.playerName + " says: " + message);
         }
 
-        public IReadOnlyList<World> Worlds => _worlds;
 
         public World World(string name) =>
             _worlds.FirstOrDefault(w => w.Alive && string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase))

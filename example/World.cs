@@ -16,7 +16,6 @@ namespace SkinTrade.Example
     {
         public readonly string Name;
         public readonly string Folder;
-        public readonly bool Modded;
         public string BepInExRoot => Path.Combine(Folder, "BepInEx");
         public string SaveFolder => Path.Combine(Folder, "save");
         public EngineWorld Engine { get; private set; }
@@ -31,11 +30,10 @@ namespace SkinTrade.Example
         private readonly Thread _thread;
         private bool _stopped;
 
-        private World(string name, string folder, bool modded)
+        private World(string name, string folder)
         {
             Name = name;
             Folder = folder;
-            Modded = modded;
             _thread = new Thread(Loop) { IsBackground = true, Name = "world " + name };
             _thread.Start();
         }
@@ -43,7 +41,7 @@ namespace SkinTrade.Example
         /// <summary>Starts the player's game: engine, room, save, then (with the mod) BepInEx loads the plug-in.</summary>
         public static World Start(string name, string folder, bool modded, RoomServer room, Action<string> print, Action<World> setupGame)
         {
-            var w = new World(name, folder, modded);
+            var w = new World(name, folder);
             w.Run(() =>
             {
                 LogSink.Listener = (level, source, message) => print(name + ": [" + level + "] " + message);

@@ -77,22 +77,14 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    /// <summary>A plug-in's config file; nothing is written unless saved.</summary>
+    /// <summary>A plug-in's config file (its path); nothing is written.</summary>
     public class ConfigFile
     {
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;
-            if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
-
-        public void Save()
-        {
-            if (string.IsNullOrEmpty(ConfigFilePath)) return;
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllText(ConfigFilePath, "");
-        }
     }
 }

@@ -26,8 +26,6 @@ public class PlayerAvatar : MonoBehaviour
     public Camera localCamera;
     public PlayerAvatarVisuals playerAvatarVisuals;
     public RoomVolumeCheck RoomVolumeCheck;
-    /// <summary>Chat lines this avatar sent, oldest first.</summary>
-    public List<string> chatMessages = new List<string>();
 
     private void Awake()
     {
@@ -178,7 +176,6 @@ public class PlayerAvatar : MonoBehaviour
     public void ChatMessageSend(string _message)
     {
         if (string.IsNullOrEmpty(_message)) return;
-        chatMessages.Add(_message);
         ChatSent?.Invoke(this, _message);
     }
 }
@@ -234,7 +231,6 @@ public class PlayerCosmetics : MonoBehaviour
     /// <summary>Shows the local save's worn cosmetics on start (the menu's robot).</summary>
     public bool previewCosmetics = true;
     public List<int> cosmeticsShown = new List<int>();
-    public int[] colorsShown;
 
     private void Start()
     {
@@ -257,10 +253,8 @@ public class PlayerCosmetics : MonoBehaviour
         }
     }
 
-    public void SetupColors(bool _forced, int[] _colors)
-    {
-        colorsShown = _colors != null ? (int[])_colors.Clone() : null;
-    }
+    /// <summary>Colours are not drawn here.</summary>
+    public void SetupColors(bool _forced, int[] _colors) { }
 }
 
 /// <summary>The local player's grabber: what they hold with the grab beam.</summary>

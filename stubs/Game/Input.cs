@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 /// <summary>The game's actions. The numbers matter: Map is 8, the menu click is 34.</summary>
 public enum InputKey
@@ -13,8 +14,6 @@ public enum InputKey
     Map = 8,
     Menu = 13,
     Back = 14,
-    Confirm = 17,
-    Flashlight = 28,
     MenuClick = 34,
 }
 
@@ -29,7 +28,8 @@ public enum InputDeviceType
 /// The game's actions per frame. A change made between frames (or during frame N) shows from frame
 /// N+1 on: KeyDown is true on that one frame, KeyHold from it while held. The engine's input
 /// events also reach it: mouse position, left button (MenuClick), wheel, and the keys Escape (Menu,
-/// Back), E (Interact) and Tab (Map).
+/// Back), E (Interact) and Tab (Map). The device in use is the keyboard and mouse until a pad
+/// control is used, and again when the mouse moves.
 /// </summary>
 public class InputManager : MonoBehaviour
 {
@@ -135,13 +135,18 @@ public class InputManager : MonoBehaviour
         _scroll += amount;
     }
 
-    /// <summary>Host: the device the player uses.</summary>
-    public void SetDevice(InputDeviceType device)
-    {
-        _device = device;
-    }
-
     // ---- the engine's input events ----------------------------------------------------------
+
+    /// <summary>A pad control in use (a button down, a stick off centre) makes the pad the device in use.</summary>
+    private void Update()
+    {
+        var pad = Gamepad.current;
+        if (pad == null) return;
+        var d = pad.dpad;
+        foreach (var b in new[] { pad.buttonSouth, pad.buttonEast, pad.buttonWest, pad.buttonNorth, pad.leftShoulder, pad.rightShoulder, d.up, d.down, d.left, d.right })
+            if (b.isPressed) _device = InputDeviceType.Gamepad;
+        if (pad.leftStick.ReadValue() != Vector2.zero || pad.rightStick.ReadValue() != Vector2.zero) _device = InputDeviceType.Gamepad;
+    }
 
     private void OnGUI()
     {

@@ -31,8 +31,6 @@ public class MetaManager : MonoBehaviour
 
     /// <summary>How often Save() ran in this world.</summary>
     public int saveCount;
-    /// <summary>How often the local avatar's cosmetics were refreshed.</summary>
-    public int avatarUpdateCount;
 
     private void Awake()
     {
@@ -96,7 +94,6 @@ public class MetaManager : MonoBehaviour
     /// <summary>Refreshes the local avatar's worn cosmetics from cosmeticEquipped.</summary>
     public void CosmeticPlayerUpdateLocal()
     {
-        avatarUpdateCount++;
         var avatar = PlayerAvatar.instance;
         if (avatar != null && avatar.playerAvatarVisuals != null && avatar.playerAvatarVisuals.playerCosmetics != null)
             avatar.playerAvatarVisuals.playerCosmetics.SetupCosmetics(false, true, new List<int>(cosmeticEquipped));

@@ -6,7 +6,7 @@ using StandIn.Photon;
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
+    public enum ReceiverGroup : byte { Others = 0 }
 
     public class RaiseEventOptions
     {

@@ -101,10 +101,6 @@ namespace StandIn.Photon
                 IEnumerable<RoomClient> to;
                 if (options.TargetActors != null)
                     to = options.TargetActors.Distinct().Where(_members.ContainsKey).Select(a => _members[a]);
-                else if (options.Receivers == ReceiverGroup.All)
-                    to = _members.Values;
-                else if (options.Receivers == ReceiverGroup.MasterClient)
-                    to = _members.Values.Take(1);
                 else
                     to = _members.Values.Where(m => m != caller);
                 foreach (RoomClient m in to.ToList())

@@ -9,16 +9,14 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         float[] _data = new float[0];
-        public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
 
         AudioClip() { }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: length, channels and frequency must be positive");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name, channels = channels, _data = new float[lengthSamples * channels] };
         }
 
         /// <summary>Writes interleaved samples starting at the given sample frame.</summary>
@@ -31,8 +29,6 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, start, n);
             return true;
         }
-
-        internal override void InitClone(EngineWorld w) { base.InitClone(w); _data = (float[])_data.Clone(); }
     }
 
     public sealed class AudioSource : Behaviour

@@ -82,8 +82,7 @@ namespace StandIn.Unity
             FrameCount++;
             UnscaledDeltaTime = Mathf.Max(0f, deltaSeconds);
             UnscaledTime += UnscaledDeltaTime;
-            RealtimeSinceStartup += UnscaledDeltaTime;
-            DeltaTime = UnscaledDeltaTime * TimeScale;
+            DeltaTime = UnscaledDeltaTime;
             Time += DeltaTime;
             InFrame = true;
             try
@@ -132,7 +131,6 @@ namespace StandIn.Unity
                 foreach (var o in _objects.ToArray()) if (!o._destroyed) Object.DestroyNow(o);
                 _objects.Clear();
                 _behaviours.Clear();
-                _delayedDestroys.Clear();
                 Coroutines.Clear();
                 _events.Clear();
             }
@@ -149,14 +147,13 @@ namespace StandIn.Unity
         internal bool InFrame;
         bool _shut;
         internal int FrameCount;
-        internal float Time, DeltaTime, UnscaledTime, UnscaledDeltaTime, RealtimeSinceStartup, TimeScale = 1f;
+        internal float Time, DeltaTime, UnscaledTime, UnscaledDeltaTime;
         internal Event CurrentEvent;
         readonly Queue<Event> _events = new Queue<Event>();
         internal CursorLockMode CursorLock = CursorLockMode.None;
         internal bool CursorVisible = true;
         internal RenderTexture ActiveRenderTexture;
         internal Material DefaultUiMaterial;
-        internal readonly Dictionary<int, TMPro.TMP_SpriteAsset> SpriteAssets = new Dictionary<int, TMPro.TMP_SpriteAsset>();
         internal UnityEngine.Random.State RandomState;
         internal readonly CoroutineRunner Coroutines = new CoroutineRunner();
         internal int NextId;
@@ -164,7 +161,6 @@ namespace StandIn.Unity
         internal readonly List<Object> _objects = new List<Object>();
         internal readonly List<MonoBehaviour> _behaviours = new List<MonoBehaviour>();
         readonly List<Object> _destroyQueue = new List<Object>();
-        readonly List<(Object obj, float at)> _delayedDestroys = new List<(Object, float)>();
         readonly List<MonoBehaviour> _startQueue = new List<MonoBehaviour>();
 
         internal void Register(Object o) { o._id = ++NextId; _objects.Add(o); }
@@ -180,10 +176,9 @@ namespace StandIn.Unity
         }
         internal void AddBehaviour(MonoBehaviour b) { _behaviours.Add(b); _startQueue.Add(b); }
 
-        internal void QueueDestroy(Object o, float delay)
+        internal void QueueDestroy(Object o)
         {
-            if (delay > 0f) _delayedDestroys.Add((o, Time + delay));
-            else if (!_destroyQueue.Contains(o)) _destroyQueue.Add(o);
+            if (!_destroyQueue.Contains(o)) _destroyQueue.Add(o);
         }
 
         void RunStarts()
@@ -208,8 +203,6 @@ namespace StandIn.Unity
 
         internal void FlushDestroys()
         {
-            for (int i = _delayedDestroys.Count - 1; i >= 0; i--)
-                if (_delayedDestroys[i].at <= Time) { QueueDestroy(_delayedDestroys[i].obj, 0f); _delayedDestroys.RemoveAt(i); }
             for (int guard = 0; guard < 100 && _destroyQueue.Count > 0; guard++)
             {
                 var batch = _destroyQueue.ToArray();

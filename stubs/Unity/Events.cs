@@ -18,8 +18,6 @@ namespace UnityEngine.Events
         /// <summary>Stand-in only: registers a persistent call (as the editor would serialize it) to a parameterless method of the target.</summary>
         public void AddPersistentCall(Object target, string methodName) => _persistent.Add((target, methodName));
 
-        public abstract void RemoveAllListeners();
-
         protected void InvokePersistent()
         {
             foreach (var (target, method) in _persistent.ToArray())
@@ -52,7 +50,6 @@ namespace UnityEngine.Events
         List<UnityAction> _listeners = new List<UnityAction>();
         public UnityEvent() { }
         public void AddListener(UnityAction call) { if (call != null) _listeners.Add(call); }
-        public override void RemoveAllListeners() => _listeners.Clear();
         internal override void ClearRuntime() => _listeners = new List<UnityAction>();
 
         /// <summary>Persistent calls first, then runtime listeners, in the order added.</summary>

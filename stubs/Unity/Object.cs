@@ -16,7 +16,6 @@ namespace UnityEngine
     }
 
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
     public class Object
     {
@@ -56,12 +55,11 @@ namespace UnityEngine
         public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
 
         // ---- destruction ----
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
             if (IsNull(obj)) return;
             if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted; destroy the GameObject instead."); return; }
-            obj._world.QueueDestroy(obj, t);
+            obj._world.QueueDestroy(obj);
         }
 
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
@@ -101,15 +99,12 @@ namespace UnityEngine
         }
 
         // ---- finding ----
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-            => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => Find(EngineWorld.W, type, findObjectsInactive == FindObjectsInactive.Include, sortMode).ToArray();
+        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Find(EngineWorld.W, type, sortMode).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-            => Find(EngineWorld.W, typeof(T), false, sortMode).Cast<T>().ToArray();
+            => Find(EngineWorld.W, typeof(T), sortMode).Cast<T>().ToArray();
 
-        // Scene objects (and runtime ScriptableObjects) of the type; inactive ones only when asked; never assets or prefabs.
-        static IEnumerable<Object> Find(EngineWorld w, Type type, bool includeInactive, FindObjectsSortMode sort)
+        // Active scene objects (and runtime ScriptableObjects) of the type; never assets or prefabs.
+        static IEnumerable<Object> Find(EngineWorld w, Type type, FindObjectsSortMode sort)
         {
             var list = new List<Object>();
             foreach (var o in w._objects.ToArray())
@@ -118,11 +113,11 @@ namespace UnityEngine
                 switch (o)
                 {
                     case GameObject g:
-                        if (g._assetHierarchy || !(includeInactive || g.activeInHierarchy)) continue;
+                        if (g._assetHierarchy || !g.activeInHierarchy) continue;
                         break;
                     case Component c:
                         var cg = c._go;
-                        if (cg == null || cg._assetHierarchy || !(includeInactive || cg.activeInHierarchy)) continue;
+                        if (cg == null || cg._assetHierarchy || !cg.activeInHierarchy) continue;
                         break;
                     case ScriptableObject _: break;
                     default: continue;
@@ -134,34 +129,20 @@ namespace UnityEngine
         }
 
         // ---- instantiation ----
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneAny(original, parent, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneAny(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)CloneAny(original, parent, worldPositionStays, null, null);
+            => (T)CloneAny(original, parent, worldPositionStays);
 
-        static Object CloneAny(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
+        // Hierarchies only: the original is a GameObject or one of its components.
+        static Object CloneAny(Object original, Transform parent, bool worldStays)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (srcGo == null)
-            {
-                var copy = (Object)original.MemberwiseClone();
-                copy.InitClone(EngineWorld.W);
-                copy.SetName(original.name + "(Clone)");
-                copy.AfterClone(null);
-                if (copy is ScriptableObject so) so.Wake();
-                return copy;
-            }
+            GameObject srcGo = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             var root = srcGo.CloneHierarchy(map);
             root.SetName(srcGo.name + "(Clone)");
             var t = root.transform;
-            if (pos.HasValue)
-            {
-                if (parent != null) t.SetParentRaw(parent);
-                t.position = pos.Value;
-                t.rotation = rot.Value;
-            }
-            else if (parent != null)
+            if (parent != null)
             {
                 if (worldStays)
                 {
@@ -254,8 +235,6 @@ namespace UnityEngine
             SendScriptableMessage("OnEnable");
         }
 
-        // Serialized lists and arrays of a copy are its own.
-        internal override void AfterClone(Dictionary<Object, Object> map) => RemapFields(this, typeof(ScriptableObject), map);
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
 
         internal override void OnEngineDestroy()

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's rendering assets and scene parts: Texture/Texture2D (pixels kept), RenderTexture, Sprite, Shader,
-// Material (colours/floats/textures/keywords kept), Mesh, MeshFilter, Renderer/SkinnedMeshRenderer (world bounds),
+// Material (colours/floats/keywords kept), Mesh, MeshFilter, Renderer/SkinnedMeshRenderer (world bounds),
 // Light, Rigidbody, Graphics. Not rebuilt: the renderer. Graphics.Blit/DrawMesh draw nothing; Texture2D.ReadPixels reads back
 // transparent pixels, since nothing was rendered.
 using System;
@@ -28,26 +28,18 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         Color32[] _pixels;
-        public TextureFormat format { get; }
-        public int mipmapCount { get; }
-        /// <summary>How many times Apply was called (uploads to the GPU, in the real engine).</summary>
-        internal int AppliedCount;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive");
             _width = width; _height = height;
-            format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(width, height), 2)) : 1;
             // Starts transparent black.
             _pixels = new Color32[width * height];
         }
 
         public override int width { get => _width; set => throw new InvalidOperationException("Texture2D size is fixed; use Reinitialize"); }
         public override int height { get => _height; set => throw new InvalidOperationException("Texture2D size is fixed; use Reinitialize"); }
-
-        internal override void InitClone(EngineWorld w) { base.InitClone(w); _pixels = (Color32[])_pixels.Clone(); }
 
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixels32(Color32[] colors)
@@ -56,7 +48,8 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, _pixels.Length);
         }
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) => AppliedCount++;
+        /// <summary>Uploads to the GPU, in the real engine; there is none here.</summary>
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
         /// <summary>Copies the given rect of the active render target; nothing renders here, so the copied pixels are transparent.</summary>
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
@@ -79,9 +72,6 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        bool _created;
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
         internal bool _temporary;
 
@@ -89,12 +79,10 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             _width = width; _height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
-        public bool Create() { _created = true; return true; }
-        public void Release() => _created = false;
+        public bool Create() => true;
+        public void Release() { }
 
         public static RenderTexture active { get => EngineWorld.W.ActiveRenderTexture; set => EngineWorld.W.ActiveRenderTexture = value; }
 
@@ -118,11 +106,8 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        /// <summary>Pivot in pixels from the rect's bottom-left, as Unity reports it.</summary>
-        public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public SpriteMeshType meshType { get; private set; }
 
         Sprite() { }
 
@@ -136,8 +121,7 @@ namespace UnityEngine
                 throw new ArgumentException("Could not create sprite: the rect lies outside the texture");
             return new Sprite
             {
-                texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit > 0f ? pixelsPerUnit : 100f, meshType = meshType, border = border
+                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit > 0f ? pixelsPerUnit : 100f, border = border
             };
         }
     }
@@ -156,24 +140,15 @@ namespace UnityEngine
     {
         readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
-        readonly Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();
-        readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
         readonly HashSet<string> _keywords = new HashSet<string>();
-
-        public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
 
         internal Material(string name) { this.name = name; }
         public Material(Material source)
         {
             if (source == null) throw new ArgumentNullException(nameof(source));
             name = source.name;
-            shader = source.shader;
-            renderQueue = source.renderQueue;
             foreach (var kv in source._colors) _colors[kv.Key] = kv.Value;
             foreach (var kv in source._floats) _floats[kv.Key] = kv.Value;
-            foreach (var kv in source._vectors) _vectors[kv.Key] = kv.Value;
-            foreach (var kv in source._textures) _textures[kv.Key] = kv.Value;
             _keywords.UnionWith(source._keywords);
         }
 
@@ -182,23 +157,6 @@ namespace UnityEngine
         public void SetFloat(int id, float v) => _floats[id] = v;
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-
-        internal override void InitClone(EngineWorld w)
-        {
-            base.InitClone(w);
-            // A cloned material gets its own property tables.
-            var src = this;
-            var fields = typeof(Material).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            foreach (var f in fields)
-            {
-                var v = f.GetValue(src);
-                if (v is Dictionary<int, Color> dc) f.SetValue(this, new Dictionary<int, Color>(dc));
-                else if (v is Dictionary<int, float> df) f.SetValue(this, new Dictionary<int, float>(df));
-                else if (v is Dictionary<int, Vector4> dv) f.SetValue(this, new Dictionary<int, Vector4>(dv));
-                else if (v is Dictionary<int, Texture> dt) f.SetValue(this, new Dictionary<int, Texture>(dt));
-                else if (v is HashSet<string> hs) f.SetValue(this, new HashSet<string>(hs));
-            }
-        }
     }
 
     public sealed class Mesh : Object

@@ -1,7 +1,7 @@
 // Stand-in for TextMesh Pro: TMP_Text keeps its text and every setting the plug-in uses; preferred sizes and textBounds are
 // estimated from the character count (rich-text tags stripped, a sprite tag counts as one glyph), the font size, character and
 // line spacing, and word wrapping at the rect width. Also the font/sprite assets, the enums, ShaderUtilities property ids,
-// MaterialReferenceManager (per world) and TMP_TextUtilities.GetSimpleHashCode.
+// MaterialReferenceManager and TMP_TextUtilities.GetSimpleHashCode.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -59,18 +59,11 @@ namespace TMPro
         public static string Keyword_Underlay = "UNDERLAY_ON";
     }
 
-    /// <summary>Sprite assets available to &lt;sprite&gt; tags, per world, by name hash.</summary>
+    /// <summary>Registers sprite assets for &lt;sprite&gt; tags; nothing is drawn here, so nothing looks them up.</summary>
     public static class MaterialReferenceManager
     {
-        public static void AddSpriteAsset(TMP_SpriteAsset spriteAsset)
-        {
-            if (spriteAsset != null) AddSpriteAsset(TMP_TextUtilities.GetSimpleHashCode(spriteAsset.name), spriteAsset);
-        }
-        public static void AddSpriteAsset(int hashCode, TMP_SpriteAsset spriteAsset)
-        {
-            var d = EngineWorld.W.SpriteAssets;
-            if (spriteAsset != null && !d.ContainsKey(hashCode)) d[hashCode] = spriteAsset;
-        }
+        public static void AddSpriteAsset(TMP_SpriteAsset spriteAsset) { }
+        public static void AddSpriteAsset(int hashCode, TMP_SpriteAsset spriteAsset) { }
     }
 
     public static class TMP_TextUtilities
@@ -93,7 +86,7 @@ namespace TMPro
         // Estimation constants, in units of the font size.
         const float GlyphWidth = 0.55f, SpaceWidth = 0.3f, LineHeight = 1.2f, BoldWidth = 1.06f;
 
-        public virtual string text { get => _text; set { value ??= ""; if (_text != value) { _text = value; SetVerticesDirty(); } } }
+        public virtual string text { get => _text; set => _text = value ?? ""; }
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
@@ -143,7 +136,7 @@ namespace TMPro
             if (_fontMaterial != null) _fontMaterial = new Material(_fontMaterial);
         }
 
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => _verticesDirty = false;
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
 
         string Parse(string s)
         {
@@ -234,14 +227,6 @@ namespace TMPro
                          : r.center.y;
                 return new Bounds(new Vector3(cx, cy, 0f), new Vector3(size.x, size.y, 0f));
             }
-        }
-
-        /// <summary>One quad over the text bounds (glyphs are not drawn).</summary>
-        protected override void OnPopulateMesh(VertexHelper vh)
-        {
-            var b = textBounds;
-            if (b.size.x <= 0f) { vh.Clear(); return; }
-            Quad(vh, new Rect(b.min.x, b.min.y, b.size.x, b.size.y), color, new Rect(0f, 0f, 1f, 1f));
         }
     }
 

@@ -19,7 +19,6 @@ namespace UnityEngine.UI
     public class VertexHelper : System.IDisposable
     {
         readonly List<Vector3> _positions = new List<Vector3>();
-        readonly List<Color32> _colors = new List<Color32>();
         readonly List<Vector4> _uv0 = new List<Vector4>();
         readonly List<int> _indices = new List<int>();
 
@@ -27,10 +26,10 @@ namespace UnityEngine.UI
         public IReadOnlyList<Vector4> uv0 => _uv0;
         public IReadOnlyList<int> indices => _indices;
 
-        public void Clear() { _positions.Clear(); _colors.Clear(); _uv0.Clear(); _indices.Clear(); }
+        public void Clear() { _positions.Clear(); _uv0.Clear(); _indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
         {
-            _positions.Add(position); _colors.Add(color); _uv0.Add(uv0);
+            _positions.Add(position); _uv0.Add(uv0);
         }
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
@@ -44,18 +43,15 @@ namespace UnityEngine.UI
 
     public abstract class Graphic : UIBehaviour
     {
-        Color _color = Color.white;
         Material _material;
-        internal bool _verticesDirty = true;
 
-        public virtual Color color { get => _color; set { if (_color != value) { _color = value; SetVerticesDirty(); } } }
+        public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public virtual Material material { get => _material != null ? _material : defaultMaterial; set => _material = value; }
         public virtual Material defaultMaterial => Canvas.GetDefaultCanvasMaterial();
-        public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
 
-        public virtual void SetVerticesDirty() => _verticesDirty = true;
+        public virtual void SetVerticesDirty() { }
 
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
 
@@ -78,7 +74,6 @@ namespace UnityEngine.UI
         {
             var vh = new VertexHelper();
             OnPopulateMesh(vh);
-            _verticesDirty = false;
             return vh;
         }
     }
@@ -91,36 +86,18 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple = 0, Sliced = 1 }
 
-        Sprite _sprite;
-        public Sprite sprite { get => _sprite; set { if (!ReferenceEquals(_sprite, value)) { _sprite = value; SetVerticesDirty(); } } }
-        public Sprite overrideSprite { get; set; }
+        public Sprite sprite { get; set; }
         public Type type { get; set; } = Type.Simple;
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public override Texture mainTexture => (overrideSprite ?? sprite)?.texture;
-
-        protected override void OnPopulateMesh(VertexHelper vh)
-        {
-            var s = overrideSprite ?? sprite;
-            var uv = new Rect(0f, 0f, 1f, 1f);
-            if (s != null && s.texture != null)
-            {
-                var tr = s.textureRect;
-                uv = new Rect(tr.x / s.texture.width, tr.y / s.texture.height, tr.width / s.texture.width, tr.height / s.texture.height);
-            }
-            Quad(vh, GetPixelAdjustedRect(), color, uv);
-        }
     }
 
     public class RawImage : MaskableGraphic
     {
-        Texture _texture;
-        Rect _uvRect = new Rect(0f, 0f, 1f, 1f);
-        public Texture texture { get => _texture; set { if (!ReferenceEquals(_texture, value)) { _texture = value; SetVerticesDirty(); } } }
-        public Rect uvRect { get => _uvRect; set { if (_uvRect != value) { _uvRect = value; SetVerticesDirty(); } } }
-        public override Texture mainTexture => _texture;
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
-        protected override void OnPopulateMesh(VertexHelper vh) => Quad(vh, GetPixelAdjustedRect(), color, _uvRect);
+        protected override void OnPopulateMesh(VertexHelper vh) => Quad(vh, GetPixelAdjustedRect(), color, uvRect);
     }
 
     public class Selectable : UIBehaviour
