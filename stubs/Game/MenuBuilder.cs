@@ -240,10 +240,7 @@ public static class MenuBuilder
 
     private static RectTransform Rect(Transform parent, string name, Vector2 anchor, Vector2 pivot, Vector2 pos, Vector2 size)
     {
-        var go = new GameObject(name);
-        var rt = go.AddComponent<RectTransform>();
-        rt.SetParent(parent, false);
-        go.layer = 5;
+        var rt = Child(parent, name);
         rt.anchorMin = anchor;
         rt.anchorMax = anchor;
         rt.pivot = pivot;
@@ -254,15 +251,22 @@ public static class MenuBuilder
 
     private static RectTransform Stretch(Transform parent, string name)
     {
-        var go = new GameObject(name);
-        var rt = go.AddComponent<RectTransform>();
-        rt.SetParent(parent, false);
-        go.layer = 5;
+        var rt = Child(parent, name);
         rt.anchorMin = Vector2.zero;
         rt.anchorMax = Vector2.one;
         rt.pivot = Mid;
         rt.offsetMin = Vector2.zero;
         rt.offsetMax = Vector2.zero;
+        return rt;
+    }
+
+    /// <summary>A new UI object (layer 5) under the parent.</summary>
+    private static RectTransform Child(Transform parent, string name)
+    {
+        var go = new GameObject(name);
+        var rt = go.AddComponent<RectTransform>();
+        rt.SetParent(parent, false);
+        go.layer = 5;
         return rt;
     }
 
