@@ -144,14 +144,13 @@ namespace UnityEngine
             var t = root.transform;
             if (parent != null)
             {
+                t.SetParentRaw(parent);
+                // With worldPositionStays, the copy keeps the original's world placement.
                 if (worldStays)
                 {
-                    // The copy keeps the original's world placement.
-                    t.SetParentRaw(parent);
                     t.position = srcGo.transform.position;
                     t.rotation = srcGo.transform.rotation;
                 }
-                else t.SetParentRaw(parent);
             }
             foreach (var kv in map) kv.Value.AfterClone(map);
             root.Activate();
