@@ -394,7 +394,7 @@ internal static class CrtKit
     /// </summary>
     public static Texture2D HousingTexture(float wf, float hf, float inset, float holeBottom, float outerRadius, float holeRadius)
     {
-        var key = $"housing{wf}_{hf}_{inset}_{holeBottom}";
+        var key = $"housing{wf}_{hf}_{inset}_{holeBottom}_{outerRadius}_{holeRadius}";
         if (_textures.TryGetValue(key, out var t)) return t;
         var W = (int)wf;
         var H = (int)hf;

@@ -570,12 +570,12 @@ namespace SkinTrade
             if (!Ready) { error = "save data not ready"; return false; }
             foreach (var id in giveSkins)
                 if (!Owns(id) || !IsTradeable(id)) { error = "you no longer own " + DisplayName(id); return false; }
+            if (giveTokens != null && giveTokens.Any(c => c > 0) && Tokens == null) { error = "coins not supported"; return false; }
             // Each requested count is compared with the owned count at the same rarity position.
             // Entries in giveTokens beyond the known rarities are not checked.
             var counts = TokenCounts();
             for (int i = 0; i < counts.Length; i++)
                 if (At(giveTokens, i) > counts[i]) { error = "not enough coins"; return false; }
-            if (giveTokens != null && giveTokens.Any(c => c > 0) && Tokens == null) { error = "coins not supported"; return false; }
             return true;
         }
 

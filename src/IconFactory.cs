@@ -54,7 +54,8 @@ namespace SkinTrade
         public static bool TryGet(int id, out Icon icon)
         {
             if (_cache.TryGetValue(id, out icon)) return true;
-            if (_queued.Add(id)) _queue.Enqueue(id);
+            // An id whose load is pending waits for PollLoads and is not queued again.
+            if (!_loading.ContainsKey(id) && _queued.Add(id)) _queue.Enqueue(id);
             return false;
         }
 

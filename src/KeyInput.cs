@@ -21,8 +21,14 @@ namespace SkinTrade
         // Keyboard.current is a static property, so it is read with a null target.
         public static bool PressedThisFrame(KeyCode key)
         {
-            // A key seen by OnGUI this frame or the last one counts once.
-            if (_guiPressedFrame >= Time.frameCount - 1 && _guiKey == key) { _guiPressedFrame = -10; return true; }
+            // A key seen by OnGUI this frame or the last one counts once, and not at all when the
+            // Input System already reported it in the frame OnGUI saw it.
+            if (_guiPressedFrame >= Time.frameCount - 1 && _guiKey == key)
+            {
+                bool reported = _guiPressedFrame == _systemPressedFrame;
+                _guiPressedFrame = -10;
+                if (!reported) return true;
+            }
 
             // A press taken from OnGUI resets _guiPressedFrame, so it is reported only once.
             try
@@ -42,7 +48,9 @@ namespace SkinTrade
                 object kb = _current == null ? null : _current.GetValue(null);
                 if (kb == null) return false;
                 object btn = _keyProp?.GetValue(kb);
-                return btn != null && _wasPressed != null && (bool)_wasPressed.GetValue(btn);
+                bool pressed = btn != null && _wasPressed != null && (bool)_wasPressed.GetValue(btn);
+                if (pressed) _systemPressedFrame = Time.frameCount;
+                return pressed;
             }
             catch { return false; }
         }
@@ -64,7 +72,7 @@ namespace SkinTrade
         /// <summary>
         /// -10 is far enough back that no frame reads it as recent.
         /// </summary>
-        private static int _guiPressedFrame = -10;
+        private static int _guiPressedFrame = -10, _systemPressedFrame = -10;
         private static KeyCode _guiKey;
 
         /// <summary>The accept key, or the game's Interact binding while a gamepad is in use.</summary>

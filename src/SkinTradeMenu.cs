@@ -491,13 +491,13 @@ namespace SkinTrade
             // their position in the menu column as fallback.
             UnityEngine.UI.Button[] btns = go.GetComponentsInChildren<UnityEngine.UI.Button>(true);
             List<UnityEngine.UI.Button> col = MenuColumn(btns);
-            // With fewer than three column buttons, or no three distinct kept buttons, the copy is
-            // discarded. _template stays null and the next click retries.
-            if (col.Count < 3) { UnityEngine.Object.DestroyImmediate(go); return; }
+            // With fewer than three column buttons, or no three distinct kept buttons, the copy and
+            // its holder are discarded. _template stays null and the next click retries.
+            if (col.Count < 3) { UnityEngine.Object.DestroyImmediate(_holder); return; }
             UnityEngine.UI.Button first = ByEvent(btns, "ButtonEventContinue") ?? col[0];
             UnityEngine.UI.Button second = ByEvent(btns, "ButtonEventSettings") ?? col.FirstOrDefault(x => x != first);   // continue / settings
             UnityEngine.UI.Button last = ByEvent(btns, "ButtonEventQuit") ?? col[col.Count - 1];
-            if (second == null || second == last || first == last) { UnityEngine.Object.DestroyImmediate(go); return; }
+            if (second == null || second == last || first == last) { UnityEngine.Object.DestroyImmediate(_holder); return; }
 
             // The header color of the native pop-ups is captured for the mod's
             // own pop-ups.

@@ -557,7 +557,7 @@ internal sealed class SkinTradePage : MonoBehaviour
 			int hidden = receiptLines.Count - (MaxLines - 1);
 			// Long receipts keep their first MaxLines-3 lines, one marker line and their last two
 			// lines, so exactly MaxLines lines remain. For 25 lines that is 17 + 1 + 2 = 20.
-			receiptLines = receiptLines.Take(MaxLines - 3).Concat([$"  ... +{hidden - 2} MORE"])
+			receiptLines = receiptLines.Take(MaxLines - 3).Concat([$"  ... +{hidden} MORE"])
 				.Concat(receiptLines.Skip(receiptLines.Count - 2)).ToList();
 		}
 

@@ -212,9 +212,9 @@ namespace SkinTrade
 
         private Key DealTheirs => _meLeft ? _dealRight : _dealLeft;
 
-        private Lamp LampMine => _meLeft ? _lampRight : _lampLeft;
+        private Lamp LampMine => _meLeft ? _lampLeft : _lampRight;
 
-        private Lamp LampTheirs => _meLeft ? _lampLeft : _lampRight;
+        private Lamp LampTheirs => _meLeft ? _lampRight : _lampLeft;
 
         private static TradeManager M => TradeManager.Instance;
         /// <summary>

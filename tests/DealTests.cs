@@ -5,6 +5,7 @@ using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
+using StandIn.Unity;
 using Xunit;
 
 namespace SkinTrade.Tests
@@ -43,6 +44,10 @@ namespace SkinTrade.Tests
             run.Do("save " + who);
             return run.Lines.Skip(from).Single(l => l.StartsWith(who + " save: " + part)).Substring(who.Length + 7);
         }
+
+        /// <summary>The terminal's two lamps, left to right: lit or not.</summary>
+        private static bool[] Lamps(Run run, string who) => run.Host.World(who).Run(() => EngineWorld.Current.Objects.OfType<UnityEngine.UI.Image>()
+            .Where(i => i.name == "LampHot").OrderBy(i => i.rectTransform.anchoredPosition.x).Select(i => i.color.a > 0f).ToArray());
 
         private static int DealId(Run run) =>
             int.Parse(run.Lines.First(l => l.Contains(" proposed (initiator)")).Split("deal ")[1].Split(' ')[0]);
@@ -104,6 +109,9 @@ namespace SkinTrade.Tests
             Assert.Contains("THIS DEAL GIVES AWAY SKINS FROM YOUR PRESETS. / DEAL ANYWAY?", run.Sees("alice"));
             Clicks(run, "click alice YES");
             Assert.Contains("YOU PRESSED DEAL - PRESS IT AGAIN TO TAKE IT BACK", Tip(run, "alice", "Skin1"));
+            // Her lamp is the one beside her DEAL key: the left on her terminal, the right on his.
+            Assert.Equal(new[] { true, false }, Lamps(run, "alice"));
+            Assert.Equal(new[] { false, true }, Lamps(run, "bob"));
             // A second press before bob's takes the ready back: bob's press alone starts nothing.
             Clicks(run, "click alice DEAL", "click bob DEAL");
             Assert.Contains("IN THE DEAL - CLICK TO REMOVE", Tip(run, "alice", "Skin1"));
