@@ -282,11 +282,11 @@ namespace SkinTrade
             try
             {
                 var colors = Meta?.GetType().GetField("colors", All)?.GetValue(Meta) as IList;
-                var onto = new HashSet<int>(loadout);
+                var previewed = new HashSet<int>(loadout);
                 foreach (var id in received)
                 {
                     // Only received skins that are also in the previewed loadout affect colors.
-                    if (!onto.Contains(id)) continue;
+                    if (!previewed.Contains(id)) continue;
                     int t = AssetTypeIndex(id);
                     if (t < 0 || t >= result.Length) continue;
                     var c = Get(Asset(id), "defaultColor") as UnityEngine.Object;
@@ -598,7 +598,7 @@ namespace SkinTrade
                 var args = new object[ps.Length];
                 for (int i = 0; i < ps.Length; i++)
                     args[i] = ps[i].ParameterType == typeof(bool)
-                        ? (object)true
+                        ? true
                         : (ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null);
                 _updateLocal.Invoke(Meta, args);
             }
@@ -731,9 +731,9 @@ namespace SkinTrade
             try
             {
                 var avatar = LocalAvatar();
-                // The Unity cast also catches a destroyed avatar. A missing isDisabled value
+                // Unity's == also catches a destroyed avatar. A missing isDisabled value
                 // counts as enabled.
-                if ((UnityEngine.Object)avatar == (UnityEngine.Object)null || (bool?)Get(avatar, "isDisabled") == true) return false;
+                if (avatar == null || (bool?)Get(avatar, "isDisabled") == true) return false;
                 var send = avatar.GetType().GetMethods(All)
                     .FirstOrDefault(m => m.Name == "ChatMessageSend" && m.GetParameters().Length >= 1
                                          && m.GetParameters()[0].ParameterType == typeof(string));
@@ -1220,12 +1220,12 @@ namespace SkinTrade
         {
             var fonts = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();
             string wanted = (Plugin.TitleFontName ?? "").Trim();
-            TMP_FontAsset ch = null;
+            TMP_FontAsset chosen = null;
             if (wanted.Length > 0)
-                ch = fonts.FirstOrDefault(f => f.name.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0);
-            if (ch == null)
-                ch = fonts.FirstOrDefault(f => new[] { "logo", "title", "header" }.Any(k => f.name.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0));
-            return ch ?? GameFont();
+                chosen = fonts.FirstOrDefault(f => f.name.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0);
+            if (chosen == null)
+                chosen = fonts.FirstOrDefault(f => new[] { "logo", "title", "header" }.Any(k => f.name.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0));
+            return chosen ?? GameFont();
         }
 
         public static TMP_FontAsset GameFont()
@@ -1362,7 +1362,7 @@ namespace SkinTrade
                 if (pick == null)
                     pick = groups.FirstOrDefault(kv => L(kv.Key).Contains("soundmaster") || L(kv.Value.name) == "sound").Value
                         ?? groups.FirstOrDefault(kv => L(kv.Key).Contains("persistent")).Value
-                        ?? groups.FirstOrDefault(kv => L(kv.Key).Contains("sound") && !Other(L(kv.Key))).Value;
+                        ?? groups.FirstOrDefault(kv => L(kv.Key).Contains("sound") && !IsNonSfxChannel(L(kv.Key))).Value;
                 if (Plugin.Diagnostics)
                     Plugin.Log.LogInfo("[Diagnostics] audio channels: "
                         + string.Join(", ", groups.Select(kv => kv.Key + " (" + kv.Value.name + ")"))
@@ -1384,7 +1384,7 @@ namespace SkinTrade
         /// <summary>
         /// Expects lower-case input, as given by L().
         /// </summary>
-        private static bool Other(string n) => n.Contains("micro") || n.Contains("tts") || n.Contains("music")
+        private static bool IsNonSfxChannel(string n) => n.Contains("micro") || n.Contains("tts") || n.Contains("music")
             || n.Contains("spectate") || n.Contains("voice");
 
         // Game inputs through the InputManager, addressed by InputKey names.
@@ -1515,7 +1515,7 @@ namespace SkinTrade
             if (_inputKeyType == null)
             {
                 _inputKeyType = FindType("InputKey");
-                _rumbleType = t.GetNestedType("RumbleThockType", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+                _rumbleType = t.GetNestedType("RumbleThockType", All);
                 foreach (var m in t.GetMethods(All))
                 {
                     var ps = m.GetParameters();
@@ -1560,15 +1560,15 @@ namespace SkinTrade
                 var dirType = FindType("EnemyDirector");
                 var parentType = FindType("EnemyParent");
                 var dir = StaticInstance(dirType);
-                if (dir == null || parentType == (Type)null) return null;
+                if (dir == null || parentType == null) return null;
                 var names = new List<string>();
-                foreach (var load in new[] { "enemiesDifficulty1", "enemiesDifficulty2", "enemiesDifficulty3" })
+                foreach (var fieldName in new[] { "enemiesDifficulty1", "enemiesDifficulty2", "enemiesDifficulty3" })
                 {
-                    var list = dirType.GetField(load, All)?.GetValue(dir) as System.Collections.IEnumerable;
+                    var list = dirType.GetField(fieldName, All)?.GetValue(dir) as System.Collections.IEnumerable;
                     if (list == null) continue;
-                    foreach (var level in list)
+                    foreach (var entry in list)
                     {
-                        var spawnList = Get(level, "spawnObjects") as System.Collections.IEnumerable;
+                        var spawnList = Get(entry, "spawnObjects") as System.Collections.IEnumerable;
                         if (spawnList == null) continue;
                         foreach (var spawn in spawnList)
                         {
