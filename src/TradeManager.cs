@@ -97,7 +97,7 @@ namespace SkinTrade
         private int _lastSafety = -1;
 
         // lobby players without the mod — one chat line per sitting
-        private readonly Dictionary<int, float> _seenAt = new Dictionary<int, float>();
+        private readonly Dictionary<int, float> _seenFor = new Dictionary<int, float>();
         private readonly HashSet<int> _hinted = new HashSet<int>();
         private float _lastModHint = -999f;
         private int _oneSidedWith;
@@ -350,7 +350,7 @@ namespace SkinTrade
         private void CheckVersions()
         {
             if (_versionRoom == PhotonNetwork.CurrentRoom || Current != null) return;
-            System.Version mine = ParseVersion("1.0.4");
+            System.Version mine = ParseVersion(Plugin.Version);
             bool newer = false;
             foreach (Photon.Realtime.Player other in PhotonNetwork.PlayerListOthers)
             {
@@ -478,7 +478,7 @@ namespace SkinTrade
                 int signature = Signature(inventory, tokens);
                 if (signature != _lastInvSignature || force)
                 {
-                    props[PropVersion] = "1.0.4";
+                    props[PropVersion] = Plugin.Version;
                     props[PropInventory] = inventory;
                     props[PropTokens] = tokens;
                     props[PropAssetCount] = GameBridge.AssetCount;
@@ -501,10 +501,10 @@ namespace SkinTrade
                 if (sig != _publishedWornSig || force) { props[PropWorn] = worn; _publishedWornSig = sig; }
             }
 
-            if ((Storage.Version != _publishedWishVersion || force) && GameBridge.Ready)
+            if ((Storage.WishlistVersion != _publishedWishVersion || force) && GameBridge.Ready)
             {
                 props[PropWish] = Storage.WishIds();
-                _publishedWishVersion = Storage.Version;
+                _publishedWishVersion = Storage.WishlistVersion;
             }
 
             int tryOn = LocalTryOn && Current != null ? 1 : 0;
@@ -658,7 +658,7 @@ namespace SkinTrade
             if (_hintRoom != PhotonNetwork.CurrentRoom)
             {
                 _hintRoom = PhotonNetwork.CurrentRoom;
-                _seenAt.Clear();
+                _seenFor.Clear();
                 _hinted.Clear();
             }
 
@@ -669,10 +669,10 @@ namespace SkinTrade
             foreach (Photon.Realtime.Player other in PhotonNetwork.PlayerListOthers)
             {
                 if (other == null || _hinted.Contains(other.ActorNumber) || HasMod(other) || IsTurnedOff(other) || HasOvertime(other)) continue;
-                _seenAt.TryGetValue(other.ActorNumber, out float since);
-                if (stateOk && GameBridge.AvatarOf(other.ActorNumber) != null) since += Time.unscaledDeltaTime;
-                _seenAt[other.ActorNumber] = since;
-                if (since >= 25f) due.Add(other.ActorNumber);
+                _seenFor.TryGetValue(other.ActorNumber, out float seenFor);
+                if (stateOk && GameBridge.AvatarOf(other.ActorNumber) != null) seenFor += Time.unscaledDeltaTime;
+                _seenFor[other.ActorNumber] = seenFor;
+                if (seenFor >= 25f) due.Add(other.ActorNumber);
             }
             if (!stateOk || due.Count == 0 || now - _lastModHint < 120f) return;
 
@@ -1118,7 +1118,7 @@ namespace SkinTrade
 
         public bool PartnerTryingOn
         {
-            get { bool on = PartnerPlayer?.CustomProperties[PropTryOn] is bool b && b; return on; }
+            get { return PartnerPlayer?.CustomProperties[PropTryOn] is bool b && b; }
         }
 
         public bool CanRemoveSkin(int id)
@@ -1155,9 +1155,9 @@ namespace SkinTrade
                 }
                 else
                 {
-                    HashSet<int> mine = sideA ? unlocks : theirs;
-                    HashSet<int> others = sideA ? theirs : unlocks;
-                    if (!GameBridge.IsTradeable(value) || !mine.Contains(value) || others.Contains(value)) return false;
+                    HashSet<int> owned = sideA ? unlocks : theirs;
+                    HashSet<int> otherOwned = sideA ? theirs : unlocks;
+                    if (!GameBridge.IsTradeable(value) || !owned.Contains(value) || otherOwned.Contains(value)) return false;
                     // Worn skins can't be offered.
                     if ((sideA ? GameBridge.EquippedList() : WornBy(other).ToList()).Contains(value)) return false;
                     list.Add(value);
@@ -1167,16 +1167,16 @@ namespace SkinTrade
             else
             {
                 if (value < 0 || value >= s.MyTokens.Length || !GameBridge.TokensAvailable) return false;
-                int[] mine = sideA ? s.MyTokens : s.TheirTokens;
+                int[] sideTokens = sideA ? s.MyTokens : s.TheirTokens;
                 int[] byMe = sideA ? s.MyTokByMe : s.TheirTokByMe;
                 int total = sideA ? GameBridge.TokenCounts()[value] : TokensOf(other).ElementAtOrDefault(value);
-                int target = Mathf.Clamp(mine[value] + delta, 0, total);
-                int own = local ? byMe[value] : mine[value] - byMe[value];
-                if (target < mine[value]) target = Mathf.Max(target, mine[value] - own);   // Never remove someone else's
-                if (target == mine[value]) return false;
-                if (local) byMe[value] = Mathf.Clamp(byMe[value] + target - mine[value], 0, target);
+                int target = Mathf.Clamp(sideTokens[value] + delta, 0, total);
+                int own = local ? byMe[value] : sideTokens[value] - byMe[value];
+                if (target < sideTokens[value]) target = Mathf.Max(target, sideTokens[value] - own);   // Never remove someone else's
+                if (target == sideTokens[value]) return false;
+                if (local) byMe[value] = Mathf.Clamp(byMe[value] + target - sideTokens[value], 0, target);
                 else byMe[value] = Mathf.Min(byMe[value], target);
-                mine[value] = target;
+                sideTokens[value] = target;
             }
 
             s.Rev++;
