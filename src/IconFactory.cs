@@ -172,7 +172,7 @@ namespace SkinTrade
 
         private static object StartLoad(object asset)
         {
-            object key = asset.GetType().GetField("iconRef", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(asset);
+            object key = asset.GetType().GetField("iconRef", Inst)?.GetValue(asset);
             // A missing or null iconRef means no published icon, and Make goes on to Fallback.
             if (key == null) return null;
             var valid = key.GetType().GetMethod("RuntimeKeyIsValid", Type.EmptyTypes);
@@ -268,7 +268,7 @@ namespace SkinTrade
             // Computed once and shared by the render step and the texture step.
             var candidates = Values(asset).Where(Alive).ToList();
 
-            // 3 - the model, rendered with the game's own engine.
+            // 4 - the model, rendered with the game's own engine.
             if (!_renderBroken)
             {
                 // Once a render has thrown, _renderBroken skips this step for every later icon.
@@ -286,7 +286,7 @@ namespace SkinTrade
                 }
             }
 
-            // 4 - any picture at all, left as it comes.
+            // 5 - any picture at all, left as it comes.
             var anyTexture = candidates.OfType<Texture>().FirstOrDefault();
             if (anyTexture != null) { _byTexture++; return new Icon { Texture = anyTexture }; }
 
@@ -318,7 +318,7 @@ namespace SkinTrade
             // on that.
             _cam.backgroundColor = new Color(0, 0, 0, 0);
             // Bit 31 is Layer, so the camera sees only meshes drawn on that layer.
-            _cam.cullingMask = unchecked((int)0x80000000);  // the icon layer only
+            _cam.cullingMask = 1 << Layer;  // the icon layer only
             _cam.fieldOfView = 22f;
             _cam.allowHDR = false;
             _cam.allowMSAA = false;
@@ -338,7 +338,7 @@ namespace SkinTrade
             l.intensity = intensity;
             l.color = new Color(1f, 0.96f, 0.9f);
             // Same mask as the camera, so these lights reach only the icon layer.
-            l.cullingMask = unchecked((int)0x80000000);
+            l.cullingMask = 1 << Layer;
             l.shadows = LightShadows.None;
         }
 
@@ -425,10 +425,10 @@ namespace SkinTrade
                     var mats = p.Materials;
                     // Submeshes beyond the material count reuse the last material. A null material
                     // skips that submesh.
-                    Material ok = mats != null && mats.Length > 0 ? mats[Mathf.Min(sub, mats.Length - 1)] : null;
+                    Material mat = mats != null && mats.Length > 0 ? mats[Mathf.Min(sub, mats.Length - 1)] : null;
                     // Queued for _cam only, on the icon layer, and drawn by the Render() call
                     // below.
-                    if (ok != null) UnityEngine.Graphics.DrawMesh(p.Mesh, view * p.Matrix, ok, Layer, _cam, sub);
+                    if (mat != null) UnityEngine.Graphics.DrawMesh(p.Mesh, view * p.Matrix, mat, Layer, _cam, sub);
                 }
 
             try { _cam.Render(); return true; }

@@ -47,19 +47,19 @@ namespace SkinTrade
                 LeftStick = Stick(pad, "leftStick");
                 RightStick = Stick(pad, "rightStick");
                 Button(pad, "buttonSouth", out ADown, out AUp, out AHeld);
-                // Only A keeps its release and held state. _a and _b just take the unused outputs.
-                Button(pad, "buttonEast", out BDown, out var _a, out var _b);
-                Button(pad, "buttonWest", out XDown, out _b, out _a);
-                Button(pad, "buttonNorth", out YDown, out _a, out _b);
-                Button(pad, "leftShoulder", out LBDown, out _b, out _a);
-                Button(pad, "rightShoulder", out RBDown, out _a, out _b);
+                // Only A keeps its release and held state.
+                Button(pad, "buttonEast", out BDown, out _, out _);
+                Button(pad, "buttonWest", out XDown, out _, out _);
+                Button(pad, "buttonNorth", out YDown, out _, out _);
+                Button(pad, "leftShoulder", out LBDown, out _, out _);
+                Button(pad, "rightShoulder", out RBDown, out _, out _);
                 var dpad = Get(pad, "dpad");
                 if (dpad != null)
                 {
-                    Button(dpad, "up", out UpDown, out _b, out _a);
-                    Button(dpad, "down", out DownDown, out _a, out _b);
-                    Button(dpad, "left", out LeftDown, out _b, out _a);
-                    Button(dpad, "right", out RightDown, out _a, out _b);
+                    Button(dpad, "up", out UpDown, out _, out _);
+                    Button(dpad, "down", out DownDown, out _, out _);
+                    Button(dpad, "left", out LeftDown, out _, out _);
+                    Button(dpad, "right", out RightDown, out _, out _);
                 }
                 // Any stick movement past the dead zone, or any press, marks the pad as in use
                 // this frame. AUp alone does not.

@@ -13,8 +13,7 @@ internal static class Sfx
     public const float PrinterFeed = 0.06f;
     /// <summary>
     /// Each printed line is one PrintLine plus one Feed segment, so 0.15 + 0.06 = 0.21 s.
-    /// PrinterClip uses these same numbers as literals, so change both together. A 3-line clip
-    /// lasts 0.3 + 3 × 0.21 + 0.25 = 1.18 s.
+    /// A 3-line clip lasts 0.3 + 3 × 0.21 + 0.25 = 1.18 s.
     /// </summary>
     public const float PrinterLine = PrinterPrint + PrinterFeed;
     public const float PrinterTail = 0.25f;
@@ -289,8 +288,8 @@ internal static class Sfx
 
     private static float[] BlipClip()
     {
-        var len = Buffer(0.055f);
-        for (var i = 0; i < len.Length; i++)
+        var s = Buffer(0.055f);
+        for (var i = 0; i < s.Length; i++)
         {
             var t = i / (float)Rate;
             var env = Mathf.Min(1f, i / 120f) * Mathf.Exp(-t * 38f);
@@ -300,10 +299,10 @@ internal static class Sfx
             var v = (sq * 0.5f + sine) * env;
             // Quantizing to steps of 1/8 gives the blip a coarse, low-bit sound.
             v = Mathf.Round(v * 8f) / 8f;
-            len[i] = v * 0.45f;
+            s[i] = v * 0.45f;
         }
 
-        return len;
+        return s;
     }
 
     private static float[] CrtOnClip()
@@ -364,14 +363,14 @@ internal static class Sfx
 
     private static float[] PrinterClip(int lines)
     {
-        var parts = new List<float[]> { Feed(0.3f) };
+        var parts = new List<float[]> { Feed(PrinterLead) };
         for (var i = 0; i < lines; i++)
         {
-            parts.Add(PrintLine(0.15f));
-            parts.Add(Mix(Feed(0.06f), Noise(0.008f, 0.5f, 500f)));
+            parts.Add(PrintLine(PrinterPrint));
+            parts.Add(Mix(Feed(PrinterFeed), Noise(0.008f, 0.5f, 500f)));
         }
 
-        parts.Add(Feed(0.25f));
+        parts.Add(Feed(PrinterTail));
         return Concat(parts.ToArray());
     }
 

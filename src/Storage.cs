@@ -67,11 +67,11 @@ namespace SkinTrade
                     Plugin.Log.LogWarning("Backup: no meta save file found in " + root + " - only the snapshot was written.");
 
                 // Keep the newest N backups.
-                var old = new DirectoryInfo(BackupDir).GetDirectories().OrderByDescending(d => d.Name).ToList();
+                var backups = new DirectoryInfo(BackupDir).GetDirectories().OrderByDescending(d => d.Name).ToList();
                 // The stamp format sorts by name in time order, so descending name order puts the
                 // newest backups first. Math.Max keeps at least one folder, the one just written,
                 // even when BackupKeep is zero or negative.
-                foreach (var d in old.Skip(Math.Max(1, Plugin.BackupKeep))) d.Delete(true);
+                foreach (var d in backups.Skip(Math.Max(1, Plugin.BackupKeep))) d.Delete(true);
             }
             catch (Exception e) { Plugin.Log.LogWarning("Backup before deal failed: " + e.Message); }
         }
@@ -107,7 +107,7 @@ namespace SkinTrade
                             if (r != null) _receipts.Add(r);
                         }
                     // The file is oldest first, so reversing here gives newest first in memory.
-                    _receipts.Reverse();   // file is oldest first -> keep it in memory newest first
+                    _receipts.Reverse();
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("Reading receipts failed: " + e.Message); }
                 return _receipts;
@@ -350,14 +350,14 @@ namespace SkinTrade
             var key = GameBridge.AssetKey(id);
             if (string.IsNullOrEmpty(key)) return;
             if (!Wishlist.Remove(key)) Wishlist.Add(key);
-            Version++;
+            WishlistVersion++;
             // Sorted so the file stays the same for the same set.
             try { Directory.CreateDirectory(Root); File.WriteAllLines(WishlistFile, Wishlist.OrderBy(k => k)); }
             catch (Exception e) { Plugin.Log.LogWarning("Saving wishlist failed: " + e.Message); }
         }
 
         /// <summary>Bumps on every change so the GUI knows to re-sort.</summary>
-        public static int Version { get; private set; } = 1;
+        public static int WishlistVersion { get; private set; } = 1;
 
         public static int[] WishIds()
         {

@@ -187,7 +187,7 @@ internal sealed class TradingSigns : MonoBehaviour
 
         var cheer = new Cheer { Actor = actor, At = Time.unscaledTime, Root = root };
 
-        cheer.Text = MakeText(root.transform, "DEAL!", 3.6f, new Color(1f, 0.84f, 0.2f));
+        cheer.Text = MakeText(root.transform, "DEAL!", 3.6f, UiKit.Yellow);
         cheer.Text.characterSpacing = 4f;
 
         for (int i = 0; i < 26; i++)

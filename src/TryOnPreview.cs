@@ -31,7 +31,7 @@ internal sealed class TryOnPreview
     /// <summary>
     /// -1 means "no framing pending" and "never framed"; a zero _createdAt keeps RevealAlpha at 0.
     /// </summary>
-    private float _framedAt = -1f, _createdAt, _frameHalf = -1f, _spin, _nextForce;
+    private float _frameDue = -1f, _createdAt, _frameHalf = -1f, _spin, _nextForce;
     /// <summary>How long the robot stays hidden while its cosmetics finish settling.</summary>
     private const float RevealDelay = 1.2f;
     private bool _failed;
@@ -169,10 +169,9 @@ internal sealed class TryOnPreview
     /// </summary>
     private void Fail(string why)
     {
-        _failed = true;
+        _failed = true; // stays off for the session
         Plugin.Log.LogWarning("Try-on preview not available: " + why);
         Destroy();
-        _failed = true; // stays off for the session
     }
 
     /// <summary>
@@ -214,7 +213,7 @@ internal sealed class TryOnPreview
 
             // Give the cosmetics a moment to finish their build animation, then frame the avatar.
             // Framing is the expensive bit, so only do it when something actually changed.
-            if (changed || _frameHalf < 0f) _framedAt = Mathf.Max(Time.unscaledTime + 0.15f, _createdAt + RevealDelay - 0.05f);
+            if (changed || _frameHalf < 0f) _frameDue = Mathf.Max(Time.unscaledTime + 0.15f, _createdAt + RevealDelay - 0.05f);
         }
         catch (Exception e)
         {
@@ -236,9 +235,9 @@ internal sealed class TryOnPreview
         SetLayer(_avatar.transform);
 
         // One-shot: cleared before framing, so each Apply schedules at most one Frame.
-        if (_framedAt >= 0f && Time.unscaledTime >= _framedAt)
+        if (_frameDue >= 0f && Time.unscaledTime >= _frameDue)
         {
-            _framedAt = -1f;
+            _frameDue = -1f;
             Frame();
         }
     }
