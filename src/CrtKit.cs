@@ -37,8 +37,7 @@ internal static class CrtKit
     private static Texture2D NewTex(int w, int h, TextureWrapMode wrap = TextureWrapMode.Clamp, FilterMode filter = FilterMode.Bilinear)
     {
         // No mipmaps: these textures are drawn near their own size.
-        var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { wrapMode = wrap, filterMode = filter };
-        return t;
+        return new Texture2D(w, h, TextureFormat.RGBA32, false) { wrapMode = wrap, filterMode = filter };
     }
 
     /// <summary>
@@ -234,10 +233,10 @@ internal static class CrtKit
                 // within 7px of the edge the wall is shaded: lighter toward the bottom, darker toward the top
                 var rim = Mathf.Clamp01(1f + d / 7f);
                 var fy = (float)y / (W - 1);
-                var slot = Mathf.SmoothStep(0f, 1f, fy); // 1 at the top, 0 at the bottom
+                var upper = Mathf.SmoothStep(0f, 1f, fy); // 1 at the top, 0 at the bottom
                 // On the edge (rim 1) this gives 0.35 at the bottom and 0.05 at the top. Away from
                 // the edge (rim 0) it is a flat 0.15.
-                var v = (byte)(Mathf.Clamp01(0.15f + rim * (0.20f * Mathf.Pow(1f - slot, 1.5f) - 0.10f * slot)) * 255f);
+                var v = (byte)(Mathf.Clamp01(0.15f + rim * (0.20f * Mathf.Pow(1f - upper, 1.5f) - 0.10f * upper)) * 255f);
                 px[y * W + x] = new Color32(v, v, v, (byte)(a * 255f));
             }
         tex.SetPixels32(px);
@@ -423,17 +422,17 @@ internal static class CrtKit
             if (alpha <= 0f) { px[y * W + x] = new Color32(0, 0, 0, 0); continue; }
             // the cabinet face: two scales of low-amplitude row grit plus a finer grain
             var grit = 0.07f * (Noise01(0, y, 11) - 0.5f) + 0.05f * (Noise01(1, y / 3, 17) - 0.5f) + 0.04f * (Noise01(x / 9, y, 13) - 0.5f);
-            var area = 0.82f + grit;
-            var hairline = Mathf.Clamp01(1f - dHole / 12f);
+            var face = 0.82f + grit;
+            var falloff = Mathf.Clamp01(1f - dHole / 12f);
             // around the window: darkening over the first 12px, then a bright lip just beyond; near the outer edge the
             // upper half is lightened and the lower half shaded
             var lip = Mathf.Clamp01(1f - (dHole - 12f) / 5f) * Mathf.Clamp01(dHole - 11f);
             // fy/H*2 is below 1 only in the upper half, so the lightening touches the top half
             // within 6px of the edge and the shading the bottom half within 8px.
-            var cuts = 0.18f * Mathf.Clamp01(1f + dOuter / 6f) * Mathf.Clamp01(1f - fy / H * 2f)
+            var edgeShade = 0.18f * Mathf.Clamp01(1f + dOuter / 6f) * Mathf.Clamp01(1f - fy / H * 2f)
                      - 0.15f * Mathf.Clamp01(1f + dOuter / 8f) * Mathf.Clamp01(fy / H * 2f - 1f);
-            var rust = 0.06f * (fy / H); // a slight darkening toward the bottom
-            var tone = Mathf.Clamp01(area - 0.42f * hairline * hairline + 0.12f * lip + cuts - rust);
+            var bottomDarken = 0.06f * (fy / H); // a slight darkening toward the bottom
+            var tone = Mathf.Clamp01(face - 0.42f * falloff * falloff + 0.12f * lip + edgeShade - bottomDarken);
             var v = (byte)(tone * 255f);
             px[y * W + x] = new Color32(v, v, v, (byte)(alpha * 255f));
         }
@@ -510,8 +509,8 @@ internal static class CrtKit
                 var ang = Mathf.Atan2(dx, dy) * Mathf.Rad2Deg; // 0° points straight up
                 var c = flat * (0.97f + 0.03f * (float)rng.NextDouble()); // faint printing grain
                 var fringe = Mathf.Min(x, W - 1 - x) / 30f;
-                var tone = Mathf.Min(y, H - 1 - y) / 24f;
-                c *= Mathf.Lerp(0.72f, 1f, Mathf.Clamp01(Mathf.Min(fringe, tone))); // a faint darkening toward the edges
+                var fringeV = Mathf.Min(y, H - 1 - y) / 24f;
+                c *= Mathf.Lerp(0.72f, 1f, Mathf.Clamp01(Mathf.Min(fringe, fringeV))); // a faint darkening toward the edges
                 // range arc: red → gold → green across 110°
                 if (Mathf.Abs(ang) <= 55f && ro >= innerR && ro <= outerR)
                 {
@@ -729,8 +728,8 @@ internal static class CrtKit
             for (var x = 0; x < w; x++)
             {
                 // a zigzag edge along the bottom: 16px period, up to 7px deep
-                var cy = Mathf.Abs(x % 16f - 8f) / 8f * 7f;
-                var a = y < cy ? 0f : 1f;
+                var edgeY = Mathf.Abs(x % 16f - 8f) / 8f * 7f;
+                var a = y < edgeY ? 0f : 1f;
                 var n = Noise01(x / 3, y / 3, 21) - 0.5f;
                 var v = 0.95f + 0.012f * n + 0.025f * (Mathf.PerlinNoise(x * 0.012f, y * 0.012f) - 0.5f);
                 // Two creases, at rows 151 and 356 near the centre column, sloping in opposite
@@ -805,9 +804,9 @@ internal static class CrtKit
                 var d = new Vector2(x + 0.5f - c, y + 0.5f - c).magnitude / c;
                 // Multiplying by c turns the normalised distance back into pixels for a 1px edge
                 // ramp. The ring spans 0.62–0.86 of the radius and the dot is 0.16 (about 5px).
-                var inner = Mathf.Clamp01(Mathf.Min(d - 0.62f, 0.86f - d) * c);
+                var ring = Mathf.Clamp01(Mathf.Min(d - 0.62f, 0.86f - d) * c);
                 var core = Mathf.Clamp01((0.16f - d) * c);
-                px[y * n + x] = new Color32(255, 255, 255, (byte)(Mathf.Max(inner, core) * 255f));
+                px[y * n + x] = new Color32(255, 255, 255, (byte)(Mathf.Max(ring, core) * 255f));
             }
         tex.SetPixels32(px);
         tex.Apply();
