@@ -115,7 +115,6 @@ namespace SkinTrade
                     .OrderBy(x => x.transform.position.y - baseY + Mathf.Abs(x.transform.position.x - main.transform.position.x) * 0.5f).FirstOrDefault();
             }
 
-            var baseRect = main.transform as RectTransform;
             // The clone is made under MAIN MENU's parent with local values kept, so it takes MAIN
             // MENU's look, size and MenuButton setup.
             GameObject go = Instantiate(main.gameObject, main.transform.parent, false);
@@ -129,12 +128,12 @@ namespace SkinTrade
             // In a layout group the copy goes right after MAIN MENU in sibling
             // order; otherwise it is placed one line below MAIN MENU and the
             // arrangement pass spaces the column.
-            bool grid = main.transform.parent.GetComponent<UnityEngine.UI.LayoutGroup>() != null;
-            if (grid)
+            bool inLayoutGroup = main.transform.parent.GetComponent<UnityEngine.UI.LayoutGroup>() != null;
+            if (inLayoutGroup)
             {
                 // A layout group positions its children by sibling order and would override a
                 // position set here; BeginArrange is skipped for the same reason.
-                rt.SetSiblingIndex(baseRect.GetSiblingIndex() + 1);
+                rt.SetSiblingIndex(main.transform.GetSiblingIndex() + 1);
             }
             else
             {
@@ -155,7 +154,7 @@ namespace SkinTrade
             go.SetActive(true);
             _injected = go;
             _injectedFor = esc;
-            if (!grid) BeginArrange(esc, btns, main);
+            if (!inLayoutGroup) BeginArrange(esc, btns, main);
             Plugin.Log.LogInfo("SkinTrade menu button added to the pause menu (below \"" + Label(main) + "\").");
             // The flag is consumed only when a button is newly created here; an adopted button
             // leaves it set. A failure leaves the hover unchanged.
@@ -201,14 +200,14 @@ namespace SkinTrade
             _main = main; _quit = qg;
             _quitNativeY = qg.transform.localPosition.y;
             _lastMainY = float.NaN; _lastStep = float.NaN;
-            Transform siblings = qg.transform.parent;
+            Transform container = qg.transform.parent;
             Vector3 qgWorld = qg.transform.position;
             float best = float.MaxValue;
             // The panel is the smallest non-button Image sibling whose world rectangle contains
             // QUIT's pivot. Corner 0 is bottom-left and corner 2 top-right.
-            for (int i = 0; i < siblings.childCount; i++)
+            for (int i = 0; i < container.childCount; i++)
             {
-                var t = siblings.GetChild(i) as RectTransform;
+                var t = container.GetChild(i) as RectTransform;
                 if (t == null || t.GetComponent<UnityEngine.UI.Button>() != null || t.GetComponent<UnityEngine.UI.Image>() == null) continue;
                 var c = new Vector3[4];
                 t.GetWorldCorners(c);
@@ -438,26 +437,26 @@ namespace SkinTrade
             FieldInfo pagF = PagesType.GetField("menuPage", All);
 
             // An existing registration is kept, so the pair is never added twice.
-            object natPages = null;
+            object escMenuPage = null;
             var prefabs = new List<GameObject>();   // native page instances (scroll lists to copy from)
             foreach (object e in list)
             {
                 if (e == null) continue;
                 var gp = pagF.GetValue(e) as GameObject;
-                if (gp != null && gp != null) prefabs.Add(gp);
+                if (gp != null) prefabs.Add(gp);
                 int iv = Convert.ToInt32(idxF.GetValue(e));
                 // A registration with a live page returns at once, before the remaining pages are
                 // collected.
-                if (iv == PageIndexValue) { var ex = pagF.GetValue(e) as GameObject; if (ex != null && ex != null) return true; }
-                if (iv == Convert.ToInt32(PageIndex("Escape"))) natPages = pagF.GetValue(e);
+                if (iv == PageIndexValue) { var existing = pagF.GetValue(e) as GameObject; if (existing != null) return true; }
+                if (iv == Convert.ToInt32(PageIndex("Escape"))) escMenuPage = pagF.GetValue(e);
             }
 
             // The template is static and its holder survives scene loads, so later managers reuse
             // it.
             if (_template == null)
             {
-                var escPage = natPages as GameObject;                                   // MenuPages.menuPage is a GameObject, not the component
-                if (escPage == null || escPage == null) return false;
+                var escPage = escMenuPage as GameObject;                                   // MenuPages.menuPage is a GameObject, not the component
+                if (escPage == null) return false;
                 BuildTemplate(escPage, prefabs);
                 if (_template == null) return false;   // the next click retries
             }
@@ -513,25 +512,25 @@ namespace SkinTrade
 
             // Objects of the pause page the template doesn't need
             Component esc = go.GetComponent(EscType) ?? go.GetComponentInChildren(EscType, true);
-            var siblings = new List<GameObject>();
+            var toRemove = new List<GameObject>();
             if (esc != null)
             {
                 foreach (string name in new[] { "moonsObject", "customizeHighlightObj" })
                 {
                     var o = EscType.GetField(name, All)?.GetValue(esc) as GameObject;
-                    if (o != null && o != null) siblings.Add(o);
+                    if (o != null) toRemove.Add(o);
                 }
                 Component cust = EscType.GetField("customizeButton", All)?.GetValue(esc) as Component;
-                if (cust != null && cust != null) siblings.Add(cust.gameObject);
+                if (cust != null) toRemove.Add(cust.gameObject);
             }
             foreach (Component p in go.GetComponentsInChildren(EscType, true)) UnityEngine.Object.DestroyImmediate(p);    // the pause page's own script goes
             // The avatar preview and its render textures go too
             Type avatarUi = GameBridge.FindType("PlayerAvatarMenu");
             if (avatarUi != null)
                 foreach (Component a in go.GetComponentsInChildren(avatarUi, true))
-                    if (a != null) siblings.Add(a.gameObject);
+                    if (a != null) toRemove.Add(a.gameObject);
             foreach (UnityEngine.UI.RawImage ri in go.GetComponentsInChildren<UnityEngine.UI.RawImage>(true))
-                if (ri != null && ri.texture is RenderTexture) siblings.Add(ri.gameObject);
+                if (ri != null && ri.texture is RenderTexture) toRemove.Add(ri.gameObject);
 
             // Template for the page's own buttons, cloned from the second kept button
             ButtonTemplate = Instantiate(second.gameObject, _holder.transform, false);
@@ -541,7 +540,7 @@ namespace SkinTrade
             // Remaining menu buttons of the page are removed
             var keep = new HashSet<GameObject> { first.gameObject, second.gameObject, last.gameObject };
             foreach (UnityEngine.UI.Button b in btns)
-                if (b != null && !keep.Contains(b.gameObject) && b.GetComponent(MenuButtonType) != null) siblings.Add(b.gameObject);
+                if (b != null && !keep.Contains(b.gameObject) && b.GetComponent(MenuButtonType) != null) toRemove.Add(b.gameObject);
 
             var mp = go.GetComponent(MenuPageType);
             TMP_Text menuHeader = null;
@@ -562,12 +561,12 @@ namespace SkinTrade
                 // Disabling instead of destroying preserves the kept button nested inside this
                 // text's object.
                 if (keep.Any(k => k.transform.IsChildOf(tmp.transform))) { tmp.enabled = false; continue; }
-                siblings.Add(tmp.gameObject);
+                toRemove.Add(tmp.gameObject);
             }
 
             // Remove the collected objects, except those that hold a kept button
             // or the header
-            foreach (GameObject g in siblings)
+            foreach (GameObject g in toRemove)
                 if (g != null && !keep.Any(k => k.transform.IsChildOf(g.transform)) && (menuHeader == null || !menuHeader.transform.IsChildOf(g.transform)))
                     UnityEngine.Object.DestroyImmediate(g);
 
@@ -604,7 +603,7 @@ namespace SkinTrade
         {
             ScrollType = GameBridge.FindType("MenuScrollBox");
             if (ScrollType == null) return;
-            UnityEngine.Component gallery = null;
+            UnityEngine.Component source = null;
             int best = int.MaxValue;
             foreach (GameObject pg in prefabs)
                 foreach (UnityEngine.Component c in pg.GetComponentsInChildren(ScrollType, true))
@@ -617,13 +616,13 @@ namespace SkinTrade
                     if (c.GetComponentInChildren<RectMask2D>(true) == null) continue;
                     // The smallest complete scroll list is used
                     int cost = c.GetComponentsInChildren<Transform>(true).Length;
-                    if (cost < best) { best = cost; gallery = c; }
+                    if (cost < best) { best = cost; source = c; }
                 }
-            if (gallery == null) { Plugin.Log.LogWarning("No native scroll list found in the game menus - using a simple list."); return; }
-            Plugin.Log.LogInfo("Scroll list template: " + Describe(gallery.transform, 0));
+            if (source == null) { Plugin.Log.LogWarning("No native scroll list found in the game menus - using a simple list."); return; }
+            Plugin.Log.LogInfo("Scroll list template: " + Describe(source.transform, 0));
             for (int n = 0; n < 2; n++)
             {
-                GameObject go = Instantiate(gallery.gameObject, tpl.transform, false);
+                GameObject go = Instantiate(source.gameObject, tpl.transform, false);
                 go.name = n == 0 ? "ST_SessionList" : "ST_BlockedList";
                 Component sb = go.GetComponent(ScrollType);
                 var scroller = ScrollType.GetField("scroller", All).GetValue(sb) as RectTransform;

@@ -302,8 +302,8 @@ internal sealed class SkinTradePage : MonoBehaviour
 			// rows, 300 page units.
 			list.Root = UiKit.Rect(transform, name + "Fallback", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f),
 				Vector2.zero, new Vector2(ListW * _scale, height * _scale)).gameObject;
-			var localCenter = PagePos(0f, list.TopY);
-			list.Root.transform.localPosition = new Vector3(localCenter.x, localCenter.y, 0f);
+			var topCenter = PagePos(0f, list.TopY);
+			list.Root.transform.localPosition = new Vector3(topCenter.x, topCenter.y, 0f);
 			list.Root.AddComponent<RectMask2D>();
 			list.Scroll = null;
 			list.Scroller = UiKit.Rect(list.Root.transform, "Scroller", new Vector2(0.5f, 1f),
@@ -343,8 +343,8 @@ internal sealed class SkinTradePage : MonoBehaviour
 		root.sizeDelta = new Vector2(width, height);
 		// With the top-left pivot, the root's left edge sits at x = 50 - 360 = -310 page units,
 		// at the list's top line.
-		var center = PagePos(ListInset - (ListW * 0.5f), list.TopY);
-		root.localPosition = new Vector3(center.x, center.y, 0f);
+		var topLeft = PagePos(ListInset - (ListW * 0.5f), list.TopY);
+		root.localPosition = new Vector3(topLeft.x, topLeft.y, 0f);
 
 		// the mask fills the root except for the scrollbar strip on the right
 		if (maskRt != null && maskRt != root)
@@ -529,9 +529,9 @@ internal sealed class SkinTradePage : MonoBehaviour
 		int count = Storage.Receipts.Count;
 		// The index is clamped to the receipt range, so a flip past either end, or with no
 		// receipts, returns here with no animation or sound.
-		int from = Mathf.Clamp(_index + dir, 0, Mathf.Max(0, count - 1));
-		if (from == _index) return;
-		_index = from;
+		int target = Mathf.Clamp(_index + dir, 0, Mathf.Max(0, count - 1));
+		if (target == _index) return;
+		_index = target;
 		_flipAt = Time.unscaledTime;
 		_flipDir = dir;
 		Sfx.PaperFlip();
@@ -774,7 +774,7 @@ internal sealed class SkinTradePage : MonoBehaviour
 	private void UpdateKeys()
 	{
 		bool ok = Interactable();
-		bool shoot = ok && GameBridge.GameKeyDown("34");
+		bool clicked = ok && GameBridge.GameKeyDown("34");
 		MenuKey? fired = null;
 		foreach (var k in _keys)
 		{
@@ -784,17 +784,17 @@ internal sealed class SkinTradePage : MonoBehaviour
 			if (hot && !k.Hot) GameBridge.MenuEffect("MenuEffectHover", null);
 			k.Hot = hot;
 			// Only the first hovered key in list order fires per press.
-			if (hot && shoot && fired == null) fired = k;
+			if (hot && clicked && fired == null) fired = k;
 			// press shrink with a quick settle; the cap brightens while hovered
 			float t = Mathf.Clamp01((Time.unscaledTime - k.PressAt) / 0.14f);
 			// A press drops the key to 0.94 scale and settles it to 1.05 when hovered, or 1
 			// otherwise, over 0.14 s.
-			float rate = Mathf.Lerp(0.94f, hot ? 1.05f : 1f, Mathf.SmoothStep(0f, 1f, t));
-			k.Root.localScale = new Vector3(rate, rate, 1f);
-			float sat = hot ? 1.14f : 1f;
+			float scale = Mathf.Lerp(0.94f, hot ? 1.05f : 1f, Mathf.SmoothStep(0f, 1f, t));
+			k.Root.localScale = new Vector3(scale, scale, 1f);
+			float brighten = hot ? 1.14f : 1f;
 			// Hovered caps get 14% brighter paint, capped at 1 per channel, with alpha always 1.
-			k.CapImg.color = new Color(Mathf.Min(1f, k.Paint.r * sat), Mathf.Min(1f, k.Paint.g * sat),
-				Mathf.Min(1f, k.Paint.b * sat), 1f);
+			k.CapImg.color = new Color(Mathf.Min(1f, k.Paint.r * brighten), Mathf.Min(1f, k.Paint.g * brighten),
+				Mathf.Min(1f, k.Paint.b * brighten), 1f);
 		}
 
 		// The click runs after the loop, so whatever it changes cannot disturb the iteration over
@@ -837,14 +837,14 @@ internal sealed class SkinTradePage : MonoBehaviour
 			popType.GetField("option2Event", All)?.SetValue(_popup, new UnityEngine.Events.UnityEvent());
 			// Strings go to string parameters in order: header, message, then the two option
 			// labels. Any further strings get "".
-			var singlelines = new Queue<string>(["BLOCK PLAYER?", $"{name} won't be able to trade with you anymore.", "YES", "NO"]);
+			var texts = new Queue<string>(["BLOCK PLAYER?", $"{name} won't be able to trade with you anymore.", "YES", "NO"]);
 			var ps = twoOptions.GetParameters();
 			var args = new object?[ps.Length];
 			for (int i = 0; i < ps.Length; i++)
 			{
 				var t = ps[i].ParameterType;
 				if (t.IsInstanceOfType(_popup)) args[i] = _popup;
-				else if (t == typeof(string)) args[i] = singlelines.Count > 0 ? singlelines.Dequeue() : "";
+				else if (t == typeof(string)) args[i] = texts.Count > 0 ? texts.Dequeue() : "";
 				else if (t == typeof(Color)) args[i] = SkinTradeMenu.PopupHeaderColor;
 				else if (t == typeof(bool)) args[i] = false;
 				else args[i] = t.IsValueType ? Activator.CreateInstance(t) : null;
