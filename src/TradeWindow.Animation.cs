@@ -159,7 +159,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         _toastAt = Time.unscaledTime;
         // Typing time is the character count, tags included, over ToastCps, plus a 4s hold. Sticky
         // toasts never time out.
-        _toastUntil = sticky ? float.MaxValue : _toastAt + _toast.text.Length / ToastCps + 4f;
+        _toastUntil = sticky ? float.MaxValue : _toastAt + _toast.text.Length / ToastCps + ToastTime;
         _toastSticky = sticky;
         _toastStickyText = sticky ? text : null;
     }
@@ -176,14 +176,14 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
         // finale: monitor shrinks away a beat after the stamp lands
         float ft = _finale || _afterFinale
-            ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Time.unscaledTime - _finaleAt - RiseStart) / 0.5f)) : 0f;
+            ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Time.unscaledTime - _finaleAt - RiseStart) / RiseTime)) : 0f;
         s *= Mathf.Lerp(1f, 0.8f, ft);
 
         // Open: grows in and fades up; Close: shrinks slightly and fades out once the CRT is off.
         float now = Time.unscaledTime;
         float openK = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((now - _openedAt) / AppearTime));
         // The fade starts only after CrtOffTime, so the power-off animation is seen first.
-        float closeK = _closing ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((now - _closingAt - CrtOffTime) / 0.3f)) : 0f;
+        float closeK = _closing ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((now - _closingAt - CrtOffTime) / VanishTime)) : 0f;
         s *= Mathf.Lerp(0.94f, 1f, openK) * Mathf.Lerp(1f, 0.97f, closeK);
         _rootGroup.alpha = openK * (1f - closeK);
 
@@ -281,7 +281,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
         // Example: 10 lines give 1.6 + 10 * 0.21 + 0.25 = 3.95s, and the window closes at 5.85s
         // into the finale.
-        float printLen = 1.6f + _receiptLines * (0.15f + 0.06f) + 0.25f; // feed finishes, tail at the slot
+        float printLen = 1.6f + _receiptLines * Sfx.PrinterLine + Sfx.PrinterTail; // feed finishes, tail at the slot
         if (_receipt != null)
         {
             // _printed is reset in StartFinale, so the printer sound plays once per finale.
@@ -310,18 +310,18 @@ internal sealed partial class TradeWindow : MonoBehaviour
     {
         printing = false;
         if (tp <= 0f) return 0f;
-        if (tp < 0.3f) return 40f * Mathf.SmoothStep(0f, 1f, tp / 0.3f);   // slot -> mouth
-        float y = 40f; tp -= 0.3f;
+        if (tp < Sfx.PrinterLead) return PaperBottom * Mathf.SmoothStep(0f, 1f, tp / Sfx.PrinterLead);   // slot -> mouth
+        float y = PaperBottom; tp -= Sfx.PrinterLead;
         for (int i = 0; i < _receiptLines; i++)
         {
-            if (tp < 0.15f) { printing = true; return y; }
-            tp -= 0.15f;
-            if (tp < 0.06f) return y + LineH * Mathf.SmoothStep(0f, 1f, tp / 0.06f);
-            tp -= 0.06f;
+            if (tp < Sfx.PrinterPrint) { printing = true; return y; }
+            tp -= Sfx.PrinterPrint;
+            if (tp < Sfx.PrinterFeed) return y + LineH * Mathf.SmoothStep(0f, 1f, tp / Sfx.PrinterFeed);
+            tp -= Sfx.PrinterFeed;
             y += LineH;
         }
-        if (tp < 0.25f) return y + PaperTop * Mathf.SmoothStep(0f, 1f, tp / 0.25f);
-        // The final travel is 40 + lines * LineH + PaperTop, which equals _receiptH, so the
+        if (tp < Sfx.PrinterTail) return y + PaperTop * Mathf.SmoothStep(0f, 1f, tp / Sfx.PrinterTail);
+        // The final travel is PaperBottom + lines * LineH + PaperTop, which equals _receiptH, so the
         // paper's top edge comes to rest level with the slot's top.
         return y + PaperTop;
     }
@@ -333,9 +333,9 @@ internal sealed partial class TradeWindow : MonoBehaviour
         if (rec == null) return;
         var lines = ReceiptLines(rec);
         _receiptLines = lines.Count;
-        // Height is PaperTop + a row per line + 40. It must match PaperTravel's end point, or the
-        // paper stops short of or past the slot.
-        float h = _receiptH = PaperTop + lines.Count * LineH + 40f;
+        // Height is PaperTop + a row per line + PaperBottom. It must match PaperTravel's end point,
+        // or the paper stops short of or past the slot.
+        float h = _receiptH = PaperTop + lines.Count * LineH + PaperBottom;
         // The mask is the printer slot.
         _receiptMask = UiKit.Rect(_sharp, "ReceiptMask", TL, new Vector2(0.5f, 1f),
             new Vector2(640f, -1053f), new Vector2(350f, 900f));
@@ -348,7 +348,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         for (int i = 0; i < lines.Count; i++)
         {
             UiKit.Text(UiKit.Rect(_receipt, "Line" + i, TL, TL,
-                new Vector2(18f, -(22f + i * LineH) + 9.6f), new Vector2(294f, 1.35f * LineH)),
+                new Vector2(18f, -(PaperTop + i * LineH) + 9.6f), new Vector2(294f, 1.35f * LineH)),
                 lines[i], 17f, new Color(0.2f, 0.17f, 0.12f), TextAlignmentOptions.CaplineLeft).overflowMode = TextOverflowModes.Ellipsis;
         }
     }
@@ -362,7 +362,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         // ~0.3s of black, then the tube warms up: a horizontal line grows out of a dot,
         // then the picture snaps open vertically. Close: vertical back to the line,
         // line pinches out, a beat of black.
-        float keepAlpha = 1f, scaleY = 1f, flash = 0f;
+        float scaleX = 1f, scaleY = 1f, flash = 0f;
         if (_closing)
         {
             // Close timeline: 0-0.14s shrink to a line, then the line pinches out until
@@ -377,27 +377,27 @@ internal sealed partial class TradeWindow : MonoBehaviour
             else if (et < CrtOffTime)
             {
                 scaleY = 0.008f;                                // line held
-                keepAlpha = Mathf.Lerp(1f, 0.004f, (et - 0.14f) / 0.12f); // line pinch
+                scaleX = Mathf.Lerp(1f, 0.004f, (et - 0.14f) / 0.12f); // line pinch
                 flash = 1f;
             }
-            else if (et < 0.56f) keepAlpha = scaleY = 0f;       // beat of black
+            else if (et < 0.56f) scaleX = scaleY = 0f;       // beat of black
             else { DestroyWindow(); return; }
         }
         else
         {
             // The first 0.3s after opening stays black. The power-on click fires once when t
             // reaches zero.
-            float t = now - _openedAt - 0.3f;
+            float t = now - _openedAt - PowerOnDelay;
             if (t >= 0f && !_crtOnPlayed)
             {
                 _crtOnPlayed = true;   // power-on click
                 Sfx.CrtOn();
             }
-            if (t < 0f) keepAlpha = scaleY = 0f;                // black frame until the CRT clicks
+            if (t < 0f) scaleX = scaleY = 0f;                // black frame until the CRT clicks
             else if (t < 0.120f)
             {
                 scaleY = 0.01f;
-                keepAlpha = Mathf.Lerp(0.05f, 1f, t / 0.120f);  // stroke expands from the dot
+                scaleX = Mathf.Lerp(0.05f, 1f, t / 0.120f);  // stroke expands from the dot
                 flash = 1f;
             }
             else if (t < 0.320f)
@@ -408,21 +408,20 @@ internal sealed partial class TradeWindow : MonoBehaviour
             }
         }
 
-        // keepAlpha doubles as the horizontal scale, so the picture collapses to a dot rather than
+        // scaleX is the horizontal scale, so the picture collapses to a dot rather than
         // fading.
-        _content.localScale = new Vector3(keepAlpha, scaleY, 1f);
+        _content.localScale = new Vector3(scaleX, scaleY, 1f);
         var fr = _flash.rectTransform;
         // The flash keeps at least 0.01 height so the phosphor line stays visible while the
         // content is flat.
-        fr.localScale = new Vector3(keepAlpha, Mathf.Max(scaleY, 0.01f), 1f);
-        float flInt = flash * 0.9f;
-        _flash.color = new Color(1f, 0.95f, 0.8f, flInt);
+        fr.localScale = new Vector3(scaleX, Mathf.Max(scaleY, 0.01f), 1f);
+        _flash.color = new Color(1f, 0.95f, 0.8f, flash * 0.9f);
         _contentGroup.alpha = 0.95f + 0.05f * Mathf.PerlinNoise(now * 9f, 0.3f);
 
         // fresh grain each frame + rolling scanline
         _noise.uvRect = new Rect(UnityEngine.Random.value, UnityEngine.Random.value,
                                  2400f / 256f, 1560f / 256f);
-        float rollPhase = now * 0.12f % PrintStart;
+        float rollPhase = now * 0.12f % 1.3f;
         _roll.anchoredPosition = new Vector2(0f, -rollPhase * 980f + 100f);
 
         // captured background fades in once it is ready
@@ -454,7 +453,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
             float grow = 1f - 0.06f * k.Depth;             // pressed keys shrink a little
             k.Cap.anchoredPosition = new Vector2(angle * 0.9f, Mathf.Sin((now - k.ShakeAt) * 95f) * amp * 0.5f);
-            k.Cap.localRotation = Quaternion.Euler(0, 0, angle * RiseStart);
+            k.Cap.localRotation = Quaternion.Euler(0, 0, angle * 0.6f);
             k.Cap.localScale = new Vector3(grow, grow, 1f);
             if (k.LabelCap != null)                          // label layer follows the cap
             {
@@ -469,7 +468,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
             k.Shadow.rectTransform.localScale = new Vector3(1f - 0.04f * k.Depth, 1f - 0.04f * k.Depth, 1f);
 
             // color is state - hover brightens, disabled keys go grey
-            var paint = k.Enabled ? k.Paint : Color.Lerp(k.Paint, new Color(0.3f, 0.3f, CrtOffTime), RiseStart);
+            var paint = k.Enabled ? k.Paint : Color.Lerp(k.Paint, new Color(0.3f, 0.3f, 0.26f), 0.6f);
             float bright = (k.Hot ? 1.12f : 1f) * (1f - 0.16f * k.Depth);
             // In the other views every key but Cancel dims.
             k.Off = Mathf.MoveTowards(k.Off, AltView && k != _cancel ? 1f : 0f, dt / 0.2f);
@@ -499,23 +498,23 @@ internal sealed partial class TradeWindow : MonoBehaviour
             // While dragged the pointer shows 35% of the grip's overshoot past the snapped angle.
             float goal = kn.Dragging ? target + (kn.RawAngle - target) * 0.35f : target;
             kn.Angle = Mathf.Lerp(kn.Angle, goal, 1f - Mathf.Exp(-dt * (kn.Dragging ? 40f : 25f)));
-            float avole = now - kn.ShakeAt;
+            float shakeAge = now - kn.ShakeAt;
             // Knobs shiver like keys
-            float sa = Shiver(avole, out float amp);
+            float sa = Shiver(shakeAge, out float amp);
             kn.Pointer.localRotation = Quaternion.Euler(0, 0, kn.Angle + sa * 1.6f * kn.ShakeDir);
             kn.Off = Mathf.MoveTowards(kn.Off, AltView ? 1f : 0f, dt / 0.2f);
-            kn.BodyImg.color = Color.Lerp(new Color(0.72f, 0.7f, 0.62f), new Color(0.30f, 0.29f, CrtOffTime), kn.Off);
+            kn.BodyImg.color = Color.Lerp(new Color(0.72f, 0.7f, 0.62f), new Color(0.30f, 0.29f, 0.26f), kn.Off);
             kn.Label.alpha = Mathf.Lerp(1f, 0.3f, kn.Off);
-            kn.Body.anchoredPosition = kn.BasePos + new Vector2(sa * 0.9f, Mathf.Sin(avole * 95f) * amp * 0.5f);
+            kn.Body.anchoredPosition = kn.BasePos + new Vector2(sa * 0.9f, Mathf.Sin(shakeAge * 95f) * amp * 0.5f);
             // Arrows show the directions still selectable while dragging or on the pad.
             int n = kn.Options.Length;
             // An arrow only shows while its direction still has an option, so index 0 never shows
             // a left arrow.
             kn.ArrowLeftT = Mathf.MoveTowards(kn.ArrowLeftT, (kn.Dragging || kn == _padKnob) && kn.Index > 0 ? 1f : 0f, dt / 0.18f);
             kn.ArrowRightT = Mathf.MoveTowards(kn.ArrowRightT, (kn.Dragging || kn == _padKnob) && kn.Index < n - 1 ? 1f : 0f, dt / 0.18f);
-            float hope = 1.5f + 1.5f * Mathf.Sin(now * 6f);
-            PlaceArrow(kn.ArrowL, kn.ArrowShadowL, kn.BasePos, -1f, kn.ArrowLeftT, hope);
-            PlaceArrow(kn.ArrowR, kn.ArrowShadowR, kn.BasePos, +1f, kn.ArrowRightT, hope);
+            float bob = 1.5f + 1.5f * Mathf.Sin(now * 6f);
+            PlaceArrow(kn.ArrowL, kn.ArrowShadowL, kn.BasePos, -1f, kn.ArrowLeftT, bob);
+            PlaceArrow(kn.ArrowR, kn.ArrowShadowR, kn.BasePos, +1f, kn.ArrowRightT, bob);
         }
 
         // speech bubbles: spring pop, typewriter, then fade out
@@ -568,12 +567,12 @@ internal sealed partial class TradeWindow : MonoBehaviour
         float beat = 1f - (rem - (shown - 1));
         float pop = UiKit.Spring(Mathf.Max(0f, beat), 0.40f, 28f, 11f);
         _countText.transform.localScale = Vector3.one * pop;
-        _countText.alpha = Mathf.Clamp01(1.2f - beat * RiseStart);           // full, then fade
+        _countText.alpha = Mathf.Clamp01(1.2f - beat * 0.6f);           // full, then fade
         // amber glow, matched to the number's own fade+pop
         if (_countGlow != null)
         {
             _countGlow.transform.localScale = Vector3.one * pop;
-            _countGlow.color = new Color(1f, RiseStart, 0.05f, 0.42f * _countText.alpha);
+            _countGlow.color = new Color(1f, 0.6f, 0.05f, 0.42f * _countText.alpha);
         }
     }
 

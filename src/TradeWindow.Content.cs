@@ -28,7 +28,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         BuildLogo();
 
         Raw(UiKit.Rect(_content, "DividerGlow", new(.5f, 1f), new(.5f, 1f), new(0, -150), new(26, 570)), CrtKit.FadeLine()).color = new(Amber.r, Amber.g, Amber.b, .08f);
-        Raw(UiKit.Rect(_content, "Divider", new(.5f, 1f), new(.5f, 1f), new(0, -150), new(2, 570)), CrtKit.FadeLine()).color = new(Amber.r, Amber.g, Amber.b, AppearTime);
+        Raw(UiKit.Rect(_content, "Divider", new(.5f, 1f), new(.5f, 1f), new(0, -150), new(2, 570)), CrtKit.FadeLine()).color = new(Amber.r, Amber.g, Amber.b, .45f);
 
         for(float y = -190; y > -680; y -= 44) // ticks along the divider
         {
@@ -36,7 +36,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
             // full at the middle and fade to zero at the ends; y = -435 gives t = 0.5 and fade 1.
             float fade = Mathf.Sin(Mathf.InverseLerp(-150, -720, y) * Mathf.PI); // fade toward the ends like the divider
 
-            UiKit.Image(UiKit.Rect(_content, "Tick", new(.5f, 1f), Mid, new(0, y), new(ScrollW, 2)), new(Faint.r, Faint.g, Faint.b, .8f * fade));
+            UiKit.Image(UiKit.Rect(_content, "Tick", new(.5f, 1f), Mid, new(0, y), new(12, 2)), new(Faint.r, Faint.g, Faint.b, .8f * fade));
         }
 
         Image diamond = UiKit.Image(UiKit.Rect(_content, "Diamond", new(.5f, 1f), Mid, new(0, -435), new(14, 14)), Amber, CrtKit.RoundedFill(3));
@@ -57,8 +57,8 @@ internal sealed partial class TradeWindow : MonoBehaviour
         // only set here.
         ApplyFilters();
 
-        _giveText = UiKit.Text(UiKit.Rect(_content, "Give", TL, TL, new(_meLeft ? colLeft : colRight, -730), new(ColW, MirrorRowH)), "", PaperTop, Dim, a: TextAlignmentOptions.Center);
-        _getText = UiKit.Text(UiKit.Rect(_content, "Get", TL, TL, new(_meLeft ? colRight : colLeft, -730), new(ColW, MirrorRowH)), "", PaperTop, Dim, a: TextAlignmentOptions.Center);
+        _giveText = UiKit.Text(UiKit.Rect(_content, "Give", TL, TL, new(_meLeft ? colLeft : colRight, -730), new(ColW, 34)), "", 22, Dim, a: TextAlignmentOptions.Center);
+        _getText = UiKit.Text(UiKit.Rect(_content, "Get", TL, TL, new(_meLeft ? colRight : colLeft, -730), new(ColW, 34)), "", 22, Dim, a: TextAlignmentOptions.Center);
 
         // The + binds tighter than ?:, so only the right column adds ColW, anchoring its button at
         // that column's right edge.
@@ -73,7 +73,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         _blur = Raw(UiKit.Rect(_content, "Blur", Mid, Mid, Vector2.zero, new(1208, 788)));
         _blur.gameObject.SetActive(false);
 
-        _countGlow = UiKit.Image(UiKit.Rect(_content, "CountGlow", Mid, Mid, new(0, -30), new(560, 560)), new(1f, RiseStart, .05f, .42f), CrtKit.SoftGlow());
+        _countGlow = UiKit.Image(UiKit.Rect(_content, "CountGlow", Mid, Mid, new(0, -30), new(560, 560)), new(1f, .6f, .05f, .42f), CrtKit.SoftGlow());
         _countGlow.raycastTarget = false;
         _countGlow.gameObject.SetActive(false);
 
@@ -93,7 +93,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
         UiKit.Image(UiKit.Rect(_stamp, "Inner", Mid, Mid, Vector2.zero, new(528, 128)), StampRed, CrtKit.RoundedBorder(10, 3)).type = Image.Type.Sliced;
 
-        _stampText = UiKit.Text(UiKit.Stretch(_stamp, "Text"), "APPROVED", Step, StampRed, a: TextAlignmentOptions.Center);
+        _stampText = UiKit.Text(UiKit.Stretch(_stamp, "Text"), "APPROVED", 96, StampRed, a: TextAlignmentOptions.Center);
         _stampText.fontStyle = FontStyles.Bold;
         _stampText.characterSpacing = 10f;
 
@@ -106,7 +106,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
         _tooltip = UiKit.Rect(_content, "Tooltip", Mid, TL, Vector2.zero, new(420, 112));
 
-        UiKit.Image(_tooltip, new(SnakeHole, .045f, .025f, .97f), CrtKit.RoundedFill(10)).type = Image.Type.Sliced;
+        UiKit.Image(_tooltip, new(.055f, .045f, .025f, .97f), CrtKit.RoundedFill(10)).type = Image.Type.Sliced;
 
         UiKit.Image(UiKit.Stretch(_tooltip, "Frame"), Amber, CrtKit.RoundedBorder(10, 2)).type = Image.Type.Sliced;
 
@@ -132,15 +132,15 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
     void BuildLogo()
     {
-        Texture2D disc = CrtKit.Logo();
+        Texture2D logoTex = CrtKit.Logo();
 
-        if(disc != null)
+        if(logoTex != null)
         {
             // Keeps the texture's aspect ratio at a fixed 600 width; a 1200x400 texture gives
             // 600x200.
-            float w = 600, height = w * disc.height / disc.width;
+            float w = 600, height = w * logoTex.height / logoTex.width;
 
-            RawImage logo = Raw(UiKit.Rect(_content, "Logo", new(.5f, 1), Mid, new(0, -74), new(w, height)), disc);
+            RawImage logo = Raw(UiKit.Rect(_content, "Logo", new(.5f, 1), Mid, new(0, -74), new(w, height)), logoTex);
             logo.raycastTarget = false;
 
 
@@ -224,7 +224,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         TextMeshProUGUI t = UiKit.Text(UiKit.Stretch(rt, "Text"), "", 38, Bright, a: TextAlignmentOptions.Center);
         t.characterSpacing = 3;
         Outline(t, .2f);
-        Glow(t, new(1f, RiseStart, .05f, .35f));
+        Glow(t, new(1f, .6f, .05f, .35f));
 
         rt.gameObject.SetActive(false);
 
@@ -235,16 +235,16 @@ internal sealed partial class TradeWindow : MonoBehaviour
     {
         // Section labels hug the column's outer edge and hints the opposite edge.
         TextAlignmentOptions align = left ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.TopRight,
-                             row = left ? TextAlignmentOptions.TopRight : TextAlignmentOptions.TopLeft;
+                             hintAlign = left ? TextAlignmentOptions.TopRight : TextAlignmentOptions.TopLeft;
 
-        Outline(UiKit.Text(UiKit.Rect(_content, "Name", TL, TL, new(x0, -104), new(ColW, 44)), (name ?? "").ToUpperInvariant(), Margin, Amber, a: align), .2f);
+        Outline(UiKit.Text(UiKit.Rect(_content, "Name", TL, TL, new(x0, -104), new(ColW, 44)), (name ?? "").ToUpperInvariant(), 36, Amber, a: align), .2f);
         UiKit.Image(UiKit.Rect(_content, "Rule", TL, TL, new(x0, -150), new(ColW, 2)), Faint);
 
-        UiKit.Text(UiKit.Rect(_content, "CoinsLabel", TL, TL, new(x0, -156), new(ColW, 28)), "COINS", PaperTop, Dim, a: align);
-        UiKit.Text(UiKit.Rect(_content, "CoinsHint", TL, TL, new(x0, -156), new(ColW, 28)), "LEFT CLICK +1  /  RIGHT CLICK -1", PaperTop, Faint, a: row);
+        UiKit.Text(UiKit.Rect(_content, "CoinsLabel", TL, TL, new(x0, -156), new(ColW, 28)), "COINS", 22, Dim, a: align);
+        UiKit.Text(UiKit.Rect(_content, "CoinsHint", TL, TL, new(x0, -156), new(ColW, 28)), "LEFT CLICK +1  /  RIGHT CLICK -1", 22, Faint, a: hintAlign);
 
         if(!GameBridge.TokensAvailable)
-            UiKit.Text(UiKit.Rect(_content, "NoCoins", TL, TL, new(x0, -188), new(ColW, 84)), "COINS UNAVAILABLE", PaperTop, Faint, a: align);
+            UiKit.Text(UiKit.Rect(_content, "NoCoins", TL, TL, new(x0, -188), new(ColW, 84)), "COINS UNAVAILABLE", 22, Faint, a: align);
         else
         {
             int n = GameBridge.RarityValues.Count;
@@ -262,8 +262,8 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
         var grid = new SideGrid { Mine = mine, Left = left, X0 = x0 };
 
-        grid.Label = UiKit.Text(UiKit.Rect(_content, "SkinsLabel", TL, TL, new(x0, -284), new(ColW, 28)), "SKINS", PaperTop, Dim, a: align);
-        grid.Hint = UiKit.Text(UiKit.Rect(_content, "SkinsHint", TL, TL, new(x0, -284), new(ColW, 28)), mine ? "HOVER FOR NAME  /  CLICK TO OFFER" : "CLICK TO ASK  /  RIGHT CLICK = WISHLIST", PaperTop, Faint, a: row);
+        grid.Label = UiKit.Text(UiKit.Rect(_content, "SkinsLabel", TL, TL, new(x0, -284), new(ColW, 28)), "SKINS", 22, Dim, a: align);
+        grid.Hint = UiKit.Text(UiKit.Rect(_content, "SkinsHint", TL, TL, new(x0, -284), new(ColW, 28)), mine ? "HOVER FOR NAME  /  CLICK TO OFFER" : "CLICK TO ASK  /  RIGHT CLICK = WISHLIST", 22, Faint, a: hintAlign);
 
         RectTransform viewport = UiKit.Rect(_content, "Viewport", TL, TL, new(x0, -316), new(ColW, 384));
 
@@ -274,7 +274,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         UiKit.Image(UiKit.Rect(_content, "ViewportFrame", TL, TL, new(x0, -316), new(ColW, 384)), Faint, CrtKit.RoundedBorder(10, 2)).type = Image.Type.Sliced;
 
         // Tradeable, de-duplicated ids, highest rarity first, then by name ignoring case.
-        var locked = (mine ? GameBridge.Unlocks : TradeManager.InventoryOf(M.PartnerPlayer).ToList())
+        var tradeable = (mine ? GameBridge.Unlocks : TradeManager.InventoryOf(M.PartnerPlayer).ToList())
             .Where(GameBridge.IsTradeable)
             .Distinct()
             .OrderByDescending(GameBridge.AssetRarity)
@@ -303,7 +303,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         // Centres a 472-wide tile block inside the 494-wide grid, 11 units in from its edge.
         grid.Pad = offset + (gridW - 472f) / 2f;
 
-        foreach(var id in locked)
+        foreach(var id in tradeable)
         {
             SkinTile st = BuildSkin(id, mine, content, viewport);
 
@@ -336,18 +336,18 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
                 // Only visible tiles advance n, so filtered tiles leave no gaps. The 7th visible
                 // tile (n = 6) is col 1, row 1, or col 3 in the right column.
-                int col = n % 5, row = n / 5;
+                int col = n % Cols, row = n / Cols;
 
-                if(!grid.Left) col = 4 - col; // start at the right edge, growing leftward
+                if(!grid.Left) col = Cols - 1 - col; // start at the right edge, growing leftward
                 st.Rect.anchoredPosition = new(grid.Pad + col * Step + 44, -8 - row * Step - 44);
 
                 n++;
             }
 
             // Ceiling division: 11 tiles give 3 rows and height 302; no tiles give height 14.
-            int rows = (n + 5 - 1) / 5;
+            int rows = (n + Cols - 1) / Cols;
 
-            grid.Area.Height = rows * 96 + 14;
+            grid.Area.Height = rows * Step + 14;
             grid.Area.Content.sizeDelta = new(ColW, grid.Area.Height);
             // Resets the scroll target to 0 so a shorter list does not keep the old offset.
             grid.Area.Target = 0;
@@ -364,15 +364,15 @@ internal sealed partial class TradeWindow : MonoBehaviour
             {
                 // Restores full size first so preferredWidth is measured unshrunk and repeated
                 // calls do not compound the shrink.
-                grid.Hint.fontSize = PaperTop;
+                grid.Hint.fontSize = 22;
 
                 float avail = ColW - grid.Label.preferredWidth - 18;
 
                 float hw = grid.Hint.preferredWidth;
 
                 // Scales in proportion to the space left, with a floor of 13; a 300-wide hint with
-                // 240 available becomes 0.8 of PaperTop. The hw > 0 check avoids dividing by zero.
-                if(hw > avail && hw > 0) grid.Hint.fontSize = Mathf.Max(13, PaperTop * avail / hw);
+                // 240 available becomes 0.8 of 22. The hw > 0 check avoids dividing by zero.
+                if(hw > avail && hw > 0) grid.Hint.fontSize = Mathf.Max(13, 22f * avail / hw);
             }
         }
     }
@@ -394,9 +394,9 @@ internal sealed partial class TradeWindow : MonoBehaviour
         tile.Count = UiKit.Text(UiKit.Rect(rt, "Count", new(1, 0), new(1, 0), new(-8, 2), new(70, 26)), "", 20, Bright, a: TextAlignmentOptions.BottomRight);
         Outline(tile.Count, .25f);
 
-        const float pitch = 34;
+        const float badgeW = 34;
 
-        RectTransform badge = UiKit.Rect(rt, "Badge", TL, TL, new(-8, 8), new(pitch, 28));
+        RectTransform badge = UiKit.Rect(rt, "Badge", TL, TL, new(-8, 8), new(badgeW, 28));
 
         tile.Badge = UiKit.Image(badge, Bright, CrtKit.RoundedFill(8));
         tile.Badge.type = Image.Type.Sliced;

@@ -66,13 +66,13 @@ namespace SkinTrade
                 _tryOn.Apply(loadout, gets);
                 // Drag to turn him.
                 float drag = 0f;
-                bool autoTurn = _robotDrag;
+                bool holdSpin = _robotDrag;
                 if (_robotDrag)
                 {   // Pixel delta to design units.
                     // Mouse moving left gives a positive drag. Pixels become design units through
                     // MonitorH / Screen.height. The Max guard keeps a zero screen height from
                     // dividing by zero.
-                    drag = (_robotDragX - _mouse.x) * AppearTime * MonitorH / Mathf.Max(1f, Screen.height);
+                    drag = (_robotDragX - _mouse.x) * 0.45f * MonitorH / Mathf.Max(1f, Screen.height);
                     _robotDragX = _mouse.x;
                 }
                 // A dead zone of 0.15 keeps stick drift from turning the figure.
@@ -80,9 +80,9 @@ namespace SkinTrade
                 {
                     // Subtracted so that stick right turns the same way as moving the mouse right.
                     drag -= Pad.RightStick.x * 200f * dt; // Design units per second, same scale as the mouse.
-                    autoTurn = true;
+                    holdSpin = true;
                 }
-                _tryOn.Tick(dt, autoTurn, drag);
+                _tryOn.Tick(dt, holdSpin, drag);
                 _mirrorImg.texture = _tryOn.Texture;
                 _mirrorImg.color = new Color(1f, 1f, 1f, _tryOn.RevealAlpha);
                 _mirrorNote.text = _tryOn.RevealAlpha <= 0f ? "DRESSING UP..." : "";
@@ -99,7 +99,7 @@ namespace SkinTrade
             var covered = new HashSet<int>(loadout);
             List<int> clothes = _snapTheirs.OrderBy(GameBridge.AssetTypeIndex)
                 .ThenBy(id => GameBridge.DisplayName(id)).ToList();
-            int shown = Mathf.Min(clothes.Count, 9);
+            int shown = Mathf.Min(clothes.Count, MirrorRows);
             for (int i = 0; i < _mirrorRows.Count; i++)
             {
                 MirrorRow row = _mirrorRows[i];
@@ -133,15 +133,15 @@ namespace SkinTrade
                 float w = row.Id == 0 ? 460f : Mathf.Clamp(row.Text.GetPreferredValues(row.Text.text).x + 16f, 60f, 460f);
                 row.Rect.sizeDelta = new Vector2(w, MirrorRowH);
             }
-            if (clothes.Count > 9)
-                _mirrorRows[8].Text.text += string.Format(
-                    "   <color=#8A6A2E>... +{0} MORE</color>", clothes.Count - 9);
+            if (clothes.Count > MirrorRows)
+                _mirrorRows[MirrorRows - 1].Text.text += string.Format(
+                    "   <color=#8A6A2E>... +{0} MORE</color>", clothes.Count - MirrorRows);
 
             // The list sits right under the rows.
             int rowsShown = Mathf.Max(1, shown);
             // rowsShown is at least 1, so the empty-deal message row still takes space. With 3
-            // rows, y = 208 - 3 * MirrorRowH - PaperTop.
-            _mirrorList.rectTransform.anchoredPosition = new Vector2(40f, 208f - rowsShown * MirrorRowH - PaperTop);
+            // rows, y = 208 - 3 * MirrorRowH - 22.
+            _mirrorList.rectTransform.anchoredPosition = new Vector2(40f, 208f - rowsShown * MirrorRowH - 22f);
             var sb = new StringBuilder();
             sb.Append("<size=26><color=#FFE057>YOU GIVE AWAY</color></size>\n");
             if (_snapMine.Count == 0) sb.Append("<color=#8A6A2E>NO SKINS</color>\n");
@@ -224,9 +224,9 @@ namespace SkinTrade
 
         Key MakeKey(string text, Vector2 center, Vector2 size, Color paint, Color ink, float fontSize, int radius = 14)
         {
-            // The recess is ScrollW larger on each axis and uses a radius 3 wider than the cap's.
+            // The recess is 12 larger on each axis and uses a radius 3 wider than the cap's.
             Image recess = UiKit.Image(UiKit.Rect(_monitor, "Recess" + text, TL, Mid,
-                new Vector2(center.x, -center.y), size + new Vector2(ScrollW, ScrollW)), Color.white, CrtKit.Recess(radius + 3));
+                new Vector2(center.x, -center.y), size + new Vector2(12f, 12f)), Color.white, CrtKit.Recess(radius + 3));
             recess.type = Image.Type.Sliced;
 
             RectTransform root = UiKit.Rect(_monitor, "Key" + text, TL, Mid,
@@ -280,7 +280,7 @@ namespace SkinTrade
             UiKit.Image(UiKit.Rect(_monitor, "LampHousing", TL, Mid, c2, new Vector2(92f, 92f)),
                 new Color(0.06f, 0.06f, 0.05f), CrtKit.RoundedFill(20)).type = Image.Type.Sliced;
             UiKit.Image(UiKit.Rect(_monitor, "LampBezel", TL, Mid, c2, new Vector2(84f, 84f)),
-                LampMetal, CrtKit.LampBezel(ArchiveMaxLines, 9)).type = Image.Type.Sliced;
+                LampMetal, CrtKit.LampBezel(18, 9)).type = Image.Type.Sliced;
             lamp.Lens = UiKit.Image(UiKit.Rect(_monitor, "LampLens", TL, Mid, c2, new Vector2(64f, 64f)),
                 GlassOff, CrtKit.Lens(13));
             lamp.Lens.type = Image.Type.Sliced;
@@ -288,10 +288,10 @@ namespace SkinTrade
             lamp.Hot = UiKit.Image(UiKit.Rect(_monitor, "LampHot", TL, Mid, c2 + new Vector2(0f, 3f), new Vector2(40f, 40f)),
                 Color.clear, CrtKit.SoftGlow());
             // A fixed specular streak.
-            Image spec = UiKit.Image(UiKit.Rect(_monitor, "LampSpec", TL, Mid, c2 + new Vector2(-11f, 17f), new Vector2(BubbleCps, 10f)),
+            Image spec = UiKit.Image(UiKit.Rect(_monitor, "LampSpec", TL, Mid, c2 + new Vector2(-11f, 17f), new Vector2(26f, 10f)),
                 new Color(1f, 1f, 1f, 0.42f), CrtKit.RoundedFill(5));
             spec.type = Image.Type.Sliced;
-            spec.rectTransform.localRotation = Quaternion.Euler(0f, 0f, ScrollW);
+            spec.rectTransform.localRotation = Quaternion.Euler(0f, 0f, 12f);
             return lamp;
         }
 

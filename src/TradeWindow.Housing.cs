@@ -179,7 +179,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
 
         // The slot the glass is laid into.
         _meLeft = true; // the local player's own terminal is always the left one
-        _glassSlot = UiKit.Rect(_monitor, "GlassSlot", TL, TL, new Vector2(Margin, -36f), new Vector2(1208f, 788f));
+        _glassSlot = UiKit.Rect(_monitor, "GlassSlot", TL, TL, new Vector2(36f, -36f), new Vector2(1208f, 788f));
 
         // The screen inside.
         _screen = UiKit.Stretch(_glassRoot, "Screen");
@@ -209,16 +209,16 @@ internal sealed partial class TradeWindow : MonoBehaviour
         AlphaSeal(UiKit.Stretch(_glassRoot, "AlphaSeal"), null);
 
         // The monitor housing: its texture is the whole panel background.
-        RawImage housing = Raw(UiKit.Stretch(_monitor, "Housing"), CrtKit.HousingTexture(MonitorW, MonitorH, 40f, PanelTop, 46f, 30f));
+        RawImage housing = Raw(UiKit.Stretch(_monitor, "Housing"), CrtKit.HousingTexture(MonitorW, MonitorH, Inset, PanelTop, 46f, 30f));
         housing.color = Housing;
         var lip = UiKit.Rect(_monitor, "Lip", TL, TL, new Vector2(37f, -37f), new Vector2(1206f, 786f));
         UiKit.Image(lip, new Color(0f, 0f, 0f, 0.74f), CrtKit.RoundedBorder(32, 4)).type = Image.Type.Sliced;
         BuildPanel();
-        PanelLabel(UiKit.Text(UiKit.Rect(_sharp, "Plate", new Vector2(.5f, 1), new Vector2(.5f, 1), new Vector2(0, -9), new Vector2(600f, PaperTop)), "SKINTRADE TERMINAL T-1", 15, LabelPaint, TextAlignmentOptions.Center));
+        PanelLabel(UiKit.Text(UiKit.Rect(_sharp, "Plate", new Vector2(.5f, 1), new Vector2(.5f, 1), new Vector2(0, -9), new Vector2(600f, 22f)), "SKINTRADE TERMINAL T-1", 15, LabelPaint, TextAlignmentOptions.Center));
 
         // Four screws, one per corner.
         Vector2 screenCenter = new Vector2(640f, -540f);
-        foreach (Vector2 corner in new[] { new Vector2(LineH, -24f), new Vector2(1256f, -24f), new Vector2(LineH, -1056f), new Vector2(1256f, -1056f) })
+        foreach (Vector2 corner in new[] { new Vector2(24f, -24f), new Vector2(1256f, -24f), new Vector2(24f, -1056f), new Vector2(1256f, -1056f) })
             Screw(_monitor, corner, 18f, screenCenter);
 
         // Here the seal takes the housing texture as its shape, so the written alpha follows the
@@ -243,7 +243,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         c.clearFlags = CameraClearFlags.SolidColor;
         c.backgroundColor = clear;
         // Renders layer 30 only.
-        c.cullingMask = 1 << 30;
+        c.cullingMask = 1 << UiLayer;
         c.depth = -90f;
         c.allowHDR = false;
         c.allowMSAA = false;
@@ -318,11 +318,11 @@ internal sealed partial class TradeWindow : MonoBehaviour
             if (old != null) { old.Release(); Destroy(old); }
         }
         // The scale makes MonitorH units fill the texture height.
-        _termCanvas.scaleFactor = hh / (float)MonitorH;
+        _termCanvas.scaleFactor = hh / MonitorH;
 
         float pxPerUnit = Screen.height / MonitorH;
-        float aspect = Screen.width / pxPerUnit;
-        float fitG = Mathf.Min(0.9f, 0.95f * aspect / MonitorW);
+        float widthUnits = Screen.width / pxPerUnit;
+        float fitG = Mathf.Min(0.9f, 0.95f * widthUnits / MonitorW);
         int gh = Mathf.Clamp(Mathf.RoundToInt(788f * fitG * pxPerUnit), 64, 4096);
         // Width follows the slot's 1208:788 shape.
         int gw = Mathf.Clamp(Mathf.RoundToInt(gh * 1208f / 788f), 64, 4096);
@@ -353,8 +353,8 @@ internal sealed partial class TradeWindow : MonoBehaviour
         // Corners 0 and 2 are bottom-left and top-right. They are in housing-texture pixels and
         // get rescaled, because that texture is shown stretched over the whole screen. Min/Max
         // keeps the rect valid if either axis flips.
-        Vector2 lo = (Vector2)_termCam.WorldToScreenPoint(corners[0]);
-        Vector2 hi = (Vector2)_termCam.WorldToScreenPoint(corners[2]);
+        Vector2 lo = _termCam.WorldToScreenPoint(corners[0]);
+        Vector2 hi = _termCam.WorldToScreenPoint(corners[2]);
         var toScreen = new Vector2(Screen.width / (float)_termRt.width, Screen.height / (float)_termRt.height);
         _glassMin = Vector2.Scale(Vector2.Min(lo, hi), toScreen);
         _glassSize = Vector2.Scale(Vector2.Max(lo, hi), toScreen) - _glassMin;
@@ -369,8 +369,8 @@ internal sealed partial class TradeWindow : MonoBehaviour
         _glassImg.Curvature = Plugin.ScreenCurvature;
 
         _monitor.GetWorldCorners(corners);
-        Vector2 bottomLeft = Vector2.Scale((Vector2)_termCam.WorldToScreenPoint(corners[0]), toScreen);
-        Vector2 topRight = Vector2.Scale((Vector2)_termCam.WorldToScreenPoint(corners[2]), toScreen);
+        Vector2 bottomLeft = Vector2.Scale(_termCam.WorldToScreenPoint(corners[0]), toScreen);
+        Vector2 topRight = Vector2.Scale(_termCam.WorldToScreenPoint(corners[2]), toScreen);
         _sharp.anchoredPosition = (bottomLeft + topRight) * 0.5f;
         float scale = Mathf.Abs(topRight.x - bottomLeft.x) / MonitorW;
         _sharp.localScale = new Vector3(scale, scale, 1f);
@@ -381,7 +381,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
     /// </summary>
     private void Screw(RectTransform parent, Vector2 pos, float size, Vector2 towards)
     {
-        UiKit.Image(UiKit.Rect(parent, "Screw", TL, Mid, pos, new Vector2(size, size)), new Color(0.62f, RiseStart, 0.52f), CrtKit.Rivet());
+        UiKit.Image(UiKit.Rect(parent, "Screw", TL, Mid, pos, new Vector2(size, size)), new Color(0.62f, 0.6f, 0.52f), CrtKit.Rivet());
         RectTransform slot = UiKit.Rect(parent, "Slot", TL, Mid, pos, new Vector2(size * 0.72f, 2.5f));
         UiKit.Image(slot, new Color(0.10f, 0.10f, 0.08f, 0.9f));
         Vector2 d = towards - pos;
@@ -406,13 +406,13 @@ internal sealed partial class TradeWindow : MonoBehaviour
         _dealLeft = MakeKey("DEAL", new Vector2(200f, KeyRow), new Vector2(232f, 76f), PaintYellow, InkDark, 46f, 14);
         _lampLeft = MakeLamp(new Vector2(392f, KeyRow));
         _typeKnob = MakeKnob("TYPE FILTER", new Vector2(482f, KeyRow), TypeOptions, _typeIndex, i => { _typeIndex = i; ApplyFilters(); });
-        _cancel = MakeKey("CANCEL", new Vector2(640f, KeyRow), new Vector2(214f, 70f), PaintRed, InkLight, Margin, 14);
+        _cancel = MakeKey("CANCEL", new Vector2(640f, KeyRow), new Vector2(214f, 70f), PaintRed, InkLight, 36f, 14);
         // Index 0 is ALL; the rest follow RarityValues order.
         string[] rarities = new[] { "ALL" }.Concat(GameBridge.RarityValues.Select(GameBridge.RarityName)).ToArray();
         // Clamps a saved index that no longer fits the list.
         _rarityKnob = MakeKnob("RARITY FILTER", new Vector2(798f, KeyRow), rarities, Mathf.Min(_rarityIndex, rarities.Length - 1), i => { _rarityIndex = i; ApplyFilters(); });
         _lampRight = MakeLamp(new Vector2(888f, KeyRow));
-        _dealRight = MakeKey("DEAL", new Vector2(MonitorH, KeyRow), new Vector2(232f, 76f), PaintYellow, InkDark, 46f, 14);
+        _dealRight = MakeKey("DEAL", new Vector2(1080f, KeyRow), new Vector2(232f, 76f), PaintYellow, InkDark, 46f, 14);
         // Pressable with editable content, or when already readied during Trading.
         AddKeyHit(DealMine, () => _view == View.Trade && M.Current != null && ((M.CanEdit() && M.Current.HasContent) || (M.Current.MyReady && M.Current.Phase == TradeManager.Phase.Trading)), _ => PressDealKey());
         // In the alternate view this returns to the trade view, and is disabled while the glitch
@@ -430,21 +430,21 @@ internal sealed partial class TradeWindow : MonoBehaviour
         {
             // A per-iteration copy, so each handler sends its own message.
             int idx = i;
-            var k = MakeKey(msgs[i], new Vector2(first + i * step, MsgRow), new Vector2(128f, ToastCps), PaintKhaki, InkDark, PaperTop, 10);
+            var k = MakeKey(msgs[i], new Vector2(first + i * step, MsgRow), new Vector2(128f, 42f), PaintKhaki, InkDark, 22f, 10);
             _msgKeys.Add(k);
             // Active from Trading onward, and not during try-on.
-            AddKeyHit(k, () => M.Current != null && (int)M.Current.Phase >= (int)TradeManager.Phase.Trading && !TradeManager.LocalTryOn,
+            AddKeyHit(k, () => M.Current != null && M.Current.Phase >= TradeManager.Phase.Trading && !TradeManager.LocalTryOn,
                 _ => M.SendChat(idx));
         }
 
         BuildGauge(new Vector2(200f, MsgRow));
 
-        _receiptsKey = MakeKey("RECEIPTS", new Vector2(1036f, MsgRow), new Vector2(110f, ToastCps), PaintKhaki, InkDark, 16f, 10);
+        _receiptsKey = MakeKey("RECEIPTS", new Vector2(1036f, MsgRow), new Vector2(110f, 42f), PaintKhaki, InkDark, 16f, 10);
         AddKeyHit(_receiptsKey, () => M.Current != null && M.Current.Phase == TradeManager.Phase.Trading && !_glitchActive, _ => SwitchView(View.Archive));
-        _blockKey = MakeKey("BLOCK", new Vector2(1144f, MsgRow), new Vector2(70f, ToastCps), PaintKhaki, new Color(0.50f, 0.10f, 0.06f), 16f, 10);
+        _blockKey = MakeKey("BLOCK", new Vector2(1144f, MsgRow), new Vector2(70f, 42f), PaintKhaki, new Color(0.50f, 0.10f, 0.06f), 16f, 10);
         AddKeyHit(_blockKey, () => M.CanCancel() && M.Current.Phase != TradeManager.Phase.Intro, _ => PressBlock());
         // The receipt printer's slot.
-        UiKit.Image(UiKit.Rect(_monitor, "PrinterSlot", TL, Mid, new Vector2(640f, -1049f), new Vector2(380f, 14f)), new Color(0.02f, 0.02f, 0.015f), CrtKit.RoundedFill(6)).type = Image.Type.Sliced;
+        UiKit.Image(UiKit.Rect(_monitor, "PrinterSlot", TL, Mid, new Vector2(640f, -SlotY), new Vector2(380f, 14f)), new Color(0.02f, 0.02f, 0.015f), CrtKit.RoundedFill(6)).type = Image.Type.Sliced;
     }
 
     /// <summary>
@@ -454,22 +454,22 @@ internal sealed partial class TradeWindow : MonoBehaviour
     private void BuildGauge(Vector2 center)
     {
         // Y is negated because top-left-anchored offsets run downward.
-        Vector2 pivot = new Vector2(center.x, -center.y);
+        Vector2 pos = new Vector2(center.x, -center.y);
         Vector2 size = new Vector2(200f, 92f);
-        UiKit.Image(UiKit.Rect(_monitor, "GaugeRecess", TL, Mid, pivot, size + new Vector2(20f, 18f)), Color.white, CrtKit.Recess(14)).type = Image.Type.Sliced;
-        UiKit.Image(UiKit.Rect(_monitor, "GaugeFace", TL, Mid, pivot, size), Color.white, CrtKit.GaugeFace());
+        UiKit.Image(UiKit.Rect(_monitor, "GaugeRecess", TL, Mid, pos, size + new Vector2(20f, 18f)), Color.white, CrtKit.Recess(14)).type = Image.Type.Sliced;
+        UiKit.Image(UiKit.Rect(_monitor, "GaugeFace", TL, Mid, pos, size), Color.white, CrtKit.GaugeFace());
 
-        Vector2 bot = pivot + new Vector2(0f, -size.y / 2f + ScrollW);
+        Vector2 bot = pos + new Vector2(0f, -size.y / 2f + 12f);
         // The needle starts at the "0" end.
         _needleAngle = 55f;
         _needleVel = 0f;
-        string[] spread = { "0", "50", "100" };
+        string[] labels = { "0", "50", "100" };
         // The label angles run clockwise from straight up, while a positive needle rotation turns
         // counterclockwise. So a needle angle of +55 points at "0" and -55 points at "100".
         float[] angleAt = { -55f, 0f, 55f };
         for (int i = 0; i < 3; i++)
         {
-            string num = spread[i];
+            string num = labels[i];
             float a = angleAt[i];
             float rad = a * Mathf.Deg2Rad;
             // The middle label sits slightly closer to the pivot.
@@ -482,9 +482,9 @@ internal sealed partial class TradeWindow : MonoBehaviour
         _needle = UiKit.Rect(_monitor, "GaugeNeedle", TL, new Vector2(0.5f, 0f), bot, new Vector2(3f, 77f));
         UiKit.Image(_needle, new Color(0.62f, 0.10f, 0.06f));
         UiKit.Image(UiKit.Rect(_monitor, "GaugeCap", TL, Mid, bot, new Vector2(16f, 16f)), new Color(0.30f, 0.28f, 0.24f), CrtKit.Rivet());
-        UiKit.Image(UiKit.Rect(_monitor, "GaugeGlare", TL, Mid, pivot + new Vector2(-38f, PaperTop), new Vector2(150f, 44f)), new Color(1f, 1f, 1f, 0.1f), CrtKit.SoftGlow());
-        UiKit.Image(UiKit.Rect(_monitor, "GaugeRim", TL, Mid, pivot, size), new Color(0f, 0f, 0f, 0.5f), CrtKit.RoundedBorder(14, 3)).type = Image.Type.Sliced;
-        PanelLabel(UiKit.Text(UiKit.Rect(_sharp, "GaugeLabel", TL, Mid, pivot + new Vector2(0f, -size.y / 2f - LineH), new Vector2(160f, 20f)), "FAIRNESS", 15,
+        UiKit.Image(UiKit.Rect(_monitor, "GaugeGlare", TL, Mid, pos + new Vector2(-38f, 22f), new Vector2(150f, 44f)), new Color(1f, 1f, 1f, 0.1f), CrtKit.SoftGlow());
+        UiKit.Image(UiKit.Rect(_monitor, "GaugeRim", TL, Mid, pos, size), new Color(0f, 0f, 0f, 0.5f), CrtKit.RoundedBorder(14, 3)).type = Image.Type.Sliced;
+        PanelLabel(UiKit.Text(UiKit.Rect(_sharp, "GaugeLabel", TL, Mid, pos + new Vector2(0f, -size.y / 2f - 24f), new Vector2(160f, 20f)), "FAIRNESS", 15,
             LabelPaint, TextAlignmentOptions.Center));
     }
 
@@ -530,7 +530,7 @@ internal sealed partial class TradeWindow : MonoBehaviour
         // angle.
         _needleVel += ((GaugeTarget() - _needleAngle) * 80f - _needleVel * 6.5f) * dt;
         _needleAngle += _needleVel * dt;
-        float flutter = (Mathf.PerlinNoise(now * 11f, 3.7f) - 0.5f) * RiseStart;
+        float flutter = (Mathf.PerlinNoise(now * 11f, 3.7f) - 0.5f) * 0.6f;
         // Only the displayed angle is clamped; the spring state is not, so the needle can push
         // against the stop and come back.
         _needle.localRotation = Quaternion.Euler(0, 0, Mathf.Clamp(_needleAngle + flutter, -62f, 62f));

@@ -45,9 +45,9 @@ namespace SkinTrade
             Outline(t.Initials, 0.2f);
             t.Frame = UiKit.Image(UiKit.Stretch(rect, "Frame"), Faint, CrtKit.RoundedBorder(12, 3));
             t.Frame.type = Image.Type.Sliced;
-            t.Star = UiKit.Image(UiKit.Rect(rect, "Star", new Vector2(1, 1), Mid, new Vector2(-12, -12), new Vector2(LineH, LineH)), Bright, CrtKit.Star());
+            t.Star = UiKit.Image(UiKit.Rect(rect, "Star", new Vector2(1, 1), Mid, new Vector2(-12, -12), new Vector2(24, 24)), Bright, CrtKit.Star());
             t.Star.gameObject.SetActive(false);
-            var worn = UiKit.Rect(rect, "Worn", TL, Mid, new Vector2(15, -15), new Vector2(LineH, LineH));
+            var worn = UiKit.Rect(rect, "Worn", TL, Mid, new Vector2(15, -15), new Vector2(24, 24));
             t.WornBadge = UiKit.Image(worn, new Color(0.06f, 0.05f, 0.03f, 0.92f), UiKit.Circle());
             UiKit.Image(UiKit.Rect(worn, "Shirt", Mid, Mid, Vector2.zero, new Vector2(17, 17)), Bright, CrtKit.Shirt());
             worn.gameObject.SetActive(false);
@@ -55,7 +55,7 @@ namespace SkinTrade
             // Refresh checks.
             if (mine)
             {
-                var preset = UiKit.Rect(rect, "Preset", new Vector2(0, 0), Mid, new Vector2(15, 15), new Vector2(LineH, LineH));
+                var preset = UiKit.Rect(rect, "Preset", new Vector2(0, 0), Mid, new Vector2(15, 15), new Vector2(24, 24));
                 UiKit.Image(preset, new Color(0.06f, 0.05f, 0.03f, 0.92f), UiKit.Circle());
                 UiKit.Text(UiKit.Stretch(preset, "P"), "P", 17, Bright, TextAlignmentOptions.CenterGeoAligned);
                 t.PresetBadge = preset;
@@ -249,7 +249,7 @@ namespace SkinTrade
             float imageBottom = hasImage ? -222f : -10f;
             _ttTitle.text = tip[0]; _ttSub.text = tip.Length > 1 ? tip[1] : ""; _ttHint.text = tip.Length > 2 ? tip[2] : "";
             float textW = Mathf.Max(_ttTitle.preferredWidth, _ttSub.preferredWidth, _ttHint.preferredWidth);
-            float w = Mathf.Clamp(textW + MirrorRowH, hasImage ? 232f : 220f, 560f);
+            float w = Mathf.Clamp(textW + 34, hasImage ? 232f : 220f, 560f);
             // 112 fits the three text lines. The preview adds 200 plus 12 margin.
             float h = (hasImage ? 212f : 0) + 112f;
             _tooltip.sizeDelta = new Vector2(w, h);
@@ -270,11 +270,11 @@ namespace SkinTrade
             }
             if (LocalPoint(_content, screenPt, out var p))
             {
-                var pos = p + new Vector2(PaperTop, -22);
+                var pos = p + new Vector2(22, -22);
                 // If the tip would run past the right edge at 530 it flips to the left of the
                 // cursor, and past the bottom at -320 it flips above.
-                if (pos.x + w > 530) pos.x = p.x - PaperTop - w;
-                if (pos.y - h < -320) pos.y = p.y + PaperTop + h;
+                if (pos.x + w > 530) pos.x = p.x - 22 - w;
+                if (pos.y - h < -320) pos.y = p.y + 22 + h;
                 // Then it is clamped so the whole box stays within x ±530 and y ±320.
                 pos.x = Mathf.Clamp(pos.x, -530, 530 - w); pos.y = Mathf.Clamp(pos.y, -320 + h, 320);
                 _tooltip.anchoredPosition = pos;
@@ -516,7 +516,7 @@ namespace SkinTrade
         private float _statusSeenAt = -99f;
         private float _confirmAt = -9f;
         private readonly List<SnakeSeg> _snake = new List<SnakeSeg>();
-        private Color _snakeColor = new Color(1f, 0.74f, 0.14f);
+        private Color _snakeColor = Amber;
 
         private sealed class SnakeSeg
         {

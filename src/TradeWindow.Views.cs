@@ -29,7 +29,7 @@ namespace SkinTrade
             _confirmText.characterSpacing = 3f;
             _confirmText.overflowMode = TextOverflowModes.Ellipsis;
             Outline(_confirmText, 0.2f);
-            Glow(_confirmText, new Color(1f, RiseStart, 0.05f, 0.35f));
+            Glow(_confirmText, new Color(1f, 0.6f, 0.05f, 0.35f));
             // The popup is hidden first, then the pending action is taken and cleared before it
             // runs. If the action opens another confirmation, that new one is neither hidden nor
             // has its action wiped.
@@ -178,7 +178,7 @@ namespace SkinTrade
             // Two tilted sheets peek out behind the current receipt as a pile; ShowArchivePage
             // shows one from two receipts up and both from three.
             float[] rot = { -4f, 3f };
-            Vector2[] off = { new Vector2(-14f, -6f), new Vector2(ScrollW, -2f) };
+            Vector2[] off = { new Vector2(-14f, -6f), new Vector2(12f, -2f) };
             for (int i = 0; i < 2; i++)
             {
                 _archiveStack[i] = UiKit.Rect(_archive, "Pile" + i, Mid, Mid,
@@ -223,10 +223,10 @@ namespace SkinTrade
 
             _archivePage = UiKit.Text(UiKit.Rect(_archive, "Page", new Vector2(0.5f, 0f),
                 new Vector2(0.5f, 0f), new Vector2(0f, 40f), new Vector2(600f, 30f)),
-                "", PaperTop, Amber, TextAlignmentOptions.Center);
+                "", 22f, Amber, TextAlignmentOptions.Center);
 
             UiKit.Text(UiKit.Rect(_archive, "Hint", new Vector2(0.5f, 0f),
-                new Vector2(0.5f, 0f), new Vector2(0f, 14f), new Vector2(900f, LineH)),
+                new Vector2(0.5f, 0f), new Vector2(0f, 14f), new Vector2(900f, 24f)),
                 "ARROWS: FLIP   -   BACK: RETURN TO THE DEAL", 17f, Amber,
                 TextAlignmentOptions.Center);
             _archive.gameObject.SetActive(false);
@@ -299,7 +299,7 @@ namespace SkinTrade
                 else if (s != null && s.Phase == TradeManager.Phase.Trading) ShowViewNow(_glitchTarget);
             }
 
-            if (t >= 0.5f)
+            if (t >= GlitchTime)
             {
                 // At 0.5 s the glass and static are put back to neutral so nothing lingers after
                 // the effect.
@@ -310,20 +310,20 @@ namespace SkinTrade
                 return;
             }
 
-            float fade = t / 0.5f;
+            float fade = t / GlitchTime;
             // Zero at both ends and 1 at the midpoint. For example, t = 0.25 s gives fade 0.5 and
             // envelope 1, close to the 0.225 s swap.
             float envelope = Mathf.Sin(Mathf.PI * fade);
             // Noise above 0.62 gives full strength, otherwise 0.55, so the intensity flickers
             // between two levels.
-            float level = Mathf.PerlinNoise(now * 38f, PrintStart) > 0.62f ? 1f : 0.55f;
+            float level = Mathf.PerlinNoise(now * 38f, 1.3f) > 0.62f ? 1f : 0.55f;
 
             // Reaches 1 at fade 0.625 (1 / 1.6). The second ramp starts at fade 0.55, so the droop
             // rises, holds, then falls away.
             float glitchIn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(fade * 1.6f));
-            float glitch = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((fade - 0.55f) / AppearTime));
+            float glitch = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((fade - 0.55f) / 0.45f));
             float droop = (glitchIn * (1f - glitch)) * 0.22f + (Mathf.PerlinNoise(now * 30f, 7f) - 0.5f) * 0.03f * envelope;
-            float slide = Mathf.Floor(now * LineH);
+            float slide = Mathf.Floor(now * 24f);
             _glassImg.SetGlitch(envelope * level, droop, slide);
 
             // With noise of roughly 0..1, the -0.4 bias spans about 0.86 to 1.21 at full envelope;
@@ -382,7 +382,7 @@ namespace SkinTrade
 
             // the sheet grows with its receipt - PER receipt, so a short deal
             // after a long one doesn't leave the long one's page behind
-            float h = 20f + lines.Count * ArchiveLineH + BubbleCps;
+            float h = 20f + lines.Count * ArchiveLineH + 26f;
             _archivePaper.sizeDelta = new Vector2(ArchivePaperW, h);
             // The piles take the same height so they stay aligned with the top sheet.
             foreach (var pile in _archiveStack) pile.sizeDelta = new Vector2(ArchivePaperW, h);
@@ -420,7 +420,7 @@ namespace SkinTrade
             // light traveling around the rounded-rectangle border
             BuildSnake(_tryOnBtn, 116f, 38f, 9f, 150);
             _tryOnBtnText = UiKit.Text(UiKit.Stretch(_tryOnBtn, "Text"), "TRY ON",
-                                       PaperTop, Amber, TextAlignmentOptions.CenterGeoAligned);
+                                       22f, Amber, TextAlignmentOptions.CenterGeoAligned);
             _tryOnBtnText.characterSpacing = 2f;
             // Usable only in the trade view, during trading and outside a glitch.
             _hits.Add(new Hit
@@ -449,25 +449,25 @@ namespace SkinTrade
             Glow(mt, new Color(1f, 0.55f, 0.1f, 0.3f));
             UiKit.Image(UiKit.Rect(_mirror, "Floor", Mid, Mid, new Vector2(-250f, -250f),
                                    new Vector2(380f, 90f)),
-                        new Color(1f, RiseStart, 0.15f, 0.28f), CrtKit.SoftGlow());
+                        new Color(1f, 0.6f, 0.15f, 0.28f), CrtKit.SoftGlow());
             _mirrorImg = Raw(UiKit.Rect(_mirror, "Robot", Mid, Mid, new Vector2(-250f, -20f),
-                                         new Vector2(416f, ColW)), null);
+                                         new Vector2(416f, 520f)), null);
             _mirrorNote = UiKit.Text(UiKit.Rect(_mirror, "Note", Mid, Mid, new Vector2(-250f, -20f),
-                new Vector2(420f, 120f)), "", LineH, Dim, TextAlignmentOptions.Center);
+                new Vector2(420f, 120f)), "", 24f, Dim, TextAlignmentOptions.Center);
 
             UiKit.Text(UiKit.Rect(_mirror, "WearHead", Mid, new Vector2(0f, 1f), new Vector2(40f, 250f),
-                new Vector2(ColW, 40f)), "YOU WOULD WEAR", BubbleCps, new Color(1f, 0.88f, 0.34f), TextAlignmentOptions.TopLeft);
+                new Vector2(ColW, 40f)), "YOU WOULD WEAR", 26f, new Color(1f, 0.88f, 0.34f), TextAlignmentOptions.TopLeft);
 
             // YOU WOULD WEAR is a click-to-hide list: each row is shown, covered
             // by another skin of the same kind, or hidden in the preview
             _mirrorRows.Clear();
             // Nine fixed rows. Id 0 marks an unused row, which can't be clicked and shows no
             // tooltip.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < MirrorRows; i++)
             {
                 var cell = UiKit.Rect(_mirror, "Wear" + i, Mid, new Vector2(0f, 1f), new Vector2(40f, 208f - i * MirrorRowH),
                                       new Vector2(460f, MirrorRowH));
-                var txt = UiKit.Text(UiKit.Stretch(cell, "Text"), "", PaperTop, Amber,
+                var txt = UiKit.Text(UiKit.Stretch(cell, "Text"), "", 22f, Amber,
                                      TextAlignmentOptions.MidlineLeft);
                 txt.overflowMode = TextOverflowModes.Ellipsis;
                 var row = new MirrorRow { Rect = cell, Text = txt };
@@ -487,11 +487,11 @@ namespace SkinTrade
                 });
             }
             _mirrorList = UiKit.Text(UiKit.Rect(_mirror, "List", Mid, new Vector2(0f, 1f),
-                new Vector2(40f, 250f), new Vector2(ColW, 400f)), "", PaperTop, Amber,
+                new Vector2(40f, 250f), new Vector2(ColW, 400f)), "", 22f, Amber,
                 TextAlignmentOptions.TopLeft);
             _mirrorList.lineSpacing = 6f;
             UiKit.Text(UiKit.Rect(_mirror, "Hint", new Vector2(0.5f, 0f),
-                new Vector2(0.5f, 0f), new Vector2(0f, 14f), new Vector2(900f, LineH)),
+                new Vector2(0.5f, 0f), new Vector2(0f, 14f), new Vector2(900f, 24f)),
                 "PREVIEW ONLY - NOTHING CHANGES UNTIL THE DEAL IS DONE   -   BACK: RETURN TO THE DEAL", 17f, Amber,
                 TextAlignmentOptions.Center);
             _mirror.gameObject.SetActive(false);

@@ -361,10 +361,10 @@ namespace SkinTrade
                 if (left > 0f)
                 {
                     TypeOn(_toast, age, ToastCps, ref _toastTyped); // the status types in, then lingers
-                    // The alpha fades in over 0.15 s and fades out over the last RiseStart (0.6
-                    // s). With 0.3 s left the second factor is SmoothStep at 0.5, which is 0.5.
+                    // The alpha fades in over 0.15 s and fades out over the last 0.6 s. With
+                    // 0.3 s left the second factor is SmoothStep at 0.5, which is 0.5.
                     // The cap of 10 keeps long sticky deadlines from overflowing the ramp.
-                    _toast.alpha = Mathf.SmoothStep(0f, 1f, age / 0.15f) * Mathf.SmoothStep(0f, 1f, Mathf.Min(left, 10f) / RiseStart);
+                    _toast.alpha = Mathf.SmoothStep(0f, 1f, age / 0.15f) * Mathf.SmoothStep(0f, 1f, Mathf.Min(left, 10f) / 0.6f);
                     // the monitor's own alert panel springs in
                     float k = showPanel ? UiKit.Spring(age, 0.30f, 28f, 11f) : 1f;
                     if (showPanel)
@@ -660,7 +660,7 @@ namespace SkinTrade
             if (_canvas == null) return;
             if (_padCursor == null)
             {
-                _padCursor = UiKit.Rect(_root, "PadCursor", Vector2.zero, Mid, Vector2.zero, new Vector2(MirrorRowH, MirrorRowH));
+                _padCursor = UiKit.Rect(_root, "PadCursor", Vector2.zero, Mid, Vector2.zero, new Vector2(34f, 34f));
                 UiKit.Image(UiKit.Rect(_padCursor, "Shadow", Mid, Mid, new Vector2(1.5f, -1.5f), new Vector2(38f, 38f)), new Color(0f, 0f, 0f, 0.6f), CrtKit.Ring());
                 UiKit.Image(UiKit.Stretch(_padCursor, "Ring"), Bright, CrtKit.Ring());
             }
