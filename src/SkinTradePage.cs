@@ -256,7 +256,7 @@ internal sealed class SkinTradePage : MonoBehaviour
 		_empty = Text(_receiptsRoot, "Empty", Vector2.zero, new Vector2(1000f, 60f),
 			"NO RECEIPTS YET - MAKE YOUR FIRST DEAL!", 34f, Amber, TextAlignmentOptions.Center);
 		_pageText = Text(_receiptsRoot, "Page", new Vector2(0f, -360f), new Vector2(400f, 40f), "",
-			LineH, Amber, TextAlignmentOptions.Center);
+			30f, Amber, TextAlignmentOptions.Center);
 		_prev = MakeButton(_receiptsRoot, "<", new Vector2(-345f, 10f), _nativeFont * 1.6f,
 			() => Flip(-1), true);
 		_next = MakeButton(_receiptsRoot, ">", new Vector2(345f, 10f), _nativeFont * 1.6f,
