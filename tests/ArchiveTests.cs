@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SkinTrade.Tests
 {
-    /// <summary>Jobs 11, 12 and 14: receipts in the terminal, the try-on mirror, pending deals.</summary>
+    /// <summary>Receipts in the terminal, the try-on mirror, pending deals.</summary>
     public class ArchiveTests
     {
         private const string Alice = "join alice skins=1,2,3 coins=2,0,1,0";

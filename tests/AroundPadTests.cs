@@ -9,10 +9,10 @@ using Xunit;
 
 namespace SkinTrade.Tests
 {
-    /// <summary>Jobs 21 (sounds), 22 (gamepad) and 23 (warmup), and the rules they rest on.</summary>
+    /// <summary>Sounds, the gamepad and the warmup, and the rules they rest on.</summary>
     public class AroundPadTests
     {
-        /// <summary>The brief's opening: the terminal is open on both screens (alice has enough skins to scroll).</summary>
+        /// <summary>The terminal is open on both screens (alice has enough skins to scroll).</summary>
         private static Run Open(string aliceSkins = "1,2,3,4,5,6,7,8,10,11,12,13,14,15,16,17,18,19,20,21,22,23,24,25,26")
         {
             var run = new Run();
@@ -37,10 +37,10 @@ namespace SkinTrade.Tests
             return ring.gameObject.activeInHierarchy ? ring.anchoredPosition : (Vector2?)null;
         });
 
-        private static Vector2 Shown(Run run, string target) => run.Host.World("alice").Run(() => PlayerView.Locate(target));
+        private static Vector2 ShownAt(Run run, string target) => run.Host.World("alice").Run(() => PlayerView.Locate(target));
 
         [Fact]
-        public void Job21_TheTerminalsSoundsPlayOnTheGamesSoundGroupAndShowPrintsThemOnce()
+        public void TheTerminalsSoundsPlayOnTheGamesSoundGroupAndShowPrintsThemOnce()
         {
             using var run = Open();
             Assert.EndsWith("crton (on Sound)", Show(run).Last());
@@ -49,7 +49,7 @@ namespace SkinTrade.Tests
         }
 
         [Fact]
-        public void Job22_ThePadMovesTheRingClicksRightClicksAndScrolls()
+        public void ThePadMovesTheRingClicksRightClicksAndScrolls()
         {
             using var run = Open();
             Assert.Contains("COMMON COIN", Show(run, "pad alice dpad down", "wait 0.05"));
@@ -68,7 +68,7 @@ namespace SkinTrade.Tests
         }
 
         [Fact]
-        public void Job23_WarmupMakesTheOwnIconsBeforeTheFirstTerminalWhichFindsThemCached()
+        public void WarmupMakesTheOwnIconsBeforeTheFirstTerminalWhichFindsThemCached()
         {
             using var run = Open("1,2,3");
             var lines = run.Lines;
@@ -100,7 +100,7 @@ namespace SkinTrade.Tests
         {
             using var run = Open();
             run.Do("point alice +1 COIN?", "wait 0.05", "pad alice dpad right", "wait 0.05");
-            Assert.Equal(Shown(run, "MORE!"), Ring(run).Value, new Near());
+            Assert.Equal(ShownAt(run, "MORE!"), Ring(run).Value, new Near());
             var at = Ring(run);
             Assert.EndsWith(", deny (on Sound)", Show(run, "pad alice dpad down", "wait 0.05").Last());
             Assert.Equal(at, Ring(run));
@@ -109,7 +109,7 @@ namespace SkinTrade.Tests
             run.Do("point alice DEAL", "wait 0.05", "pad alice dpad right", "wait 0.05", "pad alice buttonSouth", "wait 0.05");
             Assert.Contains("TYPE FILTER / HEAD", Show(run, "pad alice dpad right", "wait 0.05"));
             Assert.Contains("TYPE FILTER / HEAD", Show(run, "pad alice buttonEast", "wait 0.05", "pad alice dpad right", "wait 0.05"));
-            Assert.Equal(Shown(run, "CANCEL"), Ring(run).Value, new Near());
+            Assert.Equal(ShownAt(run, "CANCEL"), Ring(run).Value, new Near());
         }
 
         [Fact]
@@ -122,14 +122,14 @@ namespace SkinTrade.Tests
             pad.leftStick.Set(new Vector2(0.59f, 0f));
             pad.rightStick.Set(new Vector2(0f, 0.1f));
             pad.buttonSouth.Tap();
-            EngineWorld.Current.Frame(1f / 60f);
+            EngineWorld.Current.Frame(1f / Host.Fps);
             Pad.Poll();
             Assert.True(Pad.Connected && Pad.Active && Pad.ADown && Pad.AHeld && !Pad.AUp);
             Assert.Equal(0.5f, Pad.LeftStick.x, 3);
             Assert.Equal(Vector2.zero, Pad.RightStick);
             Pad.Poll();
             Assert.True(Pad.ADown);
-            EngineWorld.Current.Frame(1f / 60f);
+            EngineWorld.Current.Frame(1f / Host.Fps);
             Pad.Poll();
             Assert.True(Pad.AUp && !Pad.ADown && !Pad.AHeld);
         }

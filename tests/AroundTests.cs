@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SkinTrade.Tests
 {
-    /// <summary>Jobs 17-20: signs above traders, the chat hint, the update notice, the self-pause.</summary>
+    /// <summary>Signs above traders, the chat hint, the update notice, the self-pause.</summary>
     public class AroundTests
     {
         private const string ChatLine = "alice says: Get the SkinTrade mod to trade skins with me!";

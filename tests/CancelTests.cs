@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SkinTrade.Tests
 {
-    /// <summary>Jobs 9 and 10: cancels and blocking, and the rules they rest on.</summary>
+    /// <summary>Cancels and blocking, and the rules they rest on.</summary>
     public class CancelTests
     {
         private static readonly string[] Opening =
@@ -22,7 +22,7 @@ namespace SkinTrade.Tests
         }
 
         /// <summary>Calls a member of the plug-in as that player's world loaded it (TradeManager's on its instance).</summary>
-        private static object Plug(Run run, string who, string type, string member, params object[] args)
+        private static object CallPlugin(Run run, string who, string type, string member, params object[] args)
         {
             var w = run.Host.World(who);
             return w.Run(() =>
@@ -140,13 +140,13 @@ namespace SkinTrade.Tests
             run.Do("hold bob Grab", "wait 0.2", "hold alice Grab");
             // Bob proposes; Alice blocks him before his proposal reaches her, so she refuses it.
             for (int i = 0; i < 120 && !run.Lines.Any(l => l.StartsWith("bob: [Info] Handshake with alice")); i++) run.Host.RunFrames(1);
-            Plug(run, "alice", "Storage", "Block", "uid:uid-bob", "bob");
+            CallPlugin(run, "alice", "Storage", "Block", "uid:uid-bob", "bob");
             run.Do("wait 0.5");
             Assert.Contains(run.Lines, l => l.StartsWith("bob: [Info] Deal session") && l.EndsWith("ended: cancelled "));
             Assert.DoesNotContain(run.Lines, l => l.StartsWith("alice: [Info] Handshake"));
 
             // Unblocked at once, Alice no longer lists him, but the refusal holds for its 20 s.
-            Plug(run, "alice", "Storage", "Unblock", "uid:uid-bob");
+            CallPlugin(run, "alice", "Storage", "Unblock", "uid:uid-bob");
             run.Do("wait 18.5");
             Assert.Contains("ALICE HAS BLOCKED YOU - NO TRADING", run.Sees("bob"));
             Assert.Single(run.Lines, l => l.StartsWith("bob: [Info] Handshake with alice"));
@@ -161,17 +161,17 @@ namespace SkinTrade.Tests
             run.Do(Opening);
             run.Do("wait 4");
             var before = Saves(run);
-            Plug(run, "alice", "TradeManager", "ChangeTokens", true, 0, 1);   // Alice offers a common coin
+            CallPlugin(run, "alice", "TradeManager", "ChangeTokens", true, 0, 1);   // Alice offers a common coin
             run.Do("wait 0.1");
-            Plug(run, "alice", "TradeManager", "PressDeal");
-            Plug(run, "bob", "TradeManager", "PressDeal");
+            CallPlugin(run, "alice", "TradeManager", "PressDeal");
+            CallPlugin(run, "bob", "TradeManager", "PressDeal");
             run.Do("wait 0.2");
 
             // The countdown ends on Alice's side (the coordinator opens the deal) just as Bob cancels.
-            Plug(run, "alice", "TradeManager", "Commit");
-            Plug(run, "alice", "TradeManager", "Cancel", "cancelled");            // committing: not a cancel
+            CallPlugin(run, "alice", "TradeManager", "Commit");
+            CallPlugin(run, "alice", "TradeManager", "Cancel", "cancelled");            // committing: not a cancel
             Assert.DoesNotContain(run.Lines, l => l.StartsWith("alice: [Info] Deal session"));
-            Plug(run, "bob", "TradeManager", "Cancel", "cancelled");
+            CallPlugin(run, "bob", "TradeManager", "Cancel", "cancelled");
             run.Do("wait 0.5");
             Assert.Contains(run.Lines, l => l.StartsWith("alice: [Info] Deal session") && l.EndsWith("ended: cancelled Deal cancelled."));
             string id = run.Lines.First(l => l.StartsWith("alice: [Info] Handshake")).Split(' ')[7];

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SkinTrade.Tests
 {
-    /// <summary>Jobs 6, 7, 8, 13 and 15: trading in the terminal, and the rules the deal rests on.</summary>
+    /// <summary>Trading in the terminal, and the rules the deal rests on.</summary>
     public class DealTests
     {
         private const string Alice = "join alice skins=1,2,3 coins=2,0,1,0", Bob = "join bob skins=4,5,9 worn=9 coins=0,3,0,1";
@@ -53,7 +53,7 @@ namespace SkinTrade.Tests
             int.Parse(run.Lines.First(l => l.Contains(" proposed (initiator)")).Split("deal ")[1].Split(' ')[0]);
 
         [Fact]
-        public void Job6_BuildTheDeal()
+        public void BuildTheDeal()
         {
             using var run = Open(alice: "join alice skins=1,2,3,5,6,7,8,10,11,12,13,14,15,16,17,18,19,20,21,22,23 coins=2,0,1,0",
                 bob: "join bob skins=4,5,9,25 worn=9 coins=0,3,0,1");
@@ -87,7 +87,7 @@ namespace SkinTrade.Tests
         }
 
         [Fact]
-        public void Job7_EachQuickMessageShowsItsBubbleOnBothTerminals()
+        public void EachQuickMessageShowsItsBubbleOnBothTerminals()
         {
             using var run = Open();
             foreach (var message in TradeManager.QuickMessages)
@@ -100,7 +100,7 @@ namespace SkinTrade.Tests
         }
 
         [Fact]
-        public void Job8_BothPressDealAndTheDealIsSettled()
+        public void BothPressDealAndTheDealIsSettled()
         {
             using var run = Open(alice: Alice + " presets=1+2");
             Clicks(run, "click alice Skin1", "click alice Skin4", "click alice Coin2", "click bob Coin1");
@@ -144,7 +144,7 @@ namespace SkinTrade.Tests
         }
 
         [Fact]
-        public void Job13_RightClickTogglesTheWishAndThePartnerSeesIt()
+        public void RightClickTogglesTheWishAndThePartnerSeesIt()
         {
             using var run = Open();
             Clicks(run, "click alice Skin4 right");
@@ -157,7 +157,7 @@ namespace SkinTrade.Tests
         }
 
         [Fact]
-        public void Job15_ABackupIsTakenBeforeTheDealAndOnlyTheNewestAreKept()
+        public void ABackupIsTakenBeforeTheDealAndOnlyTheNewestAreKept()
         {
             string backups = null;
             using var run = Open(before: r =>

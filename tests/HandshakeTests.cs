@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SkinTrade.Tests
 {
-    /// <summary>Jobs 2-5: published properties, prompts, the handshake, accepting it; the rules they rest on.</summary>
+    /// <summary>Published properties, prompts, the handshake, accepting it; the rules they rest on.</summary>
     public class HandshakeTests
     {
         private const string Alice = "join alice skins=1,2,3 coins=2,0,1,0";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SkinTrade.Tests
 {
-    /// <summary>Job 1: BepInEx loads the plug-in.</summary>
+    /// <summary>BepInEx loads the plug-in.</summary>
     public class LoadTests
     {
         [Fact]

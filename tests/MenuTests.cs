@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SkinTrade.Tests
 {
-    /// <summary>Job 16: the plug-in's page in the game's pause menu.</summary>
+    /// <summary>The plug-in's page in the game's pause menu.</summary>
     public class MenuTests
     {
 

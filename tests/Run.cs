@@ -28,8 +28,8 @@ namespace SkinTrade.Tests
         {
             int from = Lines.Count;
             Do("show " + who);
-            string seen = who + " sees: ";
-            return Lines.Skip(from).Where(l => l.StartsWith(seen)).Select(l => l.Substring(seen.Length)).ToList();
+            string prefix = who + " sees: ";
+            return Lines.Skip(from).Where(l => l.StartsWith(prefix)).Select(l => l.Substring(prefix.Length)).ToList();
         }
 
         public List<string> Lines => new List<string>(_out.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
