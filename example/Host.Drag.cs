@@ -9,16 +9,16 @@ namespace SkinTrade.Example
     {
         private const int DragSteps = 6;
 
-        partial void RegisterDeal()
+        partial void RegisterDrag()
         {
             // drag NAME TARGET DX [DY]: the target may have spaces, so the numbers are read from the end.
             _commands["drag"] = a =>
             {
                 Need(a, 4);
-                bool two = a.Length > 4 && float.TryParse(a[a.Length - 2], System.Globalization.NumberStyles.Float,
+                bool hasDy = a.Length > 4 && float.TryParse(a[a.Length - 2], System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out _);
-                float dx = Number(a[a.Length - (two ? 2 : 1)]), dy = two ? Number(a[a.Length - 1]) : 0f;
-                Drag(World(a[1]), Rest(a, 2, two ? 2 : 1), new Vector2(dx, dy));
+                float dx = Number(a[a.Length - (hasDy ? 2 : 1)]), dy = hasDy ? Number(a[a.Length - 1]) : 0f;
+                Drag(World(a[1]), Rest(a, 2, hasDy ? 2 : 1), new Vector2(dx, dy));
             };
         }
 

@@ -42,7 +42,7 @@ namespace SkinTrade.Example
             RegisterPlayers();
             RegisterMouse();
             RegisterMenu();
-            RegisterDeal();
+            RegisterDrag();
             RegisterAround();
             RegisterPad();
         }
@@ -53,7 +53,7 @@ namespace SkinTrade.Example
         partial void RegisterPlayers();
         partial void RegisterMouse();
         partial void RegisterMenu();
-        partial void RegisterDeal();
+        partial void RegisterDrag();
         partial void RegisterAround();
         partial void RegisterPad();
 

@@ -46,19 +46,19 @@ namespace SkinTrade.Example
         public static bool Visible(Graphic g) => g.color.a > 0.02f && Shown(g.transform);
 
         /// <summary>Not hidden by a zero scale, a transparent canvas group or a mask rect above it.</summary>
-        private static bool Shown(Transform g)
+        private static bool Shown(Transform t)
         {
-            for (var p = g.transform; p != null; p = p.parent)
+            for (var p = t; p != null; p = p.parent)
             {
                 if (Mathf.Abs(p.localScale.x) < 1e-4f || Mathf.Abs(p.localScale.y) < 1e-4f) return false;
                 var group = p.GetComponent<CanvasGroup>();
                 if (group != null && group.enabled && group.alpha <= 0.02f) return false;
             }
             // RectMask2D clips what lies outside its rect.
-            for (var p = g.transform.parent; p != null; p = p.parent)
+            for (var p = t.parent; p != null; p = p.parent)
                 if (p.GetComponent<RectMask2D>() != null && p is RectTransform mask)
                 {
-                    var local = mask.InverseTransformPoint(g.transform.position);
+                    var local = mask.InverseTransformPoint(t.position);
                     if (!mask.rect.Contains(new Vector2(local.x, local.y))) return false;
                 }
             return true;

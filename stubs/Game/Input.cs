@@ -111,7 +111,7 @@ public class InputManager : MonoBehaviour
     public void SetHeld(InputKey key, bool held)
     {
         int frame = Time.frameCount + 1;
-        var list = List(key);
+        var list = ChangesFor(key);
         // A second change for the same frame replaces nothing: a press and a release in one
         // frame give KeyDown on that frame, and no hold.
         if (HeldAt(key, int.MaxValue) == held) return;
@@ -188,7 +188,7 @@ public class InputManager : MonoBehaviour
 
     // ---- state ---------------------------------------------------------------------------
 
-    private List<Change> List(InputKey key)
+    private List<Change> ChangesFor(InputKey key)
     {
         if (!_changes.TryGetValue(key, out var list)) _changes[key] = list = new List<Change>();
         return list;

@@ -24,7 +24,7 @@ namespace Photon.Pun
         public static Player LocalPlayer { get { return _client?.LocalPlayer; } }
         public static bool InRoom { get { return _client != null && _client.InRoom; } }
         public static Room CurrentRoom { get { return InRoom ? _client.Room : null; } }
-        public static bool IsMasterClient { get { return InRoom && _client.MasterActorView == _client.ActorNumber; } }
+        public static bool IsMasterClient { get { return InRoom && _client.MasterActorNumber == _client.ActorNumber; } }
         public static Player[] PlayerList { get { return InRoom ? _client.PlayerViews().ToArray() : new Player[0]; } }
         public static Player[] PlayerListOthers
         {

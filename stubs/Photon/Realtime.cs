@@ -74,7 +74,7 @@ namespace Photon.Realtime
         /// <summary>The player with that actor number in this world's view; with findMaster, 0 means the master client.</summary>
         public Player GetPlayer(int id, bool findMaster = false)
         {
-            if (findMaster && id == 0) id = _view.MasterActorView;
+            if (findMaster && id == 0) id = _view.MasterActorNumber;
             return _view.PlayerView(id);
         }
 

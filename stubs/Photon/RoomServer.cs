@@ -209,7 +209,7 @@ namespace StandIn.Photon
 
         internal IEnumerable<Player> PlayerViews() { return _players.Values; }
 
-        internal int MasterActorView { get { return _players.Count > 0 ? _players.Keys.First() : 0; } }
+        internal int MasterActorNumber { get { return _players.Count > 0 ? _players.Keys.First() : 0; } }
     }
 
     /// <summary>What crossing the wire does to values: copies, merges and the compare of compare-and-set.</summary>

@@ -20,15 +20,15 @@ namespace TMPro
     // Horizontal flags (low byte) combined with vertical flags.
     public enum TextAlignmentOptions
     {
-        TopLeft = HA.Left | VA.Top, TopRight = HA.Right | VA.Top,
-        Center = HA.Center | VA.Middle,
-        BottomRight = HA.Right | VA.Bottom,
-        MidlineLeft = HA.Left | VA.Midline, MidlineRight = HA.Right | VA.Midline,
-        CaplineLeft = HA.Left | VA.Capline,
-        CenterGeoAligned = HA.Geometry | HA.Center | VA.Middle
+        TopLeft = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Top, TopRight = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Top,
+        Center = HorizontalAlignmentOptions.Center | VerticalAlignmentOptions.Middle,
+        BottomRight = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Bottom,
+        MidlineLeft = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Midline, MidlineRight = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Midline,
+        CaplineLeft = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Capline,
+        CenterGeoAligned = HorizontalAlignmentOptions.Geometry | HorizontalAlignmentOptions.Center | VerticalAlignmentOptions.Middle
     }
-    internal static class HA { public const int Left = 1, Center = 2, Right = 4, Geometry = 32; }
-    internal static class VA { public const int Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Midline = 4096, Capline = 8192; }
+    internal static class HorizontalAlignmentOptions { public const int Left = 1, Center = 2, Right = 4, Geometry = 32; }
+    internal static class VerticalAlignmentOptions { public const int Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Midline = 4096, Capline = 8192; }
 
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Page = 5 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2 }
@@ -218,12 +218,12 @@ namespace TMPro
                 var size = Measure(parsed, Wraps && r.width > 0f ? r.width : float.PositiveInfinity, out int lines);
                 if (lines == 0) return new Bounds(Vector3.zero, Vector3.zero);
                 int a = (int)alignment;
-                float cx = (a & HA.Left) != 0 ? r.xMin + size.x * 0.5f
-                         : (a & HA.Right) != 0 ? r.xMax - size.x * 0.5f
+                float cx = (a & HorizontalAlignmentOptions.Left) != 0 ? r.xMin + size.x * 0.5f
+                         : (a & HorizontalAlignmentOptions.Right) != 0 ? r.xMax - size.x * 0.5f
                          : r.center.x;
-                float cy = (a & (VA.Top | VA.Capline)) != 0 ? r.yMax - size.y * 0.5f
-                         : (a & VA.Bottom) != 0 ? r.yMin + size.y * 0.5f
-                         : (a & VA.Baseline) != 0 ? r.yMin + size.y * 0.5f + fontSize * 0.25f
+                float cy = (a & (VerticalAlignmentOptions.Top | VerticalAlignmentOptions.Capline)) != 0 ? r.yMax - size.y * 0.5f
+                         : (a & VerticalAlignmentOptions.Bottom) != 0 ? r.yMin + size.y * 0.5f
+                         : (a & VerticalAlignmentOptions.Baseline) != 0 ? r.yMin + size.y * 0.5f + fontSize * 0.25f
                          : r.center.y;
                 return new Bounds(new Vector3(cx, cy, 0f), new Vector3(size.x, size.y, 0f));
             }
