@@ -91,10 +91,10 @@ namespace SkinTrade
                 Plugin.Log.LogInfo($"Icons so far: {_bySprite} sprite, {_byBaked} baked, {_byAddressable} loaded, {_byRender} rendered, {_byTexture} texture, {_none} placeholder.");
         }
 
-        /// <summary>Collects finished icon downloads; anything that did not load is rendered from the model instead.</summary>
         private static int _byAddressable, _byBaked;
         private static MethodInfo _hashCompute, _loadImage;
         private static bool _bakedResolved;
+        /// <summary>Collects finished icon downloads; anything that did not load is rendered from the model instead.</summary>
         private static void PollLoads()
         {
             if (_loading.Count == 0) return;
